@@ -1,0 +1,24 @@
+using UnityEngine;
+using System.Xml.Serialization;
+
+using StoryTeller;
+
+public abstract class ActorState : MonoBehaviour
+{
+	/// <summary>
+	/// Each subclass builds its own state from the given cast member.
+	/// </summary>
+	public abstract void Initialize (CastMember castMember);
+
+	// Use this for initialization
+	void Start ()
+	{
+	
+	}
+	
+	// Update is called once per frame
+	void Update ()
+	{
+	
+	}
+}

@@ -1,0 +1,7 @@
+using JsonSubTypes;
+using Newtonsoft.Json;
+using UnityEngine;
+
+public class CharacterItem : CatalogItem
+{
+}

@@ -1,0 +1,59 @@
+using UnityEngine;
+
+/// <summary>
+/// Represents a widget at runtime in the unity hierarchy
+/// </summary>
+public class DebugWidgetComponent : MonoBehaviour {
+    public string WidgetType; // class of the widget
+    public bool IsVisible;
+    public bool ClipsChildren;
+    public Rect rect;
+    public Rect globalRect;
+
+    private UWidget parentWidget; // keeping track of actual widget to set events
+
+    public bool DisplayBorders; // this should allow to toggle borders on and off
+    public bool AutoRefresh;
+
+    void Start() {
+    }
+
+    /// <summary>
+    /// With AutoRefresh on, the inspector re-reads the widget every frame.
+    /// </summary>
+    void Update() {
+        if (AutoRefresh) {
+            SetInformation(parentWidget);
+        }
+    }
+
+    public void SetInformation(UWidget widget) {
+        parentWidget = widget;
+        UpdateInformation();
+    }
+
+    /// <summary>
+    /// Requires SetInformation to have run first; parentWidget is null until then.
+    /// </summary>
+    public void UpdateInformation() {
+        WidgetType = parentWidget.GetType().ToString();
+        string name = parentWidget.name;
+        if (name == string.Empty) {
+            name = "unamed";
+        }
+        gameObject.name = WidgetType + "[" + name + "]";
+
+        rect = parentWidget.rect;
+        globalRect = parentWidget.GlobalRect();
+        IsVisible = parentWidget.Visible;
+        ClipsChildren = parentWidget.ClipChildren;
+
+        // While auto-refreshing, a border toggle changed in the inspector is pushed to the widget;
+        // otherwise the widget's value wins.
+        if (AutoRefresh && (DisplayBorders != parentWidget.DisplayBorders)) {
+            parentWidget.DisplayBorders = DisplayBorders;
+        } else {
+            DisplayBorders = parentWidget.DisplayBorders;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using Foundation;
+using MarketplaceInAppPurchase;
+using Newtonsoft.Json;
+using UnityEngine;
+
+public class PreparedStory
+{
+   public StoryCast cast { get; set; }
+   public List<List<StoryBlockItem>> direction { get; set; }
+}

@@ -1,0 +1,54 @@
+using System;
+using MarketplaceInAppPurchase;
+using Newtonsoft.Json;
+using UnityEngine;
+
+public class StorySet
+{
+  public StorySet(){
+  }
+  
+  public StorySet(StageController controller)
+  {
+    var background = controller.Background;
+    
+    string imageName = String.Empty;
+    if (background.UsesCapturedBackground())
+    {
+      CameraTexture camTexture = background.GetCameraTexture();
+
+      camTexture.SaveToDisk("capturedbackground.png");
+      imageName = IxterexNative.UnityGate.glTexturePath;
+    }
+    else if (background.UsesBackground()) 
+    {
+      TextureSelector selector = background.GetBackgroundTextureSelector();
+
+      String background_id = selector.GetSelectedTextureIdentifier();
+      var pack = Store.PackForSubId(background_id, true);
+      if (pack != null && pack.isUnlocked)
+      {
+        imageName = background_id;
+      }
+    }
+
+    this.image = imageName;
+    this.checksum = background.GetSurfaceChecksum();
+
+    TextureTransformer tt = background.CreateTextureTransformer();
+    if (null != tt)
+    {
+      offset = tt.TextureOffset();
+      scaling = tt.TextureScaling();
+    }
+  }
+  
+  public string image { get; set; }
+
+  public string checksum { get; set; }
+
+  [JsonConverter(typeof(Vector2JsonConverter))]
+  public Vector2 offset { get; set; }
+
+  public float scaling { get; set; }
+}
