@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Xml.Serialization;
 
-using StoryTeller;
 
 public abstract class ActorState : MonoBehaviour
 {

@@ -6,25 +6,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// Represents data about the progress of an asset bundle download and
-/// load, suitable to be displayed to the user.
-/// </summary>
-public struct ProgressInfo
-{
-	public enum LoadingStatus
-	{
-		Downloading, Loading, Complete
-	}
-	
-	public string Title;
-	/// <summary>
-	/// WWW progress in the range 0 to 1, set to 1 when loading completes.
-	/// </summary>
-	public float DownloadProgress;
-	public LoadingStatus Status;
-}
-
-/// <summary>
 /// Manages downloads and loading of asset bundles. Individual bundles
 /// downloaded using the <code>DownloadAssetBundle</code> method will
 /// remain cached, for the same url and version.

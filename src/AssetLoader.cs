@@ -4,9 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using SampleClassLibrary.Utilities;
 
-using MiniJSON;
 
 /// <summary>
 /// Loads one asset pack per instance; the GameObject name doubles as the pack id filter, so every
@@ -40,7 +38,7 @@ public class AssetLoader : MonoBehaviour, System.IDisposable {
 	public event Action<AssetLoader> AssetsLoaded;
 	public event Action<string> LoadAssetsFailed;
 	public event Action<ProgressInfo> LoadAssetProgressChanged;
-	public event Action PausedWhileDownloading;
+	public event System.Action PausedWhileDownloading;
 
 	public bool Loaded { get; private set; }
 	public bool AreDependenciesLoaded { get { return assetBundle != null; } }	
@@ -215,7 +213,7 @@ public class AssetLoader : MonoBehaviour, System.IDisposable {
 	/// blocker is not used. Load can be repeated while a first load is still pending, since Loaded
 	/// is only set after AssetsLoaded fires.
 	/// </summary>
-	public void Load( string packId, string blocker) {
+	public void Load( string packId, string blocker = null) {
 		if( Loaded ) {
 			Debug.LogError("AssetLoader may only load once before being disposed");
 			return;

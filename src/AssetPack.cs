@@ -88,11 +88,11 @@ public class AssetPack : CatalogItem
 	private Dictionary<string, Entitlement> GetEntitlements()
 	{
 		Dictionary<string, Entitlement> entitlements = new Dictionary<string, Entitlement>();
-		entitlements.MergeEntitlements( GetEntitlements( characters.ToArray() ) );
-		entitlements.MergeEntitlements( GetEntitlements( customizations.ToArray() ) );
-		entitlements.MergeEntitlements( GetEntitlements( animations.ToArray() ) );
-		entitlements.MergeEntitlements( GetEntitlements( backgrounds.ToArray() ) );
-		entitlements.MergeEntitlements( GetEntitlements( features.ToArray() ) );
+		Store.MergeEntitlements( entitlements, GetEntitlements( characters.ToArray() ) );
+		Store.MergeEntitlements( entitlements, GetEntitlements( customizations.ToArray() ) );
+		Store.MergeEntitlements( entitlements, GetEntitlements( animations.ToArray() ) );
+		Store.MergeEntitlements( entitlements, GetEntitlements( backgrounds.ToArray() ) );
+		Store.MergeEntitlements( entitlements, GetEntitlements( features.ToArray() ) );
 
 		return entitlements;
 	}

@@ -1,4 +1,3 @@
-using giraffe;
 using UnityEngine;
 
 public class BackgroundController

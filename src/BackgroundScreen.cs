@@ -325,7 +325,7 @@ public class BackgroundScreen : GiraffeMainAppScreen
 		if ( backgroundItem.thumbnail == null )
 			backgroundItem.thumbnail = bundle.Load( backgroundItem.id + "_thumbnail" ) as Texture2D;
 
-		UButton backgroundButton = new UButton( mBackgroundDetailPanel.ScrollArea().Viewport(), backgroundItem.thumbnail );
+		UButton backgroundButton = new UButton( mBackgroundDetailPanel.ScrollArea().Viewport(), backgroundItem.thumbnail, "" );
 		backgroundButton.rect = buttonRect;
 		backgroundButton.name = backgroundItem.id;
 		backgroundButton.Tooltip = backgroundItem.name;

@@ -3,7 +3,6 @@ using System.IO;
 
 using UnityEngine;
 
-using SampleClassLibrary;
 
 /// <summary>
 /// Paints into a render texture ("output") shown as the surface's second material. In DRAW_TEX_PLUS

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using giraffe;
 
 [AddComponentMenu("Ixterex/Performance/CharacterState")]
 public class CharacterState : ObjectState

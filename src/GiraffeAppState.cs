@@ -58,7 +58,7 @@ public class GiraffeAppState : BaseAppController
 	private bool needLinkShareStatusCheck = true;
 	private ServerMessageController.AppCapabilityStatus mLinkShareStatus = null;
 
-	private event Action OnInitialStoryLoaded;
+	private event System.Action OnInitialStoryLoaded;
 
 	DelayedCall hideToolbarCall = null;
 
@@ -524,7 +524,7 @@ public class GiraffeAppState : BaseAppController
 
 		// Store handlers are subscribed on every rebuild of the interface, so repeated rebuilds
 		// add them again.
-		Store.StoreInitialized += new Action(OnStoreInitialized);
+		Store.StoreInitialized += new System.Action(OnStoreInitialized);
 		Store.PackUnlocked += new Action<string>(OnPackUnlocked);
 
 		Store.Initialize(null);
@@ -678,7 +678,7 @@ public class GiraffeAppState : BaseAppController
 		needLinkShareStatusCheck = true;
 	}
 
-	public void LoadStoryJSON(String json, Action completionHandler = null) {
+	public void LoadStoryJSON(String json, System.Action completionHandler = null) {
 		StageController sc = GetStage();
 		// Brush strokes on the background are cleared before any story is applied.
 		sc.Background.GetBrushCanvas().Clear();
@@ -723,7 +723,7 @@ public class GiraffeAppState : BaseAppController
         StartCoroutine(LoadStoryFromDisk(TriggerInitialStoryLoadEvent));
     }
 	
-	private IEnumerator LoadStoryFromDisk(Action completionHandler = null) {
+	private IEnumerator LoadStoryFromDisk(System.Action completionHandler = null) {
 		String json = null;
         if (File.Exists(StoryJsonPath())) {
             json = File.ReadAllText(StoryJsonPath());

@@ -157,7 +157,7 @@ public class HelpScreen : GiraffeMainAppScreen {
 			
 		// Need to a normal icon button here...
 		Texture2D playTexture = ResourceLocator.FindResource<Texture2D>("UI/Skin/Help/play-example");
-		USkinLessButton tutorialPlayButton = new USkinLessButton(currentPanel, playTexture);
+		USkinLessButton tutorialPlayButton = new USkinLessButton(currentPanel, playTexture, "");
 		currentHeight = rect.height / 2;
 		// The example button is half the screen high with a 16:9 width.
 		Rect tutorialButtonRect = Layout.CenterRect(rect, currentHeight * 16 / 9, currentHeight);

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Foundation;
-using MarketplaceInAppPurchase;
 using Newtonsoft.Json;
 using UnityEngine;
 

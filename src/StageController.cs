@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Foundation;
-using IxterexNative;
-using SampleClassLibrary.GoogleAnalytics;
-using MarketplaceInAppPurchase;
 using Newtonsoft.Json;
 
 

@@ -19,10 +19,10 @@ public class Store {
     public static Dictionary<string, Entitlement> AllEntitlements { get { return mAllEntitlements; } }
     public static Dictionary<string, AssetPack> AllPacks { get { return mAllPacks; } }
 
-    public static event Action StoreInitialized;
-    public static event Action EmbeddedPacksInitialized;
-    public static event Action OwnedPacksInitialized;
-    public static event Action RemotePacksInitialized;
+    public static event System.Action StoreInitialized;
+    public static event System.Action EmbeddedPacksInitialized;
+    public static event System.Action OwnedPacksInitialized;
+    public static event System.Action RemotePacksInitialized;
     public static event Action<string> RecoveredPurchase;
     public static event Action<string> PackUnlocked;
 
@@ -74,7 +74,7 @@ public class Store {
         }
     }
 
-    public static void Initialize(Action initHandler = null) {
+    public static void Initialize(System.Action initHandler = null) {
         if (StoreInitialized != null)
         {
             if(initHandler != null)

@@ -1,4 +1,3 @@
-using MarketplaceInAppPurchase;
 using Newtonsoft.Json;
 using UnityEngine;
 

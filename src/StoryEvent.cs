@@ -32,9 +32,9 @@ public abstract class StoryEvent : MonoBehaviour, FSM
     public float Delay;
     public bool Enabled = true;   
 
-    public Foundation.StoryBlockItem GetBlockItem()
+    public StoryBlockItem GetBlockItem()
     {
-      Foundation.StoryBlockItem result = GetInternalBlockItem();
+      StoryBlockItem result = GetInternalBlockItem();
       
       result.Actor = this.Actor;
       result.ForcedLength = this.ForcedLength;
@@ -45,7 +45,7 @@ public abstract class StoryEvent : MonoBehaviour, FSM
       return result;
     }
 
-    public abstract Foundation.StoryBlockItem GetInternalBlockItem();
+    public abstract StoryBlockItem GetInternalBlockItem();
     public abstract void Init();
     public abstract void Intro();
     public abstract void Tick();

@@ -29,13 +29,13 @@ public class StoryHelper
 	
 	private static string sBackgroundID = string.Empty;
 
-	private static event Action StoryPrepared;
+	private static event System.Action StoryPrepared;
 
 	/// <summary>
 	/// Rebuilds the story objects and restores camera and set; character and background setup waits
 	/// until local packs are loaded.
 	/// </summary>
-	public static void LoadPreparedStory(PreparedStory ps, StageController controller, GiraffeStoryController storyController, Action completionHandler = null)
+	public static void LoadPreparedStory(PreparedStory ps, StageController controller, GiraffeStoryController storyController, System.Action completionHandler = null)
 	{
         GameObject storyObject = new GameObject("GiraffeStory");
         storyObject.AddComponent<Story>();
@@ -128,7 +128,7 @@ public class StoryHelper
 		{
 			
 			List<StoryBlockItem> sbiList = new List<StoryBlockItem>();
-			StoryEvent[] events = sb.GetEvents();
+			List<StoryEvent> events = sb.GetEvents();
 			foreach (StoryEvent se in events)
 			{
 				sbiList.Add(se.GetBlockItem());
@@ -226,11 +226,4 @@ public class StoryHelper
 			StoryPrepared();
 		StoryPrepared = null;
 	}
-}
-
-// Easier on the eyes
-public class PreparedStory
-{
-	public StoryCast cast;
-	public List<List<StoryBlockItem>> direction;
 }

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using TouchScript;
 
 /// <summary>
 /// Main story stage: a full-height right-side panel holding preview, stop, optional gesture and

@@ -1,5 +1,4 @@
 using System;
-using MarketplaceInAppPurchase;
 using Newtonsoft.Json;
 using UnityEngine;
 
@@ -18,7 +17,7 @@ public class StorySet
       CameraTexture camTexture = background.GetCameraTexture();
 
       camTexture.SaveToDisk("capturedbackground.png");
-      imageName = IxterexNative.UnityGate.glTexturePath;
+      imageName = UnityGate.glTexturePath;
     }
     else if (background.UsesBackground()) 
     {

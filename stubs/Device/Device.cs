@@ -1,0 +1,121 @@
+// Stand-in for the phone's native side: the com.ixterex.* Java classes that UnityGate and TTSCache call
+// through AndroidJavaClass/AndroidJavaObject. Each prints what the phone would show or do, keeps it in Log,
+// and answers the game through UnityPlayer.UnitySendMessage where the phone would. Billing answers unpaid.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+namespace Device
+{
+    /// <summary>What this phone has and is set to; the host's options fill it in.</summary>
+    public class DeviceSettings
+    {
+        public bool Online;
+        public string BuildNumber = "1.0 (host)";
+        public string BuildName = "googleplay";
+        public string ServerEnvironment = "production";
+        /// <summary>Folder where the phone keeps its own state (the onboarding flag).</summary>
+        public string DataFolder = Application.persistentDataPath;
+    }
+
+    /// <summary>The phone: registers its Java classes and keeps what it was asked.</summary>
+    public class Phone
+    {
+        /// <summary>The GameObject the Java side sends its answers to.</summary>
+        public const string GateObject = "UnityGate";
+        public readonly DeviceSettings Settings;
+        public readonly List<string> Log = new List<string>();
+        /// <summary>Raised for each line the phone shows.</summary>
+        public event System.Action<string> Said;
+        /// <summary>The answer to the open yes/no dialog, if one is open.</summary>
+        internal System.Action<bool> PendingDialog;
+
+        public Phone(DeviceSettings settings)
+        {
+            Settings = settings;
+            AndroidJavaObject.Register("com.ixterex.JavaUtils", new JavaUtils(this));
+            AndroidJavaObject.Register("com.ixterex.StaticContentDelegate", new StaticContentDelegate(this));
+            AndroidJavaObject.Register("com.ixterex.StoreDelegate", new StoreDelegate(this));
+            AndroidJavaObject.Register("com.ixterex.VideoDelegate", new VideoDelegate(this));
+        }
+
+        internal void Say(string line)
+        {
+            Log.Add(line);
+            Console.WriteLine("[device] " + line);
+            if (Said != null) Said(line);
+        }
+        internal void Send(string method, string arg) { UnityPlayer.UnitySendMessage(GateObject, method, arg); }
+
+        /// <summary>The user answers the open dialog; false when none is open.</summary>
+        public bool Answer(bool yes)
+        {
+            System.Action<bool> dialog = PendingDialog;
+            PendingDialog = null;
+            if (dialog == null) return false;
+            Say("dialog answered " + (yes ? "yes" : "no"));
+            dialog(yes);
+            return true;
+        }
+    }
+
+    public class JavaUtils
+    {
+        readonly Phone phone;
+        public JavaUtils(Phone phone) { this.phone = phone; }
+        string OnboardedFile { get { return Path.Combine(phone.Settings.DataFolder, "onboarded"); } }
+
+        public bool hasInternetConnection() { return phone.Settings.Online; }
+        public string getBuildNumber() { return phone.Settings.BuildNumber; }
+        public string getBuildName() { return phone.Settings.BuildName; }
+        public string getServerEnvironment() { return phone.Settings.ServerEnvironment; }
+        public void logAnalyticsCheckpoint(string checkpoint) { phone.Log.Add("analytics " + checkpoint); }
+        public void alertMessage(string message) { phone.Say("alert: " + message); }
+        public bool userHasBeenOnBoarded() { return File.Exists(OnboardedFile); }
+        public void setUserHasBeenOnBoarded(int value)
+        {
+            Directory.CreateDirectory(phone.Settings.DataFolder);
+            if (value != 0) File.WriteAllText(OnboardedFile, "1");
+            else File.Delete(OnboardedFile);
+        }
+        public void askForResetConfirmation()
+        {
+            phone.Say("dialog: Reset the story? (yes/no)");
+            phone.PendingDialog = yes => { if (yes) phone.Send("AndroidExecuteReset", ""); };
+        }
+    }
+
+    public class StaticContentDelegate
+    {
+        readonly Phone phone;
+        public StaticContentDelegate(Phone phone) { this.phone = phone; }
+        public void showTOS() { phone.Say("opens page: terms of service"); }
+        public void showPrivacyPolicy() { phone.Say("opens page: privacy policy"); }
+        public void showCopyrightPolicy() { phone.Say("opens page: copyright policy"); }
+        public void showContactUs() { phone.Say("opens page: contact us"); }
+        public void showShareAppPage() { phone.Say("opens page: share the app"); }
+        public void showRateAppPage() { phone.Say("opens page: rate the app"); }
+    }
+
+    /// <summary>Billing: nothing is ever bought here. Products are listed as valid, prompts are only shown,
+    /// and restoring finds no purchase.</summary>
+    public class StoreDelegate
+    {
+        readonly Phone phone;
+        public StoreDelegate(Phone phone) { this.phone = phone; }
+        public void requestProducts(string productIds)
+        {
+            phone.Log.Add("store: products requested " + productIds);
+            phone.Send("AndroidProductsRequestCompleted", "");
+        }
+        public void recoverPurchases() { phone.Say("store: restoring purchases: none found"); }
+    }
+
+    public class VideoDelegate
+    {
+        readonly Phone phone;
+        public VideoDelegate(Phone phone) { this.phone = phone; }
+        public void playFullScreenVideo(string filename) { phone.Say("plays video full screen: " + filename); }
+    }
+}
