@@ -9,6 +9,8 @@ static class Scenes
     public static void Register()
     {
         Engine.RegisterScene("HomeScreen", BuildHome);
+        Engine.RegisterScene("Backdrop", BuildBackdrop);
+        Actors.Register();
         Resources.RegisterPrefab("UI/ResourceLocator", () => new GameObject("ResourceLocator").AddComponent<ResourceLocator>().gameObject);
     }
 
@@ -55,5 +57,60 @@ static class Scenes
         state.CreateScene = "Backdrop";
         state.CopyrightNotice = Copyright;
         home.SetActive(true);
+    }
+
+    /// <summary>The story scene: the story, the set, the services the story state needs enabled first, then
+    /// the "Backdrop" state object with its camera, layout values and the first character.</summary>
+    static void BuildBackdrop()
+    {
+        new GameObject("ServerMessageController").AddComponent<ServerMessageController>();
+        new GameObject("TTSCache").AddComponent<TTSCache>();
+
+        GameObject story = Root("GiraffeStory");
+        story.AddComponent<Story>();
+        GameObject block = Child(story, "Block");
+        block.AddComponent<StoryBlock>();
+        block.AddComponent<TextEvent>();
+        block.AddComponent<RecordedVoiceEvent>();
+        block.AddComponent<MoodControl>();
+        block.AddComponent<AnimationEvent>();
+        story.SetActive(true);
+
+        // The painted surface is a child of "Set": with camera support the set moves under the camera.
+        GameObject set = Root("Set");
+        GameObject surface = Child(set, "Surface");
+        surface.AddComponent<MeshFilter>();
+        surface.AddComponent<MeshRenderer>().material = new Material(Shader.Find("Mobile/Diffuse"));
+        set.AddComponent<CameraTexture>().Surface = surface.transform;
+        set.AddComponent<TextureSelector>().Surface = surface.transform;
+        BrushCanvasEffect brush = set.AddComponent<BrushCanvasEffect>();
+        brush.Surface = surface.transform;
+        brush.drawShader = Shader.Find("Brush/Draw");
+        brush.eraseShader = Shader.Find("Brush/Erase");
+        brush.clearShader = Shader.Find("Brush/Clear");
+        brush.backgroundShader = Shader.Find("Brush/Background");
+        set.SetActive(true);
+
+        new GameObject("CharacterShadowPlane");
+
+        GameObject backdrop = Root("Backdrop");
+        Camera cam = MainCamera(backdrop);
+        cam.transform.position = new Vector3(0, 2.4f, -4);
+        cam.transform.rotation = Quaternion.Euler(20, 0, 0);
+        Child(backdrop, "LayoutValues").AddComponent<LayoutValues>();
+        Object prefab = Resources.Load("Actors/" + Actors.Names[0]);
+        if (prefab != null) { // TEMP until the prefabs exist
+        GameObject actor = (GameObject)Object.Instantiate(prefab, backdrop.transform);
+        actor.name = Actors.Names[0];
+        actor.transform.rotation = Quaternion.Euler(0, 180, 0);
+        }
+        backdrop.AddComponent<AccelerometerInput>();
+        backdrop.AddComponent<CameraInteractor>().targetCamera = cam.gameObject;
+        GiraffeAppState state = backdrop.AddComponent<GiraffeAppState>();
+        state.HomeScreenSceneName = "HomeScreen";
+        state.availableCharactersNames.AddRange(Actors.Names);
+        state.selectionGizmo = Child(backdrop, "SelectionGizmo");
+        state.TwoDimensionInteractionOnly = true;
+        backdrop.SetActive(true);
     }
 }

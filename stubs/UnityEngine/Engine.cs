@@ -182,13 +182,13 @@ namespace UnityEngine
 
         /// <summary>Copies an object: a GameObject with its children and their components' fields, references
         /// inside the copied tree pointing at the copies, as Unity's Instantiate does.</summary>
-        internal static Object Clone(Object original)
+        internal static Object Clone(Object original, Transform parent = null)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null) return CloneAsset(original);
             var map = new Dictionary<object, object>();
-            GameObject copy = CopyTree(source, null, map);
+            GameObject copy = CopyTree(source, parent, map);
             foreach (var pair in map.ToList())
                 if (pair.Key is Component c && !(c is Transform)) CopyFields(c, pair.Value, map);
             copy.name = source.name + "(Clone)";

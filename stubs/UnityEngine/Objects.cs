@@ -61,6 +61,7 @@ namespace UnityEngine
             return o;
         }
         public static T Instantiate<T>(T original) where T : Object { return (T)Engine.Clone(original); }
+        public static Object Instantiate(Object original, Transform parent) { return Engine.Clone(original, parent); }
 
         public static Object FindObjectOfType(Type t) { return FindObjectsOfType(t).FirstOrDefault(); }
         public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T)); }
