@@ -28,7 +28,12 @@ public class GameHost
         Directory.CreateDirectory(options.DataFolder);
         Debug.Logged += line => output.Add(line);
         Engine.QuitRequested += () => QuitRequested = true;
-        Phone = new Phone(new DeviceSettings { Online = options.Online, DataFolder = Path.Combine(options.DataFolder, "device") });
+        WebCamTexture.ImagePath = options.CameraFile;
+        Phone = new Phone(new DeviceSettings
+        {
+            Online = options.Online, DataFolder = Path.Combine(options.DataFolder, "device"),
+            MicrophoneFile = options.MicrophoneFile, CameraFile = options.CameraFile
+        });
         Phone.Said += line => output.Add("[device] " + line);
         Scenes.Register();
         Application.LoadLevel(options.Scene);
@@ -160,7 +165,7 @@ public class GameHost
         if (t.childCount > 0) sb.Append("\nchildren: " + string.Join(", ", t.Cast<Transform>().Select(c => c.name)));
         Animation a = g.GetComponent<Animation>();
         if (a != null)
-            sb.Append("\nplaying: " + string.Join(", ", a.Cast<AnimationState>().Where(s => s.enabled).Select(s => s.name + " " + s.time.ToString("0.00", CultureInfo.InvariantCulture))));
+            sb.Append("\nplaying: " + string.Join(", ", a.Cast<AnimationState>().Where(s => s.enabled && s.weight > 0).Select(s => s.name + " " + s.time.ToString("0.00", CultureInfo.InvariantCulture))));
         return sb.ToString();
     }
 }
@@ -172,6 +177,7 @@ public class HostOptions
     public string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "story-host");
     public bool Online;
     public string Scene = "HomeScreen";
+    public string MicrophoneFile, CameraFile;
 
     public static HostOptions Parse(string[] args)
     {
@@ -185,7 +191,9 @@ public class HostOptions
                 case "--data": o.DataFolder = Path.GetFullPath(args[++i]); break;
                 case "--online": o.Online = true; break;
                 case "--scene": o.Scene = args[++i]; break;
-                default: throw new ArgumentException("unknown option " + args[i] + " (--width N --height N --data DIR --online --scene NAME)");
+                case "--microphone": o.MicrophoneFile = Path.GetFullPath(args[++i]); break;
+                case "--camera": o.CameraFile = Path.GetFullPath(args[++i]); break;
+                default: throw new ArgumentException("unknown option " + args[i] + " (--width N --height N --data DIR --online --scene NAME --microphone WAV --camera IMAGE)");
             }
         }
         return o;

@@ -98,12 +98,9 @@ static class Scenes
         cam.transform.position = new Vector3(0, 2.4f, -4);
         cam.transform.rotation = Quaternion.Euler(20, 0, 0);
         Child(backdrop, "LayoutValues").AddComponent<LayoutValues>();
-        Object prefab = Resources.Load("Actors/" + Actors.Names[0]);
-        if (prefab != null) { // TEMP until the prefabs exist
-        GameObject actor = (GameObject)Object.Instantiate(prefab, backdrop.transform);
+        GameObject actor = (GameObject)Object.Instantiate(Resources.Load("Actors/" + Actors.Names[0]), backdrop.transform);
         actor.name = Actors.Names[0];
         actor.transform.rotation = Quaternion.Euler(0, 180, 0);
-        }
         backdrop.AddComponent<AccelerometerInput>();
         backdrop.AddComponent<CameraInteractor>().targetCamera = cam.gameObject;
         GiraffeAppState state = backdrop.AddComponent<GiraffeAppState>();

@@ -15,6 +15,8 @@ namespace Device
         public string BuildNumber = "1.0 (host)";
         public string BuildName = "googleplay";
         public string ServerEnvironment = "production";
+        /// <summary>The WAV file the microphone hears, and the image the camera sees; none means the phone has none.</summary>
+        public string MicrophoneFile, CameraFile;
         /// <summary>Folder where the phone keeps its own state (the onboarding flag).</summary>
         public string DataFolder = Application.persistentDataPath;
     }
@@ -67,6 +69,8 @@ namespace Device
         string OnboardedFile { get { return Path.Combine(phone.Settings.DataFolder, "onboarded"); } }
 
         public bool hasInternetConnection() { return phone.Settings.Online; }
+        public bool hasMicrophone() { return File.Exists(phone.Settings.MicrophoneFile); }
+        public bool hasCamera() { return File.Exists(phone.Settings.CameraFile); }
         public string getBuildNumber() { return phone.Settings.BuildNumber; }
         public string getBuildName() { return phone.Settings.BuildName; }
         public string getServerEnvironment() { return phone.Settings.ServerEnvironment; }

@@ -79,6 +79,22 @@ namespace UnityEngine
             if (clip == null) clip = c;
         }
         public void AddClip(AnimationClip c, string name, int firstFrame, int lastFrame) { AddClip(c, name); }
+        /// <summary>Instantiate's copy: the copied states become this Animation's own, as each instance has its own
+        /// in Unity, with their mixing transforms mapped into the copied tree.</summary>
+        internal void OwnStates(System.Func<Transform, Transform> map)
+        {
+            for (int i = 0; i < states.Count; i++)
+            {
+                AnimationState s = states[i];
+                AnimationState n = new AnimationState
+                {
+                    owner = this, clip = s.clip, name = s.name, time = s.time, speed = s.speed, weight = s.weight, enabled = s.enabled,
+                    layer = s.layer, wrapMode = s.wrapMode, blendMode = s.blendMode, fadeTarget = s.fadeTarget, fadeSpeed = s.fadeSpeed, queued = s.queued
+                };
+                n.mixing.AddRange(s.mixing.Select(map));
+                states[i] = n;
+            }
+        }
         public void RemoveClip(string name) { states.RemoveAll(s => s.name == name); }
         public void RemoveClip(AnimationClip c) { states.RemoveAll(s => s.clip == c); }
         public AnimationClip GetClip(string name) { AnimationState s = this[name]; return s == null ? null : s.clip; }

@@ -120,6 +120,21 @@ namespace UnityEngine
             Invoke(b, "OnDisable", null, false);
         }
 
+        /// <summary>Unity's serializer leaves no serialized string, list or array of a script null: a new
+        /// component has "" and empty collections where its constructor left null.</summary>
+        internal static void InitSerializedFields(Component c)
+        {
+            if (!(c is MonoBehaviour)) return;
+            for (Type t = c.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsInitOnly || f.IsNotSerialized || f.GetValue(c) != null || (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null)) continue;
+                    if (f.FieldType == typeof(string)) f.SetValue(c, "");
+                    else if (f.FieldType.IsArray) f.SetValue(c, Array.CreateInstance(f.FieldType.GetElementType(), 0));
+                    else if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(c, Activator.CreateInstance(f.FieldType));
+                }
+        }
+
         internal static void ComponentAdded(Component c)
         {
             Behaviour b = c as Behaviour;
@@ -191,6 +206,8 @@ namespace UnityEngine
             GameObject copy = CopyTree(source, parent, map);
             foreach (var pair in map.ToList())
                 if (pair.Key is Component c && !(c is Transform)) CopyFields(c, pair.Value, map);
+            foreach (Animation a in map.Values.OfType<Animation>())
+                a.OwnStates(t => map.TryGetValue(t, out object m) ? (Transform)m : t);
             copy.name = source.name + "(Clone)";
             if (copy.activeInHierarchy)
                 ActivationChanged(copy, true);
@@ -289,7 +306,8 @@ namespace UnityEngine
             if (endOfFrame) return false;
             if (w is WaitForSeconds) return Time.time >= c.resumeAt;
             if (w is Coroutine n) return n.done;
-            if (w is WWW www) return www.isDone;
+            // A yielded request is waited for here, so it always resumes on the next frame whatever the wall clock.
+            if (w is WWW www) { www.Wait(); return true; }
             if (w is AsyncOperation op) return op.isDone;
             return true;
         }

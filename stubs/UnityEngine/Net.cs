@@ -58,7 +58,7 @@ namespace UnityEngine
         public bool isDone { get { return task.IsCompleted; } }
         public float progress { get { return isDone ? 1 : 0; } }
         public float uploadProgress { get { return 1; } }
-        void Wait() { task.Wait(); }
+        internal void Wait() { task.Wait(); }
         public string error { get { Wait(); return mError; } }
         public byte[] bytes { get { Wait(); return data ?? new byte[0]; } }
         public string text { get { return System.Text.Encoding.UTF8.GetString(bytes); } }

@@ -124,6 +124,7 @@ namespace UnityEngine
         public Component AddComponent(Type t)
         {
             Component c = (Component)Activator.CreateInstance(t);
+            Engine.InitSerializedFields(c);
             c.attachedTo = this;
             components.Add(c);
             Engine.ComponentAdded(c);

@@ -240,13 +240,16 @@ namespace UnityEngine
         public static void UnloadUnusedAssets() { }
         public static void UnloadAsset(Object o) { }
 
+        // Unity's resource paths ignore case.
         static IEnumerable<string> Files(string path)
         {
-            string full = Path.Combine(Root, path);
-            string dir = Path.GetDirectoryName(full);
-            if (!Directory.Exists(dir)) return new string[0];
-            string name = Path.GetFileName(full);
-            return Directory.GetFiles(dir, name + ".*").Where(f => Path.GetFileNameWithoutExtension(f) == name);
+            string dir = Root;
+            string[] parts = path.Split('/');
+            for (int i = 0; i < parts.Length - 1 && dir != null; i++)
+                dir = Directory.Exists(dir) ? Directory.GetDirectories(dir).FirstOrDefault(d => string.Equals(Path.GetFileName(d), parts[i], StringComparison.OrdinalIgnoreCase)) : null;
+            if (dir == null || !Directory.Exists(dir)) return new string[0];
+            string name = parts[parts.Length - 1];
+            return Directory.GetFiles(dir).Where(f => string.Equals(Path.GetFileNameWithoutExtension(f), name, StringComparison.OrdinalIgnoreCase)).OrderBy(f => f, StringComparer.Ordinal);
         }
 
         internal static Object LoadFile(string file)
