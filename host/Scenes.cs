@@ -72,7 +72,7 @@ static class Scenes
         block.AddComponent<StoryBlock>();
         block.AddComponent<TextEvent>();
         block.AddComponent<RecordedVoiceEvent>();
-        block.AddComponent<MoodControl>();
+        block.AddComponent<MoodControl>().Mood = "neutral";
         block.AddComponent<AnimationEvent>();
         story.SetActive(true);
 
