@@ -17,5 +17,4 @@ public static class SPenInput
 {
     static readonly Queue<SPenEvent> events = new Queue<SPenEvent>();
     public static void EnqueueEvent(SPenEvent e) { events.Enqueue(e); }
-    public static SPenEvent DequeueEvent() { return events.Count > 0 ? events.Dequeue() : null; }
 }

@@ -14,20 +14,16 @@ namespace UnityEngine
 
     public class AnimationEvent
     {
-        public string functionName;
         public float time;
-        public string stringParameter;
     }
 
     public class AnimationClip : Object
     {
         public float length = 1;
-        public float frameRate = 30;
         public WrapMode wrapMode;
         public Bounds localBounds;
         public AnimationClip() { }
         public AnimationClip(string name, float length) { this.name = name; this.length = length; }
-        public void AddEvent(AnimationEvent e) { }
     }
 
     public class AnimationState
@@ -47,10 +43,8 @@ namespace UnityEngine
         internal readonly List<Transform> mixing = new List<Transform>();
         public float length { get { return clip.length; } }
         public float normalizedTime { get { return length > 0 ? time / length : 0; } set { time = value * length; } }
-        public float normalizedSpeed { get { return length > 0 ? speed / length : 0; } set { speed = value * length; } }
         public void AddMixingTransform(Transform t) { mixing.Add(t); }
         public void AddMixingTransform(Transform t, bool recursive) { mixing.Add(t); }
-        public void RemoveMixingTransform(Transform t) { mixing.Remove(t); }
         internal WrapMode EffectiveWrap
         {
             get { return wrapMode != WrapMode.Default ? wrapMode : clip.wrapMode != WrapMode.Default ? clip.wrapMode : owner.wrapMode; }
@@ -63,11 +57,9 @@ namespace UnityEngine
         public AnimationClip clip;
         public bool playAutomatically = true;
         public WrapMode wrapMode;
-        public bool animatePhysics;
 
         public IEnumerator GetEnumerator() { return states.ToList().GetEnumerator(); }
         public AnimationState this[string name] { get { return states.FirstOrDefault(s => s.name == name); } }
-        public int GetClipCount() { return states.Count; }
         public bool isPlaying { get { return states.Any(s => s.enabled); } }
 
         bool autoPlayed;
@@ -154,18 +146,12 @@ namespace UnityEngine
             s.queued = true;
             return s;
         }
-        public AnimationState CrossFadeQueued(string name, float fadeLength = 0.3f, QueueMode mode = QueueMode.CompleteOthers)
-        {
-            return PlayQueued(name, mode);
-        }
 
         public void Stop() { foreach (AnimationState s in states) { Halt(s); s.queued = false; } }
         public void Stop(string name) { AnimationState s = this[name]; if (s != null) Halt(s); }
         static void Halt(AnimationState s) { s.enabled = false; s.time = 0; s.weight = 0; s.fadeTarget = -1; }
         public void Rewind() { foreach (AnimationState s in states) s.time = 0; }
         public void Rewind(string name) { AnimationState s = this[name]; if (s != null) s.time = 0; }
-        public void Sample() { }
-        public void SyncLayer(int layer) { }
 
         internal void Advance(float dt)
         {

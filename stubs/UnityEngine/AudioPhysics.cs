@@ -13,7 +13,6 @@ namespace UnityEngine
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length { get { return frequency > 0 ? (float)samples / frequency : 0; } }
-        public bool isReadyToPlay { get { return true; } }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool _3D, bool stream)
         {
@@ -22,11 +21,6 @@ namespace UnityEngine
         public bool GetData(float[] target, int offsetSamples)
         {
             Array.Copy(data, Math.Min(offsetSamples * channels, data.Length), target, 0, Math.Min(target.Length, Math.Max(0, data.Length - offsetSamples * channels)));
-            return true;
-        }
-        public bool SetData(float[] source, int offsetSamples)
-        {
-            Array.Copy(source, 0, data, offsetSamples * channels, Math.Min(source.Length, data.Length - offsetSamples * channels));
             return true;
         }
 
@@ -63,7 +57,7 @@ namespace UnityEngine
     {
         public static event System.Action<AudioSource, AudioClip> Played;
         public AudioClip clip;
-        public float volume = 1, pitch = 1;
+        public float pitch = 1;
         public bool loop, playOnAwake = true, mute;
         public float time;
         bool playing;
@@ -72,7 +66,6 @@ namespace UnityEngine
         public void Play() { if (clip == null) return; playing = true; time = 0; if (Played != null) Played(this, clip); }
         public void Play(ulong delay) { Play(); }
         public void Stop() { playing = false; oneShotLeft = 0; time = 0; }
-        public void Pause() { playing = false; }
         public void PlayOneShot(AudioClip c) { PlayOneShot(c, 1); }
         public void PlayOneShot(AudioClip c, float volumeScale)
         {
@@ -94,7 +87,6 @@ namespace UnityEngine
     }
     public class AudioListener : Behaviour
     {
-        public static float volume = 1;
         public static bool pause;
     }
 
@@ -110,7 +102,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
         public Bounds bounds { get { return new Bounds(transform.position, transform.lossyScale); } }
         /// <summary>Distance along the ray to this collider's surface, or -1.</summary>
         internal virtual float Hit(Ray ray) { return -1; }

@@ -27,7 +27,6 @@ namespace UnityEngine
         public static Vector2 GuiMousePosition = new Vector2(-1000, -1000);
 
         public static void RegisterScene(string name, System.Action builder) { scenes[name] = builder; }
-        public static bool HasScene(string name) { return scenes.ContainsKey(name); }
         internal static void BuildScene(string name)
         {
             System.Action b;
@@ -60,7 +59,7 @@ namespace UnityEngine
             QuitRequested = null;
             GuiMousePosition = new Vector2(-1000, -1000);
             Time.Reset(); Input.Reset(); GUI.Reset(); Resources.Reset(); PlayerPrefs.Reset(); AndroidJavaObject.Reset();
-            Camera.Reset(); RenderTexture.active = null; TouchScreenKeyboard.Reset(); Random.InitState(1);
+            RenderTexture.active = null; TouchScreenKeyboard.Reset(); Random.InitState(1);
         }
 
         /// <summary>Every live object of the scene, active or not.</summary>
@@ -276,10 +275,6 @@ namespace UnityEngine
             if (!c.done) coroutines.Add(c);
             return c;
         }
-        internal static void StopCoroutines(MonoBehaviour owner, string method)
-        {
-            foreach (Coroutine c in coroutines.Where(c => c.owner == owner && (method == null || c.methodName == method))) c.done = true;
-        }
         // Runs a coroutine until it yields something to wait for.
         static void Step(Coroutine c)
         {
@@ -344,7 +339,6 @@ namespace UnityEngine
             }
             foreach (MonoBehaviour b in Live())
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; Invoke(b, "Start", null, false); }
-            Input.BeginFrame();
             Send("Update");
             RunCoroutines(false);
             Send("LateUpdate");
@@ -379,6 +373,5 @@ namespace UnityEngine
     {
         public bool isDone { get; internal set; }
         public float progress { get { return isDone ? 1 : 0; } }
-        public bool allowSceneActivation = true;
     }
 }

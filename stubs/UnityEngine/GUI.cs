@@ -20,8 +20,6 @@ namespace UnityEngine
         public static Event current { get; internal set; }
         public EventType type;
         public Vector2 mousePosition;
-        public KeyCode keyCode;
-        public int clickCount = 1;
         public void Use() { type = EventType.Used; }
     }
 
@@ -58,15 +56,11 @@ namespace UnityEngine
         public FontStyle fontStyle;
         public TextAnchor alignment;
         public bool wordWrap;
-        public bool richText;
-        public bool stretchWidth = true, stretchHeight;
         public TextClipping clipping;
         public ImagePosition imagePosition;
-        public Vector2 contentOffset;
         public float fixedWidth, fixedHeight;
         public RectOffset padding = new RectOffset(), margin = new RectOffset(), border = new RectOffset(), overflow = new RectOffset();
         public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState();
-        public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
@@ -138,14 +132,8 @@ namespace UnityEngine
         public Font font;
         public GUIStyle box = new GUIStyle(), label = new GUIStyle(), button = new GUIStyle(), textField = new GUIStyle(), textArea = new GUIStyle();
         public GUIStyle toggle = new GUIStyle(), window = new GUIStyle(), horizontalSlider = new GUIStyle(), horizontalSliderThumb = new GUIStyle();
-        public GUIStyle verticalSlider = new GUIStyle(), verticalSliderThumb = new GUIStyle(), scrollView = new GUIStyle();
         public GUIStyle[] customStyles = new GUIStyle[0];
 
-        public GUIStyle GetStyle(string name)
-        {
-            return customStyles.FirstOrDefault(s => s.name == name) ?? label;
-        }
-        public GUIStyle FindStyle(string name) { return customStyles.FirstOrDefault(s => s.name == name); }
 
         /// <summary>A skin file: JSON of the styles, each with name, fontSize, fontStyle, alignment, wordWrap,
         /// imagePosition, padding [l,r,t,b], textColor [r,g,b,a].</summary>
@@ -286,21 +274,12 @@ namespace UnityEngine
         public static void DrawTexture(Rect r, Texture t, ScaleMode m) { Record("Texture", r, null, t); }
         public static void DrawTexture(Rect r, Texture t, ScaleMode m, bool alphaBlend) { Record("Texture", r, null, t); }
         public static void DrawTexture(Rect r, Texture t, ScaleMode m, bool alphaBlend, float aspect) { Record("Texture", r, null, t); }
-        public static void DrawTextureWithTexCoords(Rect r, Texture t, Rect coords) { Record("Texture", r, null, t); }
         public static float VerticalSlider(Rect r, float value, float top, float bottom)
         {
             Record("Slider", r, value.ToString("0.##"), null);
             Event e = Event.current;
             if (e != null && (e.type == EventType.MouseDown || e.type == EventType.MouseDrag) && r.Contains(e.mousePosition))
                 return Mathf.Lerp(top, bottom, (e.mousePosition.y - r.y) / r.height);
-            return value;
-        }
-        public static float HorizontalSlider(Rect r, float value, float left, float right)
-        {
-            Record("Slider", r, value.ToString("0.##"), null);
-            Event e = Event.current;
-            if (e != null && (e.type == EventType.MouseDown || e.type == EventType.MouseDrag) && r.Contains(e.mousePosition))
-                return Mathf.Lerp(left, right, (e.mousePosition.x - r.x) / r.width);
             return value;
         }
         public static string TextField(Rect r, string text) { Record("TextField", r, text, null); return text; }
@@ -315,7 +294,6 @@ namespace UnityEngine
         public static TouchScreenKeyboard Current { get; private set; }
         public string text;
         public bool active, done, wasCanceled;
-        public static bool hideInput;
         public static bool visible { get { return Current != null && Current.active; } }
         public static Rect area { get { return new Rect(0, Screen.height / 2, Screen.width, Screen.height / 2); } }
 
@@ -346,6 +324,5 @@ namespace UnityEngine
     {
         public Texture texture;
         public Color color = Color.gray;
-        public Rect pixelInset;
     }
 }

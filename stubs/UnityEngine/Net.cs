@@ -57,7 +57,6 @@ namespace UnityEngine
 
         public bool isDone { get { return task.IsCompleted; } }
         public float progress { get { return isDone ? 1 : 0; } }
-        public float uploadProgress { get { return 1; } }
         internal void Wait() { task.Wait(); }
         public string error { get { Wait(); return mError; } }
         public byte[] bytes { get { Wait(); return data ?? new byte[0]; } }
@@ -76,8 +75,6 @@ namespace UnityEngine
         public Texture2D textureNonReadable { get { return texture; } }
         public void LoadImageIntoTexture(Texture2D t) { t.LoadImage(bytes); }
         public AudioClip audioClip { get { return AudioClip.FromWav(Path.GetFileNameWithoutExtension(url), bytes); } }
-        public AudioClip GetAudioClip(bool threeD) { return audioClip; }
-        public AudioClip GetAudioClip(bool threeD, bool stream) { return audioClip; }
         public AssetBundle assetBundle
         {
             get
@@ -88,7 +85,6 @@ namespace UnityEngine
         }
         public void Dispose() { }
 
-        public static WWW LoadFromCacheOrDownload(string url, int version) { return new WWW(url); }
         public static string EscapeURL(string s)
         {
             var sb = new System.Text.StringBuilder();
@@ -101,20 +97,16 @@ namespace UnityEngine
             }
             return sb.ToString();
         }
-        public static string UnEscapeURL(string s) { return Uri.UnescapeDataString(s.Replace('+', ' ')); }
     }
 
     public class WWWForm
     {
         readonly Dictionary<string, string> fields = new Dictionary<string, string>();
-        public void AddField(string name, string value) { fields[name] = value; }
-        public void AddField(string name, int value) { fields[name] = value.ToString(); }
     }
 
     public class AssetBundle : Object
     {
         readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
-        public Object mainAsset { get { return assets.Values.FirstOrDefault(); } }
 
         internal static AssetBundle FromZip(byte[] zip, string name)
         {
@@ -137,8 +129,6 @@ namespace UnityEngine
             }
             return b;
         }
-        public static AssetBundle CreateFromMemoryImmediate(byte[] data) { return FromZip(data, ""); }
-        public static AssetBundle CreateFromFile(string path) { return File.Exists(path) ? FromZip(File.ReadAllBytes(path), Path.GetFileNameWithoutExtension(path)) : null; }
 
         public bool Contains(string name) { return assets.ContainsKey(name); }
         public Object Load(string name) { Object o; return assets.TryGetValue(name, out o) ? o : null; }

@@ -10,7 +10,6 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 4, NotEditable = 8, HideAndDontSave = 13 }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     [AttributeUsage(AttributeTargets.Class)] public class AddComponentMenu : Attribute { public AddComponentMenu(string menu) { } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public class RequireComponent : Attribute { public RequireComponent(Type t) { } }
@@ -216,20 +215,9 @@ namespace UnityEngine
             return null;
         }
         public static GameObject FindGameObjectWithTag(string tag) { return FindGameObjectsWithTag(tag).FirstOrDefault(); }
-        public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
         public static GameObject[] FindGameObjectsWithTag(string tag)
         {
             return Engine.SceneObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
-        }
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            GameObject g = new GameObject(type.ToString());
-            g.AddComponent<MeshFilter>();
-            g.AddComponent<MeshRenderer>();
-            if (type == PrimitiveType.Sphere) g.AddComponent<SphereCollider>();
-            else if (type == PrimitiveType.Capsule) g.AddComponent<CapsuleCollider>();
-            else g.AddComponent<BoxCollider>();
-            return g;
         }
     }
 
@@ -300,49 +288,22 @@ namespace UnityEngine
         internal object waitingOn;
         internal float resumeAt;
         internal bool done;
-        internal string methodName;
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
     }
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout = true;
         public Coroutine StartCoroutine(IEnumerator routine) { return Engine.StartCoroutine(this, routine); }
-        public Coroutine StartCoroutine(string method) { return StartCoroutine(method, null); }
-        public Coroutine StartCoroutine(string method, object value)
-        {
-            MethodInfo m = Engine.FindMethod(GetType(), method);
-            Coroutine c = Engine.StartCoroutine(this, (IEnumerator)m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value }));
-            c.methodName = method;
-            return c;
-        }
-        public void StopCoroutine(string method) { Engine.StopCoroutines(this, method); }
-        public void StopCoroutine(Coroutine c) { if (c != null) c.done = true; }
-        public void StopAllCoroutines() { Engine.StopCoroutines(this, null); }
-        public void Invoke(string method, float time) { StartCoroutine(InvokeLater(method, time, -1)).methodName = "Invoke"; }
-        public void InvokeRepeating(string method, float time, float repeat) { StartCoroutine(InvokeLater(method, time, repeat)).methodName = "Invoke"; }
-        public void CancelInvoke() { Engine.StopCoroutines(this, "Invoke"); }
-        IEnumerator InvokeLater(string method, float time, float repeat)
+        public void Invoke(string method, float time) { StartCoroutine(InvokeLater(method, time)); }
+        IEnumerator InvokeLater(string method, float time)
         {
             yield return new WaitForSeconds(time);
-            do
-            {
-                Engine.Invoke(this, method, null, false);
-                if (repeat >= 0) yield return new WaitForSeconds(repeat);
-            } while (repeat >= 0);
+            Engine.Invoke(this, method, null, false);
         }
-        public static void print(object message) { Debug.Log(message); }
     }
 }
 
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public class UnityEvent
-    {
-        event UnityAction listeners;
-        public void AddListener(UnityAction a) { listeners += a; }
-        public void RemoveListener(UnityAction a) { listeners -= a; }
-        public void Invoke() { if (listeners != null) listeners(); }
-    }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, DXT1 = 10, DXT5 = 12, BGRA32 = 14 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
     public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf, RGB565 = 4, ARGB4444, ARGB1555, Default = 7 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
 
@@ -30,7 +29,6 @@ namespace UnityEngine
         public Rect rect = new Rect(0, 0, 1, 1);
         float? mAspect;
 
-        internal static void Reset() { }
         public static Camera main
         {
             get { return allCameras.FirstOrDefault(c => c.gameObject.tag == "MainCamera"); }
@@ -44,7 +42,6 @@ namespace UnityEngine
                     .Where(c => c.enabled).OrderBy(c => c.depth).ToArray();
             }
         }
-        public static int allCamerasCount { get { return allCameras.Length; } }
 
         float TargetWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
         float TargetHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
@@ -53,14 +50,11 @@ namespace UnityEngine
             get { return new Rect(rect.x * TargetWidth, rect.y * TargetHeight, rect.width * TargetWidth, rect.height * TargetHeight); }
             set { rect = new Rect(value.x / TargetWidth, value.y / TargetHeight, value.width / TargetWidth, value.height / TargetHeight); }
         }
-        public float pixelWidth { get { return pixelRect.width; } }
-        public float pixelHeight { get { return pixelRect.height; } }
         public float aspect
         {
             get { return mAspect ?? pixelRect.width / pixelRect.height; }
             set { mAspect = value; }
         }
-        public void ResetAspect() { mAspect = null; }
         public void Render() { }
         public void CopyFrom(Camera other)
         {
@@ -101,13 +95,6 @@ namespace UnityEngine
             return new Ray(transform.position, transform.rotation * dir);
         }
         public Ray ScreenPointToRay(Vector3 s) { return ViewportPointToRay(ScreenToViewportPoint(s)); }
-        public Vector3 ScreenToWorldPoint(Vector3 s)
-        {
-            Ray r = ScreenPointToRay(s);
-            Vector3 f = transform.forward;
-            return r.origin + r.direction * (s.z / Mathf.Max(Vector3.Dot(r.direction, f), 1e-5f));
-        }
-        public Vector3 ViewportToWorldPoint(Vector3 v) { return ScreenToWorldPoint(ViewportToScreenPoint(v)); }
     }
 
     public class Shader : Object
@@ -115,14 +102,12 @@ namespace UnityEngine
         public bool isSupported { get { return true; } }
         public int renderQueue = 2000;
         public static Shader Find(string name) { return new Shader { name = name }; }
-        public static int PropertyToID(string name) { return name.GetHashCode(); }
     }
 
     public class Material : Object
     {
         public Shader shader;
         public int renderQueue;
-        public int passCount = 1;
         readonly Dictionary<string, object> props = new Dictionary<string, object>();
         public Material(Shader shader) { this.shader = shader; name = shader == null ? "" : shader.name; renderQueue = shader == null ? 2000 : shader.renderQueue; }
         public Material(Material other)
@@ -146,23 +131,15 @@ namespace UnityEngine
         public Vector2 GetTextureScale(string prop) { return Get(prop + "_ST.scale", Vector2.one); }
         public void SetTextureOffset(string prop, Vector2 v) { props[prop + "_ST.offset"] = v; }
         public Vector2 GetTextureOffset(string prop) { return Get(prop + "_ST.offset", Vector2.zero); }
-        public void SetFloat(string prop, float v) { props[prop] = v; }
-        public float GetFloat(string prop) { return Get(prop, 0f); }
-        public void SetVector(string prop, Vector4 v) { props[prop] = v; }
-        public void SetMatrix(string prop, Matrix4x4 m) { props[prop] = m; }
         public void SetInt(string prop, int v) { props[prop] = (float)v; }
         public bool SetPass(int pass) { return true; }
-        public void CopyPropertiesFromMaterial(Material m) { foreach (var p in m.props) props[p.Key] = p.Value; }
     }
 
     public class Renderer : Component
     {
         Material[] mMaterials = new Material[0];
         public bool enabled = true;
-        public bool castShadows = true, receiveShadows = true;
-        public int sortingOrder;
         public Bounds bounds { get { return new Bounds(transform.position, transform.lossyScale); } }
-        public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
         public Material[] sharedMaterials { get { return (Material[])mMaterials.Clone(); } set { mMaterials = (Material[])value.Clone(); } }
         public Material[] materials { get { return (Material[])mMaterials.Clone(); } set { mMaterials = (Material[])value.Clone(); } }
         public Material sharedMaterial
@@ -177,7 +154,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh;
         public Transform[] bones = new Transform[0];
-        public Transform rootBone;
         public bool updateWhenOffscreen;
         public Bounds localBounds;
     }
@@ -195,7 +171,6 @@ namespace UnityEngine
     public struct CombineInstance
     {
         public Mesh mesh;
-        public int subMeshIndex;
         public Matrix4x4 transform;
     }
     public class Mesh : Object
@@ -221,9 +196,6 @@ namespace UnityEngine
             }
             bounds = new Bounds((a + b) / 2, b - a);
         }
-        public void RecalculateNormals() { normals = new Vector3[vertices.Length]; }
-        public int[] GetTriangles(int submesh) { return triangles; }
-        public void SetTriangles(int[] t, int submesh) { triangles = t; }
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true)
         {
             var verts = new List<Vector3>();
@@ -247,18 +219,13 @@ namespace UnityEngine
         public virtual int width { get; set; }
         public virtual int height { get; set; }
         public TextureWrapMode wrapMode;
-        public FilterMode filterMode = FilterMode.Bilinear;
-        public int anisoLevel = 1;
-        public float mipMapBias;
         public int GetNativeTextureID() { return GetInstanceID(); }
-        public IntPtr GetNativeTexturePtr() { return new IntPtr(GetInstanceID()); }
     }
 
     public class Texture2D : Texture
     {
         Color32[] pixels;
         public TextureFormat format = TextureFormat.ARGB32;
-        public int mipmapCount = 1;
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
         public Texture2D(int width, int height, TextureFormat format, bool mipmap) : this(width, height) { this.format = format; }
         public Texture2D(int width, int height, TextureFormat format, bool mipmap, bool linear) : this(width, height) { this.format = format; }
@@ -271,17 +238,7 @@ namespace UnityEngine
                 return pixels;
             }
         }
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1);
-            return Pixels[y * width + x];
-        }
-        public Color GetPixelBilinear(float u, float v) { return GetPixel((int)(u * width), (int)(v * height)); }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) Pixels[y * width + x] = c; }
-        public Color[] GetPixels() { return Pixels.Select(p => (Color)p).ToArray(); }
-        public Color32[] GetPixels32() { return (Color32[])Pixels.Clone(); }
-        public void SetPixels(Color[] c) { pixels = c.Select(x => (Color32)x).ToArray(); }
-        public void SetPixels32(Color32[] c) { pixels = (Color32[])c.Clone(); }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -398,18 +355,12 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite rw) : this(width, height, depth, format) { }
         public bool Create() { created = true; return true; }
-        public bool IsCreated() { return created; }
         public void Release() { created = false; }
-        public void DiscardContents() { }
-        public static RenderTexture GetTemporary(int width, int height, int depth = 0) { return new RenderTexture(width, height, depth); }
-        public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format) { return new RenderTexture(width, height, depth, format); }
-        public static void ReleaseTemporary(RenderTexture t) { }
     }
 
     public struct WebCamDevice
     {
         public string name { get; internal set; }
-        public bool isFrontFacing { get; internal set; }
     }
 
     /// <summary>The device camera: it sees the image file that WebCamTexture.ImagePath names (a host setting).</summary>
@@ -424,9 +375,6 @@ namespace UnityEngine
         public float requestedFPS;
         public int requestedWidth, requestedHeight;
         public bool isPlaying { get; private set; }
-        public bool didUpdateThisFrame { get { return isPlaying; } }
-        public int videoRotationAngle { get { return 0; } }
-        public bool videoVerticallyMirrored { get { return false; } }
         public WebCamTexture() { }
         public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight, int requestedFPS)
         {
@@ -444,14 +392,11 @@ namespace UnityEngine
             }
         }
         public void Stop() { isPlaying = false; }
-        public void Pause() { isPlaying = false; }
-        public Color[] GetPixels() { return new Color[width * height]; }
     }
 
     public static class RenderSettings
     {
         public static Color ambientLight = new Color(0.2f, 0.2f, 0.2f, 1);
-        public static bool fog;
     }
 
     /// <summary>Blits and draws change nothing here, as no renderer is rebuilt; each call is counted.</summary>
@@ -469,31 +414,24 @@ namespace UnityEngine
 
     public static class GL
     {
-        public const int TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7, LINES = 1;
+        public const int QUADS = 7, LINES = 1;
         static int depth;
         public static void PushMatrix() { depth++; }
         public static void PopMatrix() { depth--; }
-        public static void LoadOrtho() { }
-        public static void LoadIdentity() { }
         public static void LoadPixelMatrix() { }
         public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
         public static void Begin(int mode) { }
         public static void End() { }
         public static void Vertex(Vector3 v) { }
         public static void Vertex3(float x, float y, float z) { }
-        public static void TexCoord(Vector3 v) { }
-        public static void TexCoord2(float x, float y) { }
-        public static void MultiTexCoord(int unit, Vector3 v) { }
         public static void MultiTexCoord2(int unit, float x, float y) { }
         public static void Color(Color c) { }
         public static void Clear(bool depth, bool color, Color background) { }
         public static void Viewport(Rect r) { }
-        public static void IssuePluginEvent(int e) { }
     }
 
     public class Light : Behaviour
     {
         public Color color = Color.white;
-        public float intensity = 1;
     }
 }

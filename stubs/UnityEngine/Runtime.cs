@@ -14,11 +14,6 @@ namespace UnityEngine
         public static float FixedStep = 1f / 30f;
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get { return deltaTime; } }
-        public static float realtimeSinceStartup { get { return time; } }
-        public static float timeSinceLevelLoad { get { return time; } }
-        public static float fixedDeltaTime = 0.02f;
-        public static float timeScale = 1;
         public static int frameCount { get; private set; }
         public static int captureFramerate;
         internal static void Advance()
@@ -37,13 +32,9 @@ namespace UnityEngine
         public static string persistentDataPath = Path.Combine(Path.GetTempPath(), "unity-persistent");
         public static string dataPath = AppContext.BaseDirectory;
         public static string streamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-        public static string temporaryCachePath { get { return Path.Combine(persistentDataPath, "cache"); } }
         public static bool isPlaying { get { return true; } }
-        public static bool isEditor { get { return false; } }
         public static RuntimePlatform platform { get { return RuntimePlatform.Android; } }
         public static string loadedLevelName { get; private set; }
-        public static int targetFrameRate = 30;
-        public static bool runInBackground;
 
         public static void Quit() { Engine.Quit(); }
         public static void OpenURL(string url) { Debug.Log("OpenURL " + url); }
@@ -60,12 +51,6 @@ namespace UnityEngine
             Engine.RunNextFrame(() => { Engine.BuildScene(name); op.isDone = true; });
             return op;
         }
-        public static AsyncOperation LoadLevelAsync(string name)
-        {
-            AsyncOperation op = new AsyncOperation();
-            Engine.RunNextFrame(() => { LoadLevel(name); op.isDone = true; });
-            return op;
-        }
     }
 
     public enum ScreenOrientation { Unknown, Portrait, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation, Landscape = 3 }
@@ -74,9 +59,7 @@ namespace UnityEngine
     {
         public static int width = 1024;
         public static int height = 768;
-        public static float dpi = 160;
         public static ScreenOrientation orientation = ScreenOrientation.LandscapeLeft;
-        public static int sleepTimeout;
         public static bool autorotateToPortrait, autorotateToPortraitUpsideDown, autorotateToLandscapeLeft, autorotateToLandscapeRight;
     }
 
@@ -100,19 +83,11 @@ namespace UnityEngine
         public static Vector3 acceleration = new Vector3(0, 0, -1);
         public static DeviceOrientation deviceOrientation = DeviceOrientation.LandscapeLeft;
         public static Vector3 mousePosition;
-        public static bool multiTouchEnabled = true;
 
         public static void PressKey(KeyCode k) { keysDown.Add(k); }
         public static Touch[] touches { get { return Touches.ToArray(); } }
-        public static int touchCount { get { return Touches.Count; } }
-        public static Touch GetTouch(int i) { return Touches[i]; }
         public static bool GetKeyDown(KeyCode k) { return keysDown.Contains(k); }
         public static bool GetKey(KeyCode k) { return keysDown.Contains(k); }
-        public static bool GetKeyUp(KeyCode k) { return false; }
-        public static bool GetMouseButton(int b) { return Touches.Count > 0 && Touches[0].phase != TouchPhase.Ended; }
-        public static bool GetMouseButtonDown(int b) { return Touches.Count > 0 && Touches[0].phase == TouchPhase.Began; }
-        public static bool GetMouseButtonUp(int b) { return Touches.Count > 0 && Touches[0].phase == TouchPhase.Ended; }
-        internal static void BeginFrame() { }
         internal static void EndFrame() { keysDown.Clear(); }
         internal static void Reset() { Touches.Clear(); keysDown.Clear(); acceleration = new Vector3(0, 0, -1); }
     }
@@ -134,11 +109,6 @@ namespace UnityEngine
         public static void LogError(object message) { Write("Error: ", message); }
         public static void LogError(object message, Object context) { Write("Error: ", message); }
         public static void LogException(Exception ex) { Write("Exception: ", ex); }
-        public static void DrawLine(Vector3 a, Vector3 b) { }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c) { }
-        public static void DrawRay(Vector3 a, Vector3 d) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c) { }
-        public static void Break() { }
     }
 
     /// <summary>Kept as a JSON file in persistentDataPath.</summary>
@@ -164,15 +134,6 @@ namespace UnityEngine
         public static int GetInt(string key) { return GetInt(key, 0); }
         public static int GetInt(string key, int dflt) { int v; return int.TryParse(GetString(key, null), out v) ? v : dflt; }
         public static void SetInt(string key, int value) { Values[key] = value.ToString(); }
-        public static float GetFloat(string key, float dflt = 0)
-        {
-            float v;
-            return float.TryParse(GetString(key, null), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : dflt;
-        }
-        public static void SetFloat(string key, float value) { Values[key] = value.ToString(System.Globalization.CultureInfo.InvariantCulture); }
-        public static bool HasKey(string key) { return Values.ContainsKey(key); }
-        public static void DeleteKey(string key) { Values.Remove(key); }
-        public static void DeleteAll() { Values.Clear(); }
         public static void Save()
         {
             Directory.CreateDirectory(Application.persistentDataPath);
@@ -183,12 +144,7 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static string deviceModel = "Host";
-        public static string deviceUniqueIdentifier = "host-device";
-        public static string operatingSystem = "Android OS (host)";
         public static bool supportsImageEffects { get { return true; } }
-        public static bool supportsRenderTextures { get { return true; } }
-        public static int systemMemorySize { get { return 2048; } }
-        public static int graphicsMemorySize { get { return 512; } }
     }
 
     public class TextAsset : Object
@@ -238,7 +194,6 @@ namespace UnityEngine
                 .Select(f => Load(Path.Combine(path, Path.GetFileNameWithoutExtension(f)), type)).Where(o => o != null).Distinct().ToArray();
         }
         public static void UnloadUnusedAssets() { }
-        public static void UnloadAsset(Object o) { }
 
         // Unity's resource paths ignore case.
         static IEnumerable<string> Files(string path)

@@ -46,9 +46,6 @@ namespace UnityEngine
             if (wasActive != gameObject.activeInHierarchy) Engine.ActivationChanged(gameObject, !wasActive);
         }
         static float Div(float a, float b) { return b == 0 ? a : a / b; }
-        public void DetachChildren() { foreach (Transform c in children.ToList()) c.parent = null; }
-        public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parent) if (t == p) return true; return false; }
-        public int GetSiblingIndex() { return mParent == null ? 0 : mParent.children.IndexOf(this); }
 
         public Transform Find(string path)
         {
