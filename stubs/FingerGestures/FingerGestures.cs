@@ -41,7 +41,7 @@ public class FingerGestures : MonoBehaviour
         Touch[] touches = Input.touches;
         if (touches.Length >= 2) TwoFingerUpdate(touches[0], touches[1]);
         else if (touches.Length == 1 && !twoFingers) OneFingerUpdate(touches[0]);
-        else if (touches.Length == 1 && touches[0].phase == TouchPhase.Ended) twoFingers = false;
+        else if (touches.Length == 0) twoFingers = false;
     }
 
     void OneFingerUpdate(Touch t)

@@ -399,17 +399,16 @@ namespace UnityEngine
         public static Color ambientLight = new Color(0.2f, 0.2f, 0.2f, 1);
     }
 
-    /// <summary>Blits and draws change nothing here, as no renderer is rebuilt; each call is counted.</summary>
+    /// <summary>Blits and draws change nothing here, as no renderer is rebuilt.</summary>
     public static class Graphics
     {
-        public static int Calls { get; private set; }
-        public static void Blit(Texture source, RenderTexture dest) { Calls++; }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { Calls++; }
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { Calls++; }
-        public static void Blit(Texture source, Material mat) { Calls++; }
-        public static void DrawTexture(Rect r, Texture t) { Calls++; }
-        public static void DrawTexture(Rect r, Texture t, Material mat) { Calls++; }
-        public static void DrawTexture(Rect r, Texture t, Rect source, int l, int r2, int t2, int b, Material mat = null) { Calls++; }
+        public static void Blit(Texture source, RenderTexture dest) { }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
+        public static void Blit(Texture source, Material mat) { }
+        public static void DrawTexture(Rect r, Texture t) { }
+        public static void DrawTexture(Rect r, Texture t, Material mat) { }
+        public static void DrawTexture(Rect r, Texture t, Rect source, int l, int r2, int t2, int b, Material mat = null) { }
     }
 
     public static class GL
