@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+/// <summary>The game's own timing and job rules that the screens, the toolbar and the export rest on.</summary>
+public class TimingAndQueueTests
+{
+    public class Target { public float Value { get; set; } }
+
+    static void Advance(float seconds)
+    {
+        for (float t = 0; t < seconds; t += Time.FixedStep)
+        {
+            Engine.Frame();
+            TimeUpdated.UpdateTime();
+        }
+    }
+
+    [Fact]
+    public void DelayedCallWaitsItsDelayAndARepeatingOneStopsWhenItCancelsItself()
+    {
+        Engine.Reset();
+        int once = 0, repeats = 0;
+        DelayedCall single = new DelayedCall(0.5f, () => once++);
+        DelayedCall repeating = null;
+        repeating = new DelayedCall(0.2f, () => { if (++repeats == 3) repeating.Cancel(); });
+        repeating.oneShot = false;
+        Assert.Equal(0, once);
+        Advance(0.4f);
+        Assert.Equal(0, once);
+        Assert.True(single.Registered);
+        Advance(2);
+        Assert.Equal(1, once);
+        Assert.False(single.Registered);
+        Assert.Equal(3, repeats);
+        Assert.False(repeating.Registered);
+    }
+
+    [Fact]
+    public void PropertyInterpolatorEndsOnItsEndValue()
+    {
+        Engine.Reset();
+        Target target = new Target();
+        PropertyInterpolator p = new PropertyInterpolator(0.5f);
+        p.SetTarget(target, "Value");
+        p.startValue = 0f;
+        p.endValue = 10f;
+        p.Start();
+        Advance(0.25f);
+        Assert.InRange(target.Value, 0.1f, 9.9f);
+        Assert.True(p.IsRunning());
+        Advance(0.5f);
+        Assert.Equal(10f, target.Value);
+        Assert.False(p.IsRunning());
+    }
+
+    [Fact]
+    public void JobQueueRunsJobsInTurnAndClearDropsTheRestWithoutFinishing()
+    {
+        var log = new List<string>();
+        QueuedJob waiting = null;
+        JobQueue queue = new JobQueue();
+        queue.OnJobQueueFinished += () => log.Add("finished");
+        QueuedJob first = null;
+        first = new QueuedJob(() => { log.Add("first"); first.JobCompleted(); });
+        waiting = new QueuedJob(() => log.Add("second"));
+        queue.AddJob(first);
+        queue.AddJob(waiting);
+        queue.AddJob(new QueuedJob(() => log.Add("third")));
+        queue.Start();
+        Assert.Equal(new[] { "first", "second" }, log);
+        Assert.True(queue.IsRunning());
+        queue.Clear();
+        waiting.JobCompleted();
+        Assert.Equal(new[] { "first", "second" }, log);
+        Assert.False(queue.IsRunning());
+
+        JobQueue again = new JobQueue();
+        again.OnJobQueueFinished += () => log.Add("finished");
+        QueuedJob only = null;
+        only = new QueuedJob(() => only.JobCompleted());
+        again.AddJob(only);
+        again.Start();
+        Assert.Equal("finished", log[log.Count - 1]);
+        Assert.False(again.IsRunning());
+    }
+}
