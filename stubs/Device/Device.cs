@@ -1,5 +1,5 @@
 // Stand-in for the phone's native side: the com.ixterex.* Java classes that UnityGate and TTSCache call
-// through AndroidJavaClass/AndroidJavaObject. Each prints what the phone would show or do, keeps it in Log,
+// through AndroidJavaClass/AndroidJavaObject. Each prints what the phone would show or do
 // and answers the game through UnityPlayer.UnitySendMessage where the phone would. Billing answers unpaid.
 using System;
 using System.Collections.Generic;
@@ -21,13 +21,12 @@ namespace Device
         public string DataFolder = Application.persistentDataPath;
     }
 
-    /// <summary>The phone: registers its Java classes and keeps what it was asked.</summary>
+    /// <summary>The phone: registers its Java classes and says what it was asked.</summary>
     public class Phone
     {
         /// <summary>The GameObject the Java side sends its answers to.</summary>
         public const string GateObject = "UnityGate";
         public readonly DeviceSettings Settings;
-        public readonly List<string> Log = new List<string>();
         /// <summary>Raised for each line the phone shows.</summary>
         public event System.Action<string> Said;
         /// <summary>The answer to the open yes/no dialog, if one is open.</summary>
@@ -45,7 +44,6 @@ namespace Device
 
         internal void Say(string line)
         {
-            Log.Add(line);
             Console.WriteLine("[device] " + line);
             if (Said != null) Said(line);
         }
@@ -75,7 +73,7 @@ namespace Device
         public string getBuildNumber() { return phone.Settings.BuildNumber; }
         public string getBuildName() { return phone.Settings.BuildName; }
         public string getServerEnvironment() { return phone.Settings.ServerEnvironment; }
-        public void logAnalyticsCheckpoint(string checkpoint) { phone.Log.Add("analytics " + checkpoint); }
+        public void logAnalyticsCheckpoint(string checkpoint) { phone.Say("analytics " + checkpoint); }
         public void alertMessage(string message) { phone.Say("alert: " + message); }
         public bool userHasBeenOnBoarded() { return File.Exists(OnboardedFile); }
         public void setUserHasBeenOnBoarded(int value)
@@ -111,7 +109,7 @@ namespace Device
         public StoreDelegate(Phone phone) { this.phone = phone; }
         public void requestProducts(string productIds)
         {
-            phone.Log.Add("store: products requested " + productIds);
+            phone.Say("store: products requested " + productIds);
             phone.Send("AndroidProductsRequestCompleted", "");
         }
         public void recoverPurchases() { phone.Say("store: restoring purchases: none found"); }
