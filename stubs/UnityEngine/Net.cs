@@ -29,8 +29,6 @@ namespace UnityEngine
             this.url = url;
             task = Task.Run(() => Fetch(url));
         }
-        public WWW(string url, byte[] postData) : this(url) { }
-        public WWW(string url, WWWForm form) : this(url) { }
 
         async Task Fetch(string address)
         {
@@ -99,11 +97,6 @@ namespace UnityEngine
         }
     }
 
-    public class WWWForm
-    {
-        readonly Dictionary<string, string> fields = new Dictionary<string, string>();
-    }
-
     public class AssetBundle : Object
     {
         readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
@@ -170,8 +163,6 @@ namespace UnityEngine
         public T Call<T>(string method, params object[] args) { return (T)Dispatch(method, args); }
         public void CallStatic(string method, params object[] args) { Dispatch(method, args); }
         public T CallStatic<T>(string method, params object[] args) { return (T)Dispatch(method, args); }
-        public T Get<T>(string field) { return default(T); }
-        public T GetStatic<T>(string field) { return default(T); }
         public void Dispose() { }
     }
     public class AndroidJavaClass : AndroidJavaObject
