@@ -29,6 +29,9 @@ public class GameHost
         Debug.Logged += line => output.Add(line);
         Engine.QuitRequested += () => QuitRequested = true;
         WebCamTexture.ImagePath = options.CameraFile;
+        // The servers the game names are all under .example; they answer on this machine, and with none
+        // started here a request to them is refused at once.
+        WWW.HostMap["example"] = "127.0.0.1:9";
         Phone = new Phone(new DeviceSettings
         {
             Online = options.Online, DataFolder = Path.Combine(options.DataFolder, "device"),

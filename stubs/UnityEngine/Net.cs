@@ -15,7 +15,8 @@ namespace UnityEngine
 {
     public class WWW : IDisposable
     {
-        /// <summary>Host name → "127.0.0.1:port": requests to that host go there over plain HTTP.</summary>
+        /// <summary>Host or domain name → "127.0.0.1:port": requests to that host (or any host in that domain) go
+        /// there over plain HTTP.</summary>
         public static readonly Dictionary<string, string> HostMap = new Dictionary<string, string>();
         static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         readonly Task task;
@@ -38,8 +39,10 @@ namespace UnityEngine
                 if (!Uri.TryCreate(address, UriKind.Absolute, out uri))
                     throw new IOException("Couldn't open file " + address);
                 if (uri.IsFile) { data = File.ReadAllBytes(uri.LocalPath); return; }
-                string target;
-                if (HostMap.TryGetValue(uri.Host, out target))
+                // The host itself or, failing that, its nearest parent domain in the map.
+                string target = null;
+                for (string h = uri.Host; h != null && !HostMap.TryGetValue(h, out target); h = h.Contains('.') ? h.Substring(h.IndexOf('.') + 1) : null) { }
+                if (target != null)
                     uri = new Uri("http://" + target + uri.PathAndQuery);
                 using (HttpResponseMessage r = await client.GetAsync(uri))
                 {
@@ -49,7 +52,7 @@ namespace UnityEngine
             }
             catch (Exception ex)
             {
-                mError = ex is HttpRequestException || ex is TaskCanceledException ? "Could not resolve host: " + ex.Message : ex.Message;
+                mError = ex.Message;
             }
         }
 
