@@ -21,6 +21,15 @@ public class StorySceneTests
         }
     }
     static string Playing(Session s) { return s.Do("show sop-f"); }
+    /// <summary>Picks a mood on the emotion screen and returns to the story screen.</summary>
+    static void Mood(Session s, string label)
+    {
+        s.TapOn("\"EMOTION\"");
+        s.Do("wait 1");
+        s.TapOn("\"" + label + "\"");
+        s.TapOn("\"EMOTION\"");
+        s.Do("wait 1");
+    }
 
     [Fact]
     public void CreateShowsOnboardingOnANewInstallAndTheStoryAfterwards()
@@ -131,11 +140,7 @@ public class StorySceneTests
         using (var s = new Session(Onboarded()))
         {
             Create(s);
-            s.TapOn("\"EMOTION\"");
-            s.Do("wait 1");
-            s.TapOn("\"HAPPY\"");
-            s.TapOn("\"EMOTION\"");
-            s.Do("wait 1");
+            Mood(s, "HAPPY");
             Assert.Contains("idle-joy", Playing(s));
             s.TapOn("[info-up]");
             s.Do("wait 1");
@@ -154,11 +159,7 @@ public class StorySceneTests
         using (var s = new Session(data))
         {
             Create(s);
-            s.TapOn("\"EMOTION\"");
-            s.Do("wait 1");
-            s.TapOn("\"SAD\"");
-            s.TapOn("\"EMOTION\"");
-            s.Do("wait 1");
+            Mood(s, "SAD");
             Assert.Contains("\"mood\":\"sadness\"", File.ReadAllText(Path.Combine(data, "current.json")));
         }
         using (var next = new Session(data))
@@ -176,11 +177,7 @@ public class StorySceneTests
         using (var s = new Session(data))
         {
             Create(s);
-            s.TapOn("\"EMOTION\"");
-            s.Do("wait 1");
-            s.TapOn("\"ANGRY\"");
-            s.TapOn("\"EMOTION\"");
-            s.Do("wait 1");
+            Mood(s, "ANGRY");
             Assert.Contains("dialog: Reset the story?", s.TapOn("\"RESET\""));
             s.Do("no");
             Assert.Contains("idle-anger", Playing(s));
