@@ -113,6 +113,9 @@ namespace Device
             phone.Send("AndroidProductsRequestCompleted", "");
         }
         public void recoverPurchases() { phone.Say("store: restoring purchases: none found"); }
+        public void purchaseProduct(string productId) { phone.Say("store: purchase of " + productId + " asked (nothing is bought here)"); }
+        public void promptForPurchase(string productId) { phone.Say("store: prompts the purchase of " + productId); }
+        public bool isProductUnlocked(string productId) { return false; }
     }
 
     public class VideoDelegate

@@ -58,5 +58,13 @@ sealed class Session : IDisposable
         return Do(string.Format(CultureInfo.InvariantCulture, "tap {0} {1}", r[0] + r[2] / 2, r[1] + r[3] / 2));
     }
 
+    /// <summary>The test's own purchase: the billing answer a paid phone would send (UnityGate.AndroidPurchaseCompleted).</summary>
+    public string Buy(string productId)
+    {
+        Type gate = context.LoadFromAssemblyName(new AssemblyName("Assembly-CSharp")).GetType("UnityGate");
+        gate.GetMethod("AndroidPurchaseCompleted").Invoke(gate.GetField("Instance").GetValue(null), new object[] { productId });
+        return Do("wait 0.1");
+    }
+
     public void Dispose() { context.Unload(); }
 }
