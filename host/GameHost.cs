@@ -69,12 +69,13 @@ public class GameHost
                 Input.PressKey(KeyCode.Escape);
                 Engine.Frame();
                 return QuitRequested ? "the game quit" : "";
+            case "tilt": Input.acceleration = new Vector3(f(1), f(2), f(3)); return Frames(1);
             case "wait": Wait(f(1)); return "";
             case "yes": case "no": return Phone.Answer(w[0] == "yes") ? Frames(2) : "no dialog is open";
             case "screen": return DescribeScreen();
             case "show": return Show(line.Substring(4).Trim());
             case "quit": QuitRequested = true; return "";
-            default: return "unknown command: " + w[0] + " (tap, drag, pinch, rotate, type, key escape, wait, yes, no, screen, show, quit)";
+            default: return "unknown command: " + w[0] + " (tap, drag, pinch, rotate, type, key escape, tilt, wait, yes, no, screen, show, quit)";
         }
     }
 

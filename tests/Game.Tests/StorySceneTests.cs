@@ -5,14 +5,14 @@ using Xunit;
 public class StorySceneTests
 {
     /// <summary>From the home screen: CREATE, then the story screen, onboarding first if it is set.</summary>
-    static void Create(Session s)
+    internal static void Create(Session s)
     {
         s.Do("wait 1");
         s.TapOn("[create-up]");
         s.Do("wait 1");
     }
     /// <summary>A data folder whose user has been onboarded (a first run went through CREATE).</summary>
-    static string Onboarded()
+    internal static string Onboarded()
     {
         using (var first = new Session())
         {
@@ -22,7 +22,7 @@ public class StorySceneTests
     }
     static string Playing(Session s) { return s.Do("show sop-f"); }
     /// <summary>Picks a mood on the emotion screen and returns to the story screen.</summary>
-    static void Mood(Session s, string label)
+    internal static void Mood(Session s, string label)
     {
         s.TapOn("\"EMOTION\"");
         s.Do("wait 1");
