@@ -158,8 +158,8 @@ static class Actors
         Animation animation = root.AddComponent<Animation>();
         foreach (string mood in Moods) AddClip(animation, "idle-" + mood + "-01", 4);
         AddClip(animation, "idle-neutral-02", 5);
-        AddClip(animation, "walk-normal-01", 2.4f).localBounds = new Bounds(Vector3.zero, new Vector3(0.5f, 1.8f, 3));
-        AddClip(animation, "walk-joy-01", 2.4f).localBounds = new Bounds(Vector3.zero, new Vector3(0.5f, 1.8f, 3.2f));
+        Walk(animation, "walk-normal-01", 3);
+        Walk(animation, "walk-joy-01", 3.2f);
         foreach (string clip in BodyClips)
             AddClip(animation, clip.Split(':')[0], float.Parse(clip.Split(':')[1], System.Globalization.CultureInfo.InvariantCulture));
         // Face clips are poses: FaceBlender freezes them (speed 0) and picks the frame by activation, so they
@@ -185,6 +185,15 @@ static class Actors
     {
         bones[bone.name] = bone;
         foreach (Transform child in bone) Collect(child, bones);
+    }
+
+    /// <summary>A walk carries the body forward: its root bone travels the clip's depth less half a metre
+    /// (as CharacterAnimationController reckons it), which EndWalk hands on to the character.</summary>
+    static void Walk(Animation animation, string name, float depth)
+    {
+        AnimationClip clip = AddClip(animation, name, 2.4f);
+        clip.localBounds = new Bounds(Vector3.zero, new Vector3(0.5f, 1.8f, depth));
+        clip.SetCurve("master/reference/body_locator/sacroiliac", typeof(Transform), "localPosition.z", AnimationCurve.Linear(0, 0, clip.length, depth - 0.5f));
     }
 
     static AnimationClip AddClip(Animation animation, string name, float length)

@@ -9,7 +9,8 @@ static class Scenes
     public static void Register()
     {
         Engine.RegisterScene("HomeScreen", BuildHome);
-        Engine.RegisterScene("Backdrop", BuildBackdrop);
+        Engine.RegisterScene("Backdrop", () => BuildBackdrop(false));
+        Engine.RegisterScene("CharacterTester", BuildCharacterTester);
         Actors.Register();
         Resources.RegisterPrefab("UI/ResourceLocator", () => new GameObject("ResourceLocator").AddComponent<ResourceLocator>().gameObject);
     }
@@ -35,7 +36,8 @@ static class Scenes
         return g.AddComponent<Camera>();
     }
 
-    static void BuildHome()
+    /// <summary>The plug-in and the native bridge's objects, kept across scene loads.</summary>
+    static void BuildPlugins()
     {
         if (GameObject.Find("FingerGestures") == null)
         {
@@ -49,7 +51,11 @@ static class Scenes
             gate.AddComponent<UnityGate>().copyShader = Shader.Find("Hidden/Copy");
             Object.DontDestroyOnLoad(gate);
         }
+    }
 
+    static void BuildHome()
+    {
+        BuildPlugins();
         GameObject home = Root("HomeScreen");
         MainCamera(home);
         Child(home, "LayoutValues").AddComponent<LayoutValues>();
@@ -59,9 +65,18 @@ static class Scenes
         home.SetActive(true);
     }
 
+    /// <summary>The 3D tester, started on its own: the story scene with CharacterTesterAppState and
+    /// TwoDimensionInteractionOnly left false. Its state object keeps the name "Backdrop", which the native
+    /// bridge's answers and the home scene look up.</summary>
+    static void BuildCharacterTester()
+    {
+        BuildPlugins();
+        BuildBackdrop(true);
+    }
+
     /// <summary>The story scene: the story, the set, the services the story state needs enabled first, then
     /// the "Backdrop" state object with its camera, layout values and the first character.</summary>
-    static void BuildBackdrop()
+    static void BuildBackdrop(bool tester)
     {
         new GameObject("ServerMessageController").AddComponent<ServerMessageController>();
         new GameObject("TTSCache").AddComponent<TTSCache>();
@@ -91,7 +106,11 @@ static class Scenes
         brush.backgroundShader = Shader.Find("Brush/Background");
         set.SetActive(true);
 
-        new GameObject("CharacterShadowPlane");
+        GameObject shadow = new GameObject("CharacterShadowPlane");
+        // The floor the characters stand and are dragged on: its top face is y = 0.
+        BoxCollider ground = new GameObject("Ground").AddComponent<BoxCollider>();
+        ground.center = new Vector3(0, -0.05f, 0);
+        ground.size = new Vector3(40, 0.1f, 40);
 
         GameObject backdrop = Root("Backdrop");
         Camera cam = MainCamera(backdrop);
@@ -101,13 +120,16 @@ static class Scenes
         GameObject actor = (GameObject)Object.Instantiate(Resources.Load("Actors/" + Actors.Names[0]), backdrop.transform);
         actor.name = Actors.Names[0];
         actor.transform.rotation = Quaternion.Euler(0, 180, 0);
+        actor.AddComponent<FollowedObject>().LockedObject = shadow;
         backdrop.AddComponent<AccelerometerInput>();
-        backdrop.AddComponent<CameraInteractor>().targetCamera = cam.gameObject;
-        GiraffeAppState state = backdrop.AddComponent<GiraffeAppState>();
+        CameraInteractor interactor = backdrop.AddComponent<CameraInteractor>();
+        interactor.targetCamera = cam.gameObject;
+        interactor.pinchSpeed = 0.01f; // a 200-pixel pinch moves the camera 2 m
+        GiraffeAppState state = tester ? backdrop.AddComponent<CharacterTesterAppState>() : backdrop.AddComponent<GiraffeAppState>();
         state.HomeScreenSceneName = "HomeScreen";
         state.availableCharactersNames.AddRange(Actors.Names);
         state.selectionGizmo = Child(backdrop, "SelectionGizmo");
-        state.TwoDimensionInteractionOnly = true;
+        state.TwoDimensionInteractionOnly = !tester;
         backdrop.SetActive(true);
     }
 }

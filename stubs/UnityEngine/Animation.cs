@@ -1,6 +1,7 @@
 // Stand-in for Unity's legacy Animation: clips are placeholders with a name and a length; each AnimationState
 // keeps its time, weight, speed, layer, wrap mode and enabled flag and advances every frame; Play, CrossFade,
-// Blend, Stop, IsPlaying and PlayQueued act on them. No pose is sampled.
+// Blend, Stop, IsPlaying and PlayQueued act on them. No pose is sampled, except the local position curves a
+// clip was given with SetCurve (a walk's root travel), which a playing state writes onto its transform.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,6 +25,12 @@ namespace UnityEngine
         public Bounds localBounds;
         public AnimationClip() { }
         public AnimationClip(string name, float length) { this.name = name; this.length = length; }
+        internal readonly List<KeyValuePair<string, AnimationCurve>> curves = new List<KeyValuePair<string, AnimationCurve>>();
+        /// <summary>Only Transform "localPosition.x|y|z" curves are kept.</summary>
+        public void SetCurve(string relativePath, System.Type type, string propertyName, AnimationCurve curve)
+        {
+            curves.Add(new KeyValuePair<string, AnimationCurve>(relativePath + ":" + propertyName, curve));
+        }
     }
 
     public class AnimationState
@@ -153,12 +160,26 @@ namespace UnityEngine
         public void Rewind() { foreach (AnimationState s in states) s.time = 0; }
         public void Rewind(string name) { AnimationState s = this[name]; if (s != null) s.time = 0; }
 
+        void Sample(AnimationState s)
+        {
+            foreach (KeyValuePair<string, AnimationCurve> c in s.clip.curves)
+            {
+                string[] pathAndProperty = c.Key.Split(':');
+                Transform t = pathAndProperty[0].Length == 0 ? transform : transform.Find(pathAndProperty[0]);
+                if (t == null) continue;
+                Vector3 p = t.localPosition;
+                p["xyz".IndexOf(pathAndProperty[1][pathAndProperty[1].Length - 1])] = c.Value.Evaluate(Mathf.Min(s.time, s.length));
+                t.localPosition = p;
+            }
+        }
+
         internal void Advance(float dt)
         {
             if (!autoPlayed && (autoPlayed = true) && playAutomatically && clip != null) Play(clip.name);
             foreach (AnimationState s in states.Where(s => s.enabled).ToList())
             {
                 s.time += dt * s.speed;
+                Sample(s);
                 if (s.fadeTarget >= 0)
                 {
                     s.weight = Mathf.MoveTowards(s.weight, s.fadeTarget, dt * s.fadeSpeed);
