@@ -1,16 +1,163 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
 public class StoryPlayTests
 {
+    static float Number(string text, string pattern)
+    {
+        Match m = Regex.Match(text, pattern);
+        Assert.True(m.Success, pattern + " not in:\n" + text);
+        return float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+    }
+    /// <summary>The weight `show` prints for a playing clip, 0 when it is not playing.</summary>
+    static float Weight(Session s, string clip)
+    {
+        Match m = Regex.Match(s.Do("show sop-f"), Regex.Escape(clip) + @" t=[\d.]+ w=([\d.]+)");
+        return m.Success ? float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
+    }
+    static float[] Pose(Session s, string name, string what)
+    {
+        Match m = Regex.Match(s.Do("show " + name), what + @" \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
+        Assert.True(m.Success, s.Do("show " + name));
+        return Enumerable.Range(1, 3).Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
+    }
     static float Pitch(Session s)
     {
-        Match m = Regex.Match(s.Do("show Main Camera"), @"rotation \((-?[\d.]+),");
-        float x = float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+        float x = Pose(s, "Main Camera", "rotation")[0];
         return x > 180 ? x - 360 : x;
+    }
+    static Session Tester()
+    {
+        var s = new Session(StorySceneTests.Onboarded(), "--scene", "CharacterTester");
+        s.Do("wait 1");
+        return s;
+    }
+
+    [Fact]
+    public void EachMoodFadesInItsExpressionAndCrossFadesToItsIdle()
+    {
+        using (var s = new Session(StorySceneTests.Onboarded()))
+        {
+            StorySceneTests.Create(s);
+            s.TapOn("\"EMOTION\"");
+            s.Do("wait 1");
+            s.TapOn("\"HAPPY\"");
+            s.Do("wait 0.25");
+            Assert.InRange(Weight(s, "idle-joy-01"), 0.1f, 0.9f);
+            Assert.InRange(Weight(s, "idle-neutral-01"), 0.1f, 0.9f);
+            float rising = Weight(s, "Joy");
+            s.Do("wait 1");
+            Assert.Equal(1, Weight(s, "idle-joy-01"));
+            Assert.Equal(0, Weight(s, "idle-neutral-01"));
+            Assert.True(Weight(s, "Joy") > rising, "the expression did not fade in");
+            s.TapOn("\"ANGRY\"");
+            s.Do("wait 1.5");
+            Assert.Equal(0, Weight(s, "Joy"));
+            Assert.True(Weight(s, "Anger") > 0);
+            Assert.Equal(1, Weight(s, "idle-anger-01"));
+        }
+    }
+
+    [Fact]
+    public void PreviewWithoutARecordedVoiceOrSpeechRefusesWithTheDefaultText()
+    {
+        using (var s = new Session(StorySceneTests.Onboarded()))
+        {
+            StorySceneTests.Create(s);
+            Assert.Contains("alert: Hello there! Tap on the speech bubble", s.TapOn("\"PREVIEW\""));
+            s.Do("wait 1");
+            Assert.Contains("\"PREVIEW\"", s.Screen());
+            Assert.DoesNotContain("\"STOP\"", s.Screen());
+        }
+    }
+
+    [Fact]
+    public void TheBubblePointsAtTheFaceAndMovesOutOfItsWay()
+    {
+        using (var s = new Session(StorySceneTests.Onboarded()))
+        {
+            StorySceneTests.Create(s);
+            float x = s.RectOf("\"MESSAGE\"")[0];
+            Assert.Contains("[tail-vertical]", s.Screen());
+            s.Do("pinch 512 500 100 350"); // the character grows and its face rises into the bubble
+            s.Do("wait 1");
+            Assert.True(s.RectOf("\"MESSAGE\"")[0] > x, "the bubble stayed over the face");
+            Assert.Matches(@"\(\d+,\d+ -\d+x-?\d+\) \[tail-horizontal\]", s.Screen());
+            s.TapOn("\"MESSAGE\"");
+            s.Do("wait 1");
+            Assert.Contains("\"TEXT\"", s.Screen());
+            Assert.Contains("\"VOICE\"", s.Screen());
+        }
+    }
+
+    [Fact]
+    public void DraggingAndPinchingOnTheStageMoveAndScaleTheCharacterAndItsShadow()
+    {
+        using (var s = new Session(StorySceneTests.Onboarded()))
+        {
+            StorySceneTests.Create(s);
+            s.Do("drag 512 500 300 550");
+            float[] at = Pose(s, "sop-f", "position");
+            Assert.True(at[0] < -1 && at[2] < 0, "the character was not dragged left and nearer: " + string.Join(",", at));
+            Assert.Equal(at, Pose(s, "CharacterShadowPlane", "position"));
+            s.Do("pinch 300 500 100 200");
+            Assert.Equal(1.2f, Pose(s, "sop-f", "scale")[0]);
+            s.Do("drag 700 700 800 700"); // on the empty set: the camera orbits, the character stays
+            Assert.Equal(at, Pose(s, "sop-f", "position"));
+            Assert.NotEqual(0, Pose(s, "Main Camera", "rotation")[1]);
+        }
+    }
+
+    [Fact]
+    public void InTheTesterATapPicksTheCharacterARotateTurnsItAndTheEmptySetMovesTheCamera()
+    {
+        using (var s = Tester())
+        {
+            s.Do("tap 512 450");
+            Assert.Contains("SelectionGizmo: active", s.Do("show SelectionGizmo"));
+            s.Do("rotate 512 450 90");
+            Assert.Equal(90, Pose(s, "sop-f", "rotation")[1]);
+            s.Do("tap 300 650");
+            Assert.Contains("SelectionGizmo: inactive", s.Do("show SelectionGizmo"));
+            s.Do("drag 300 650 400 650");
+            Assert.Equal(10, Pose(s, "Main Camera", "rotation")[1]);
+            float[] before = Pose(s, "Main Camera", "position");
+            s.Do("pinch 512 400 100 300");
+            float[] after = Pose(s, "Main Camera", "position");
+            Assert.True(after[2] > before[2] + 1, "the pinch did not zoom in");
+            s.Do("rotate 512 450 90");
+            Assert.Equal(90, Pose(s, "sop-f", "rotation")[1]);
+        }
+    }
+
+    [Fact]
+    public void TheTesterPlaysGesturesAndWalksAndListsTheRigsGestures()
+    {
+        using (var s = Tester())
+        {
+            s.TapOn("\"GESTURE\"");
+            s.Do("wait 0.5");
+            Assert.Matches("gesture-[a-z-]+01 t=", s.Do("show sop-f"));
+            s.TapOn("\"WALK\"");
+            s.Do("wait 1");
+            Assert.Matches("walk-[a-z]+-01 t=", s.Do("show sop-f"));
+            s.Do("wait 2");
+            Assert.DoesNotContain("walk-", s.Do("show sop-f"));
+            Assert.Contains("idle-neutral", s.Do("show sop-f"));
+            Assert.InRange(Pose(s, "sop-f", "position")[2], -2.8f, -2.4f); // 2.5 or 2.7 m forward, facing the camera
+            s.TapOn("\"Gesture\"");
+            s.Do("wait 1");
+            Assert.Contains("\"Click on a Gesture\"", s.Screen());
+            Assert.Equal(11, Regex.Matches(s.Screen(), "Button .* \"gesture-").Count);
+            s.TapOn("\"gesture-joy-clap-01\"");
+            s.Do("wait 0.5");
+            Assert.Matches("Label .* \"gesture-joy-clap-01\"", s.Screen());
+            Assert.Contains("gesture-joy-clap-01 t=", s.Do("show sop-f"));
+        }
     }
 
     [Fact]
@@ -31,6 +178,37 @@ public class StoryPlayTests
             s.Do("tilt 0 -0.5 0.8");
             s.Do("wait 1");
             Assert.InRange(Pitch(s), -46, -44);
+        }
+    }
+
+    [Fact]
+    public void PinchScalingStopsAtATenthAndAtTen()
+    {
+        using (var s = new Session(StorySceneTests.Onboarded()))
+        {
+            StorySceneTests.Create(s);
+            s.Do("pinch 512 400 600 50");
+            Assert.Equal(0.1f, Pose(s, "sop-f", "scale")[0]);
+            s.Do("pinch 512 400 50 6000");
+            Assert.Equal(10, Pose(s, "sop-f", "scale")[0]);
+        }
+    }
+
+    [Fact]
+    public void AMoodChangeMidWalkEndsTheWalkWhereItGot()
+    {
+        using (var s = Tester())
+        {
+            s.TapOn("\"WALK\"");
+            s.TapOn("\"EMOTION\"");
+            s.Do("wait 0.5");
+            s.TapOn("\"HAPPY\"");
+            float z = Pose(s, "sop-f", "position")[2];
+            Assert.InRange(z, -2.3f, -0.5f);
+            Assert.DoesNotContain("walk-", s.Do("show sop-f"));
+            s.Do("wait 3");
+            Assert.Equal(z, Pose(s, "sop-f", "position")[2]);
+            Assert.Contains("idle-joy", s.Do("show sop-f"));
         }
     }
 }
