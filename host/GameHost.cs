@@ -29,9 +29,9 @@ public class GameHost
         Debug.Logged += line => output.Add(line);
         Engine.QuitRequested += () => QuitRequested = true;
         WebCamTexture.ImagePath = options.CameraFile;
-        // The servers the game names are all under .example; they answer on this machine, and with none
-        // started here a request to them is refused at once.
-        WWW.HostMap["example"] = "127.0.0.1:9";
+        // The servers the game names are all under .example; they answer on this machine (--servers HOST:PORT,
+        // the servers stand-in), and without it a request to them is refused at once.
+        WWW.HostMap["example"] = options.Servers ?? "127.0.0.1:9";
         Phone = new Phone(new DeviceSettings
         {
             Online = options.Online, DataFolder = Path.Combine(options.DataFolder, "device"),
@@ -181,6 +181,8 @@ public class HostOptions
     public bool Online;
     public string Scene = "HomeScreen";
     public string MicrophoneFile, CameraFile;
+    /// <summary>Where the game's .example servers answer (HOST:PORT), or null: refused.</summary>
+    public string Servers;
 
     public static HostOptions Parse(string[] args)
     {
@@ -196,7 +198,8 @@ public class HostOptions
                 case "--scene": o.Scene = args[++i]; break;
                 case "--microphone": o.MicrophoneFile = Path.GetFullPath(args[++i]); break;
                 case "--camera": o.CameraFile = Path.GetFullPath(args[++i]); break;
-                default: throw new ArgumentException("unknown option " + args[i] + " (--width N --height N --data DIR --online --scene NAME --microphone WAV --camera IMAGE)");
+                case "--servers": o.Servers = args[++i]; break;
+                default: throw new ArgumentException("unknown option " + args[i] + " (--width N --height N --data DIR --online --scene NAME --microphone WAV --camera IMAGE --servers HOST:PORT)");
             }
         }
         return o;

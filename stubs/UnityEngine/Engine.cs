@@ -330,6 +330,7 @@ namespace UnityEngine
         /// <summary>One frame of the player loop.</summary>
         public static void Frame()
         {
+            WWW.FinishEarlierRequests();
             Time.Advance();
             List<System.Action> due;
             lock (nextFrame) { due = nextFrame.ToList(); nextFrame.Clear(); }

@@ -29,6 +29,18 @@ namespace UnityEngine
         {
             this.url = url;
             task = Task.Run(() => Fetch(url));
+            lock (inFlight) inFlight.Add(task);
+        }
+
+        /// <summary>Requests not yet waited for by a frame. Answers come in real time while frames step a fixed
+        /// time, so each frame first lets the requests of earlier frames finish: a request is answered by the
+        /// next frame, however fast the frames run.</summary>
+        static readonly List<Task> inFlight = new List<Task>();
+        internal static void FinishEarlierRequests()
+        {
+            Task[] started;
+            lock (inFlight) { started = inFlight.ToArray(); inFlight.Clear(); }
+            Task.WaitAll(started);
         }
 
         async Task Fetch(string address)
