@@ -10,6 +10,7 @@ static class Scenes
     {
         Engine.RegisterScene("HomeScreen", BuildHome);
         Engine.RegisterScene("Backdrop", BuildBackdrop);
+        CubeTestScene.Register();
         Actors.Register();
         Resources.RegisterPrefab("UI/ResourceLocator", () => new GameObject("ResourceLocator").AddComponent<ResourceLocator>().gameObject);
     }

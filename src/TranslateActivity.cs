@@ -23,14 +23,15 @@ public class TranslateActivity : ActivityOf<TranslateAction>
 	}
 	public override void Advance(float deltaTime)
 	{
+		float step = Math.Min (deltaTime, Action.Time - CurrentTime);
 		CurrentTime += deltaTime;
-		// Clamping to the duration ends the move once time runs past it. The final step still adds
-		// a full deltaTime share, so the total can slightly exceed Translation.
+		// Clamping to the duration ends the move once time runs past it; the final step adds only
+		// the share left, so the total is Translation.
 		CurrentTime = Math.Min (CurrentTime, Action.Time);
 
 		if (CurrentTime <= Action.Time)
 		{
-			TargetTransform.localPosition+= (Action.Translation * (deltaTime/Action.Time));
+			TargetTransform.localPosition+= (Action.Translation * (step/Action.Time));
 		
 		}
 	}
