@@ -6,6 +6,9 @@ using Xunit;
 /// and each translate adds a random move after itself.</summary>
 public class PerformerTests
 {
+    /// <summary>Where `show` puts the cube.</summary>
+    static string Cube(Session s) { return Regex.Match(s.Do("show the cube"), @"position \((.*?)\)").Groups[1].Value; }
+
     [Fact]
     public void TheCubeIsAssembledAndMovedByItsTranslationOverThreeSecondsThenTheNextMoveFollows()
     {
@@ -13,15 +16,15 @@ public class PerformerTests
         {
             Assert.Contains("children: the cube", s.Do("show stage"));
             // The start ran one frame: (0, 1, 0) plus a ninetieth of (5, 5, 0).
-            Assert.StartsWith("the cube: active, position (0.1, 1.1, 0.0)", s.Do("show the cube"));
+            Assert.Equal("0.1, 1.1, 0.0", Cube(s));
             s.Do("wait 1");
-            Assert.StartsWith("the cube: active, position (1.7, 2.7, 0.0)", s.Do("show the cube"));
+            Assert.Equal("1.7, 2.7, 0.0", Cube(s));
             Assert.Contains("action Translate is finished! There are 1 next activities", s.Do("wait 2"));
-            Assert.StartsWith("the cube: active, position (5.0, 6.0, 0.0)", s.Do("show the cube"));
+            Assert.Equal("5.0, 6.0, 0.0", Cube(s));
             Assert.EndsWith("children: Translate", s.Do("show finished"));
             Assert.EndsWith("children: Translate", s.Do("show advancing"));
             s.Do("wait 0.5");
-            Assert.DoesNotContain("position (5.0, 6.0, 0.0)", s.Do("show the cube"));
+            Assert.NotEqual("5.0, 6.0, 0.0", Cube(s));
         }
     }
 
