@@ -11,6 +11,7 @@ static class Scenes
         Engine.RegisterScene("HomeScreen", BuildHome);
         Engine.RegisterScene("Backdrop", () => BuildBackdrop(false));
         Engine.RegisterScene("CharacterTester", BuildCharacterTester);
+        CubeTestScene.Register();
         Actors.Register();
         Resources.RegisterPrefab("UI/ResourceLocator", () => new GameObject("ResourceLocator").AddComponent<ResourceLocator>().gameObject);
     }
