@@ -456,7 +456,7 @@ public class FaceBlender : MonoBehaviour
 			foreach(VisemeActivationCommand vac in mActivationCommands)
 			{
 				//Only visemes are stopped, all other clips wind themselves down on their own time!
-				if (mFaceBlendClips[vac.mVisemeName].mClipType != FaceBlendClip.ClipType.VISEME)
+				if (mFaceBlendClips[vac.mVisemeName.ToLower()].mClipType != FaceBlendClip.ClipType.VISEME)
 				{
 					newlist.Add(vac);
 				}

@@ -230,7 +230,10 @@ public class MessageScreen : GiraffeMainAppScreen
         if (mOpenLastPanel != null && mAppState.CanUseTTS() == true)
         {
             // !!! Ick! Work around for nav button state change :( !!!
-            mOpenLastPanel();
+            // The replayed handlers add themselves again, so the list is emptied before they run.
+            System.Action openLastPanel = mOpenLastPanel;
+            mOpenLastPanel = null;
+            openLastPanel();
         }
         else
         {

@@ -40,6 +40,7 @@ namespace Device
             AndroidJavaObject.Register("com.ixterex.StoreDelegate", new StoreDelegate(this));
             AndroidJavaObject.Register("com.ixterex.VideoDelegate", new VideoDelegate(this));
             AndroidJavaObject.Register("com.ixterex.TTSDelegate", new TTSDelegate(this));
+            AndroidJavaObject.Register("com.ixterex.VoiceRecordDelegate", new VoiceRecordDelegate(this));
         }
 
         internal void Say(string line)
@@ -123,21 +124,5 @@ namespace Device
         readonly Phone phone;
         public VideoDelegate(Phone phone) { this.phone = phone; }
         public void playFullScreenVideo(string filename) { phone.Say("plays video full screen: " + filename); }
-    }
-
-    /// <summary>Speech: each spoken line is kept as &lt;key&gt;.wav with its visemes in &lt;key&gt;.json under the phone's tts folder.</summary>
-    public class TTSDelegate
-    {
-        readonly Phone phone;
-        public TTSDelegate(Phone phone) { this.phone = phone; }
-        string Folder { get { return Path.Combine(phone.Settings.DataFolder, "tts"); } }
-
-        /// <summary>A line already spoken is handed back to the game's cache.</summary>
-        public void checkIfSoundPresent(string key)
-        {
-            string wav = Path.Combine(Folder, key + ".wav"), json = Path.Combine(Folder, key + ".json");
-            if (File.Exists(wav) && File.Exists(json))
-                phone.Send("InvokeMethod", "TTSCache:FetchCompleted " + key + "|" + File.ReadAllText(json) + "|" + wav);
-        }
     }
 }
