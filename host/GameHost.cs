@@ -169,7 +169,7 @@ public class GameHost
         if (t.childCount > 0) sb.Append("\nchildren: " + string.Join(", ", t.Cast<Transform>().Select(c => c.name)));
         Animation a = g.GetComponent<Animation>();
         if (a != null)
-            sb.Append("\nplaying: " + string.Join(", ", a.Cast<AnimationState>().Where(s => s.enabled && s.weight > 0).Select(s => string.Format(CultureInfo.InvariantCulture, "{0} t={1:0.00} w={2:0.0000}", s.name, s.time, s.weight))));
+            sb.Append("\nplaying: " + string.Join(", ", a.Cast<AnimationState>().Where(s => s.enabled && s.weight > 0).Select(s => string.Format(CultureInfo.InvariantCulture, "{0} {1:0.00} w={2:0.0000}", s.name, s.time, s.weight))));
         return sb.ToString();
     }
 }

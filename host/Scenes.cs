@@ -86,8 +86,10 @@ static class Scenes
         story.AddComponent<Story>();
         GameObject block = Child(story, "Block");
         block.AddComponent<StoryBlock>();
-        block.AddComponent<TextEvent>();
-        block.AddComponent<RecordedVoiceEvent>();
+        // The speech does not hold up the mood and the gesture: they start with it, and the mood's gestures
+        // fall within its length.
+        block.AddComponent<TextEvent>().Blocking = false;
+        block.AddComponent<RecordedVoiceEvent>().Blocking = false;
         block.AddComponent<MoodControl>().Mood = "neutral";
         block.AddComponent<AnimationEvent>();
         story.SetActive(true);

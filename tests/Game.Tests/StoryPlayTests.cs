@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 public class StoryPlayTests
@@ -16,7 +17,7 @@ public class StoryPlayTests
     /// <summary>The weight `show` prints for a playing clip, 0 when it is not playing.</summary>
     static float Weight(Session s, string clip)
     {
-        Match m = Regex.Match(s.Do("show sop-f"), Regex.Escape(clip) + @" t=[\d.]+ w=([\d.]+)");
+        Match m = Regex.Match(s.Do("show sop-f"), Regex.Escape(clip) + @" [\d.]+ w=([\d.]+)");
         return m.Success ? float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
     }
     static float[] Pose(Session s, string name, string what)
@@ -141,10 +142,10 @@ public class StoryPlayTests
         {
             s.TapOn("\"GESTURE\"");
             s.Do("wait 0.5");
-            Assert.Matches("gesture-[a-z-]+01 t=", s.Do("show sop-f"));
+            Assert.Matches("gesture-[a-z-]+01 ", s.Do("show sop-f"));
             s.TapOn("\"WALK\"");
             s.Do("wait 1");
-            Assert.Matches("walk-[a-z]+-01 t=", s.Do("show sop-f"));
+            Assert.Matches("walk-[a-z]+-01 ", s.Do("show sop-f"));
             s.Do("wait 2");
             Assert.DoesNotContain("walk-", s.Do("show sop-f"));
             Assert.Contains("idle-neutral", s.Do("show sop-f"));
@@ -156,7 +157,7 @@ public class StoryPlayTests
             s.TapOn("\"gesture-joy-clap-01\"");
             s.Do("wait 0.5");
             Assert.Matches("Label .* \"gesture-joy-clap-01\"", s.Screen());
-            Assert.Contains("gesture-joy-clap-01 t=", s.Do("show sop-f"));
+            Assert.Contains("gesture-joy-clap-01 ", s.Do("show sop-f"));
         }
     }
 
@@ -209,6 +210,78 @@ public class StoryPlayTests
             s.Do("wait 3");
             Assert.Equal(z, Pose(s, "sop-f", "position")[2]);
             Assert.Contains("idle-joy", s.Do("show sop-f"));
+        }
+    }
+
+    /// <summary>An onboarded data folder whose saved story says the line.</summary>
+    static string StoryWithLine(string line)
+    {
+        string data = StorySceneTests.Onboarded(), path = Path.Combine(data, "current.json");
+        JObject story = JObject.Parse(File.ReadAllText(path));
+        story["direction"][0][0]["text"] = line;
+        File.WriteAllText(path, story.ToString());
+        return data;
+    }
+    /// <summary>Online with the servers stand-in, on the story screen, ft.tts bought by the test.</summary>
+    static Session Speaking(Servers.StoryServers servers, string line)
+    {
+        var s = new Session(StoryWithLine(line), "--online", "--servers", "127.0.0.1:" + servers.Port);
+        StorySceneTests.Create(s);
+        s.Buy("com.ixterex.pack.tts");
+        return s;
+    }
+    /// <summary>About five seconds of speech: longer than the widest gap MoodControl leaves before a gesture.</summary>
+    const string Line = "Once upon a time there was a girl who liked to walk in the park every single day.";
+    static bool Shows(Session s, string label) { return s.Screen().Contains("\"" + label + "\""); }
+
+    [Fact]
+    public void PreviewPlaysTheSpokenStoryWithGesturesAndItFinishesByItself()
+    {
+        using (var servers = new Servers.StoryServers())
+        using (var s = Speaking(servers, Line))
+        {
+            string preview = s.TapOn("\"PREVIEW\"");
+            Assert.Matches(@"speech: spoke ""Once upon a time[^""]*""[\s\S]*plays .*\.wav \([4-6]\.\d\d s\)", preview);
+            Assert.True(Shows(s, "STOP") && !Shows(s, "PREVIEW"), s.Screen());
+            string played = "";
+            for (int i = 0; i < 40 && Shows(s, "STOP"); i++)
+                played += s.Do("wait 0.2") + s.Do("show sop-f");
+            Assert.Matches(@"\b(Aa|Ae_Ax_Ah|Ey_Eh_Uh|Y_Iy_Ih_Ix|S_Z|Th_Dh) [\d.]+ w=0\.00[1-9]", played);
+            Assert.Matches("gesture-(conv|neutral|joy)-", played);
+            Assert.True(Shows(s, "PREVIEW") && !Shows(s, "STOP"), "the story did not finish by itself:\n" + s.Screen());
+        }
+    }
+
+    [Fact]
+    public void StopEndsTheSpeechTheMouthAndTheMoodsComingGestures()
+    {
+        using (var servers = new Servers.StoryServers())
+        using (var s = Speaking(servers, Line))
+        {
+            s.TapOn("\"PREVIEW\"");
+            s.Do("wait 0.5");
+            Assert.Contains("stops playing speech", s.TapOn("\"STOP\""));
+            Assert.True(Shows(s, "PREVIEW") && !Shows(s, "STOP"), s.Screen());
+            s.Do("wait 0.5");
+            string still = s.Do("show sop-f");
+            Assert.DoesNotMatch(@"\b(Aa|Ae_Ax_Ah|Ao|Aw|Ay|D_T_N|Er|Ey_Eh_Uh|F_V|H|K_G_Ng|L|Ow|Oy|P_M_B|R|Sh_Ch_Jh_Zh|S_Z|Th_Dh|W_Uw|Y_Iy_Ih_Ix) [\d.]+ w=0\.00[1-9]", still);
+            string later = "";
+            for (int i = 0; i < 10; i++) later += s.Do("wait 0.5") + s.Do("show sop-f");
+            Assert.DoesNotContain("gesture-", later);
+        }
+    }
+
+    [Fact]
+    public void TheStoryDoesNotStartWhileItsSpeechIsNotReady()
+    {
+        using (var servers = new Servers.StoryServers())
+        using (var s = Speaking(servers, ""))
+        {
+            string preview = s.TapOn("\"PREVIEW\"");
+            Assert.Contains("alert: Speech could not be made", preview);
+            s.Do("wait 2");
+            Assert.DoesNotContain("plays ", preview);
+            Assert.True(Shows(s, "PREVIEW") && !Shows(s, "STOP"), s.Screen());
         }
     }
 }
