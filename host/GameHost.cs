@@ -38,6 +38,11 @@ public class GameHost
             MicrophoneFile = options.MicrophoneFile, CameraFile = options.CameraFile
         });
         Phone.Said += line => output.Add("[device] " + line);
+        AudioSource.Played += (source, clip) =>
+        {
+            Console.WriteLine("[audio] " + source.name + " plays " + clip.name);
+            output.Add("[audio] " + source.name + " plays " + clip.name);
+        };
         Scenes.Register();
         Application.LoadLevel(options.Scene);
         Engine.Frame();
@@ -144,7 +149,9 @@ public class GameHost
     {
         TouchScreenKeyboard k = TouchScreenKeyboard.Current;
         if (k == null || !k.active) return "no keyboard is open";
-        k.Submit(text);
+        // One key a frame after the text it opened with, as a user types, so the game sees each one before Done.
+        foreach (char c in text) { k.text += c; Engine.Frame(); }
+        k.Submit(k.text);
         Frames(2);
         return "";
     }

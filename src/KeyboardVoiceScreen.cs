@@ -207,7 +207,8 @@ public class KeyboardVoiceScreen : GiraffeMainAppScreen
 	protected override void Draw ()
 	{
 		base.Draw ();
-        if (keyboard != null)
+        // Only while active: the screen still draws as it slides out, and the keyboard stays done.
+        if (keyboard != null && Activated)
         {
             // Polled every frame: done leaves the screen, cancel restores the stored story text,
             // and otherwise the live text is checked and corrected.

@@ -304,14 +304,13 @@ public class TTSCache : MonoBehaviour {
         }
         
         /// <summary>
-        /// The key is the voice followed by the text's string hash in decimal, e.g. voice "v1" with
-        /// hash 42 gives "v142". Different texts can share a hash, and with Mono's hash the value
-        /// is not guaranteed to stay the same between runs, so keys are only good for the current
-        /// session.
+        /// The key is the voice followed by the SHA-1 of the text in hex. Unlike the string hash,
+        /// which changes from run to run, it finds the speech the phone kept in an earlier run.
         /// </summary>
         public static string ComputeHashCode(string voice, string t)
         {
-            return voice+t.GetHashCode().ToString();
+            byte[] sha1 = System.Security.Cryptography.SHA1.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(t));
+            return voice+BitConverter.ToString(sha1).Replace("-", string.Empty);
         }
         
         public void Play(GameObject character)
