@@ -38,11 +38,7 @@ public class GameHost
             MicrophoneFile = options.MicrophoneFile, CameraFile = options.CameraFile
         });
         Phone.Said += line => output.Add("[device] " + line);
-        AudioSource.Played += (source, clip) =>
-        {
-            Console.WriteLine("[audio] " + source.name + " plays " + clip.name);
-            output.Add("[audio] " + source.name + " plays " + clip.name);
-        };
+        AudioSource.Played += (source, clip) => { string line = "[audio] " + source.name + " plays " + clip.name; Console.WriteLine(line); output.Add(line); };
         Scenes.Register();
         Application.LoadLevel(options.Scene);
         Engine.Frame();
