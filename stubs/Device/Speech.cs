@@ -59,8 +59,9 @@ namespace Device
             }
         }
 
-        public void playSoundFile(string path) { phone.Say("plays " + path + " (" + Describe(path) + ")"); }
-        public void stopPlayingSound() { phone.Say("stops playing speech"); }
+        string playing;
+        public void playSoundFile(string path) { playing = path; phone.Say("plays " + path + " (" + Describe(path) + ")"); }
+        public void stopPlayingSound() { phone.Say("stops playing " + (playing ?? "nothing")); }
 
         /// <summary>Runs a program with the text on its standard input; returns its standard output.</summary>
         static string Run(string program, string input, params string[] args)
