@@ -70,19 +70,19 @@ static class Actors
         { "sop-f", new[]
             {
                 new Part("body", true, "body_locator sacroiliac vl5 vl1 vt12 vc7 skullbase", "f_body:plain"),
-                new Part("hair", false, Skull, "bob:brown,black,blonde,red", "ponytail:brown,black,blonde"),
-                new Part("shirt", true, "sacroiliac vl5 vl1 vt12 vc7", "blouse:white,pink,blue", "tanktop:white,gray,red"),
-                new Part("pants", false, "body_locator sacroiliac", "skirt:navy,red,black", "capris:khaki,white,blue"),
-                new Part("shoes", false, "body_locator", "flats:black,red,tan", "heels:black,brown"),
+                new Part("hair", false, Skull, "bob:brown,black,blonde,red", "ponytail:brown,black,blonde", "curls:brown,black"),
+                new Part("shirt", true, "sacroiliac vl5 vl1 vt12 vc7", "blouse:white,pink,blue", "tanktop:white,gray,red", "sweater:green,navy"),
+                new Part("pants", false, "body_locator sacroiliac", "skirt:navy,red,black", "capris:khaki,white,blue", "leggings:black,gray"),
+                new Part("shoes", false, "body_locator", "flats:black,red,tan", "heels:black,brown", "sandals:tan,brown"),
                 new Part("eyes", false, "skullbase l_eyeball_joint r_eyeball_joint", "f_eyes:brown,blue,green,hazel"),
             } },
         { "sop-m", new[]
             {
                 new Part("body", true, "body_locator sacroiliac vl5 vl1 vt12 vc7 skullbase", "m_body:plain"),
-                new Part("hair", false, Skull, "crewcut:brown,black,blonde", "spiky:brown,black,red"),
-                new Part("shirt", true, "sacroiliac vl5 vl1 vt12 vc7", "tshirt:white,gray,brown,blue", "hoodie:gray,green,red"),
-                new Part("pants", false, "body_locator sacroiliac", "jeans:blue,black,gray", "shorts:khaki,navy,brown"),
-                new Part("shoes", false, "body_locator", "sneakers:white,gray,red", "boots:brown,black"),
+                new Part("hair", false, Skull, "crewcut:brown,black,blonde", "spiky:brown,black,red", "mohawk:black,red"),
+                new Part("shirt", true, "sacroiliac vl5 vl1 vt12 vc7", "tshirt:white,gray,brown,blue", "hoodie:gray,green,red", "polo:navy,green"),
+                new Part("pants", false, "body_locator sacroiliac", "jeans:blue,black,gray", "shorts:khaki,navy,brown", "cargo:khaki,green"),
+                new Part("shoes", false, "body_locator", "sneakers:white,gray,red", "boots:brown,black", "loafers:brown,black"),
                 new Part("eyes", false, "skullbase l_eyeball_joint r_eyeball_joint", "m_eyes:brown,blue,green,gray"),
             } },
     };

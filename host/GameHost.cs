@@ -166,6 +166,8 @@ public class GameHost
         sb.AppendFormat("{0}: {1}, position {2}, rotation {3}, scale {4}", g.name, g.activeInHierarchy ? "active" : "inactive", t.position, t.eulerAngles, t.localScale);
         sb.Append("\ncomponents: " + string.Join(", ", g.GetComponents<Component>().Select(c => c.GetType().Name)));
         if (t.childCount > 0) sb.Append("\nchildren: " + string.Join(", ", t.Cast<Transform>().Select(c => c.name)));
+        Renderer r = g.GetComponent<Renderer>();
+        if (r != null) sb.Append("\ntextures: " + string.Join(", ", r.sharedMaterials.Select(m => m.mainTexture == null ? "-" : m.mainTexture.name)));
         Animation a = g.GetComponent<Animation>();
         if (a != null)
             sb.Append("\nplaying: " + string.Join(", ", a.Cast<AnimationState>().Where(s => s.enabled && s.weight > 0).Select(s => s.name + " " + s.time.ToString("0.00", CultureInfo.InvariantCulture))));

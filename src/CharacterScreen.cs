@@ -444,7 +444,7 @@ public class CharacterScreen : GiraffeMainAppScreen
 					firstColorSkin.Add(skinTone[0]);
 				}	
 				mColorDrawer.SetColors(firstColorSkin);
-				CustomizationPartPanel.ToggleButtonWithName(basePanel.Scroll(), "skin");
+				CustomizationPartPanel.ToggleButtonWithName(basePanel.Scroll(), "skintone");
 				mColorDrawer.HighlightIndex(cc.GetSelectedSkinToneIndex());
 				
 				ActivateColorPanel();

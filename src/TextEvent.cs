@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 [AddComponentMenu("Ixterex/Story/TextEvent")]
 public class TextEvent : StoryEvent {
 	public string Text;
-	public string Voice = "usenlishfemale";
+	public string Voice = "usenglishfemale";
 	private TTSCache.TTSRequest mTTS;
 	private FetchState mFetchState;
 	

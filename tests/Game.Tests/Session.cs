@@ -43,18 +43,18 @@ sealed class Session : IDisposable
     public bool Quit { get { return (bool)host.GetType().GetProperty("QuitRequested").GetValue(host); } }
     public string Screen() { return Do("screen"); }
 
-    /// <summary>The rect of the first drawn item whose line contains the text, e.g. "\"TERMS\"" or "[create-up]".</summary>
-    public float[] RectOf(string text)
+    /// <summary>The rect of the first (or nth, from 0) drawn item whose line contains the text, e.g. "\"TERMS\"" or "[create-up]".</summary>
+    public float[] RectOf(string text, int nth = 0)
     {
-        string line = Screen().Split('\n').FirstOrDefault(l => l.Contains(text));
+        string line = Screen().Split('\n').Where(l => l.Contains(text)).ElementAtOrDefault(nth);
         Assert.True(line != null, "nothing on screen shows " + text + ":\n" + Screen());
         Match m = Regex.Match(line, @"\((-?[\d.]+),(-?[\d.]+) ([\d.]+)x([\d.]+)\)");
         return Enumerable.Range(1, 4).Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
     }
-    /// <summary>Taps the middle of what shows the text; returns what the tap printed.</summary>
-    public string TapOn(string text)
+    /// <summary>Taps the middle of what shows the text (the nth such item); returns what the tap printed.</summary>
+    public string TapOn(string text, int nth = 0)
     {
-        float[] r = RectOf(text);
+        float[] r = RectOf(text, nth);
         return Do(string.Format(CultureInfo.InvariantCulture, "tap {0} {1}", r[0] + r[2] / 2, r[1] + r[3] / 2));
     }
 

@@ -5,14 +5,14 @@ using Xunit;
 public class StorySceneTests
 {
     /// <summary>From the home screen: CREATE, then the story screen, onboarding first if it is set.</summary>
-    static void Create(Session s)
+    internal static void Create(Session s)
     {
         s.Do("wait 1");
         s.TapOn("[create-up]");
         s.Do("wait 1");
     }
     /// <summary>A data folder whose user has been onboarded (a first run went through CREATE).</summary>
-    static string Onboarded()
+    internal static string Onboarded()
     {
         using (var first = new Session())
         {
