@@ -384,10 +384,10 @@ public class CharacterScreen : GiraffeMainAppScreen
 	private void ActivatePartPanel(string partName)
 	{
 		ResetToOriginalCameraPos();
-		CustomizationPartPanel.ToggleButtonWithName(basePanel.Scroll(), partName);
 		mPartPanel.UpdateEntitlements(partName , mEntitlements[partName], mCurrentEntitlements[partName]);
 		mPartPanel.Activate();
 		basePanel.Activate();
+		CustomizationPartPanel.ToggleButtonWithName(basePanel.Scroll(), partName);
 		mColorDrawer.Deactivate();
 		mStartPanel.Deactivate();
 		DisplayTitleMessage(GetPartLabel(partName), 0);
@@ -444,10 +444,10 @@ public class CharacterScreen : GiraffeMainAppScreen
 					firstColorSkin.Add(skinTone[0]);
 				}	
 				mColorDrawer.SetColors(firstColorSkin);
-				CustomizationPartPanel.ToggleButtonWithName(basePanel.Scroll(), "skintone");
 				mColorDrawer.HighlightIndex(cc.GetSelectedSkinToneIndex());
 				
 				ActivateColorPanel();
+				CustomizationPartPanel.ToggleButtonWithName(basePanel.Scroll(), "skintone");
 				ResetToOriginalCameraPos();
 			}
 		}
