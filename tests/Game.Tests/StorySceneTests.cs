@@ -22,7 +22,7 @@ public class StorySceneTests
     }
     static string Playing(Session s) { return s.Do("show sop-f"); }
     /// <summary>Picks a mood on the emotion screen and returns to the story screen.</summary>
-    static void Mood(Session s, string label)
+    internal static void Mood(Session s, string label)
     {
         s.TapOn("\"EMOTION\"");
         s.Do("wait 1");
