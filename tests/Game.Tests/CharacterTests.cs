@@ -131,6 +131,39 @@ public class CharacterTests
         }
     }
 
+    /// <summary>GiraffeAppState.OnPackUnlocked: the served basic pack unlocks both part packs, refreshes the open panel,
+    /// and unlocks them again on the next start (the bought pack is kept on the phone).</summary>
+    [Fact]
+    public void BuyingTheBasicPackUnlocksBothCharactersPartsInTheOpenPanelAndAfterARestart()
+    {
+        string data;
+        using (var servers = new Servers.StoryServers())
+        using (var s = new Session(StorySceneTests.Onboarded(), "--online", "--servers", "127.0.0.1:" + servers.Port))
+        {
+            StorySceneTests.Create(s);
+            Press(s, "\"CHARACTER\"");
+            Press(s, "\"SHOES\"");
+            Assert.Contains("[locked]", s.Screen());
+            s.Buy("com.ixterex.pack.basic");
+            Assert.DoesNotContain("[locked]", s.Screen());
+            Press(s, "[sandals.thumb]");
+            Assert.Contains("children: sandals", s.Do("show shoes"));
+            Press(s, "\"BACK\"");
+            Press(s, "\"GENDER\"");
+            Press(s, "\"SHOES\"");
+            Press(s, "[loafers.thumb]");
+            Assert.Contains("children: loafers", s.Do("show shoes"));
+            Press(s, "\"BACK\"");
+            Press(s, "\"BACK\"");
+            data = s.DataFolder;
+        }
+        using (var s = new Session(data))
+        {
+            StorySceneTests.Create(s);
+            Assert.Contains("children: loafers", s.Do("show shoes"));
+        }
+    }
+
     [Fact]
     public void DraggingWhileCustomisingOrbitsTheCameraAndBackReturnsItToTheStoryPose()
     {
