@@ -23,14 +23,17 @@ public class CharacterTests
     public void GenderSwitchesCharacterKeepingToneAndHeadEachWithItsOwnPartsAndAVoiceOfItsGender()
     {
         string data = StorySceneTests.Onboarded();
+        JObject story = JObject.Parse(Saved(data));
+        story["cast"]["Actor1"]["position"] = JObject.Parse("{\"x\":0.5,\"y\":0.0,\"z\":-1.0}");
+        File.WriteAllText(Path.Combine(data, "current.json"), story.ToString());
         using (var s = Open(data))
         {
             Press(s, "\"SKIN TONE\"");
             Swatch(s, 2);
             Press(s, "\"HEAD\"");
             Press(s, "\"GENDER\"");
-            Assert.Contains("sop-f: inactive, position (0.0, 0.0, 0.0)", s.Do("show sop-f"));
-            Assert.Contains("sop-m: active, position (0.0, 0.0, 0.0)", s.Do("show sop-m"));
+            Assert.Contains("sop-f: inactive", s.Do("show sop-f"));
+            Assert.Contains("sop-m: active, position (0.5, 0.0, -1.0)", s.Do("show sop-m"));
             Assert.Contains("textures: sop-m_m_body_skin2,", s.Do("show m_body"));
             Assert.Contains("scale (2.0, 2.0, 2.0)", s.Do("show skullbase"));
             Press(s, "\"HAIR\"");
