@@ -87,12 +87,10 @@ public class CharacterTests
             foreach (string scale in new[] { "2.0", "3.0", "4.0" })
             {
                 Press(s, "\"HEAD\"");
-                s.Do("wait 0.1");
                 Assert.Contains("scale (" + scale + ", " + scale + ", " + scale + ")", s.Do("show skullbase"));
             }
             Assert.Contains("position (0.0, 1.9, 0.0)", s.Do("show HeadCollider"));
             Press(s, "\"HEAD\"");
-            s.Do("wait 0.1");
             Assert.Contains("position (0.0, 1.7, 0.0)", s.Do("show HeadCollider"));
         }
     }
