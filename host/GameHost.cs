@@ -38,6 +38,7 @@ public class GameHost
             MicrophoneFile = options.MicrophoneFile, CameraFile = options.CameraFile
         });
         Phone.Said += line => output.Add("[device] " + line);
+        AudioSource.Played += (source, clip) => { string line = "[audio] " + source.name + " plays " + clip.name; Console.WriteLine(line); output.Add(line); };
         Scenes.Register();
         Application.LoadLevel(options.Scene);
         Engine.Frame();
@@ -144,7 +145,9 @@ public class GameHost
     {
         TouchScreenKeyboard k = TouchScreenKeyboard.Current;
         if (k == null || !k.active) return "no keyboard is open";
-        k.Submit(text);
+        // One key a frame after the text it opened with, as a user types, so the game sees each one before Done.
+        foreach (char c in text) { k.text += c; Engine.Frame(); }
+        k.Submit(k.text);
         Frames(2);
         return "";
     }
@@ -167,6 +170,8 @@ public class GameHost
         sb.AppendFormat("{0}: {1}, position {2}, rotation {3}, scale {4}", g.name, g.activeInHierarchy ? "active" : "inactive", t.position, t.eulerAngles, t.localScale);
         sb.Append("\ncomponents: " + string.Join(", ", g.GetComponents<Component>().Select(c => c.GetType().Name)));
         if (t.childCount > 0) sb.Append("\nchildren: " + string.Join(", ", t.Cast<Transform>().Select(c => c.name)));
+        Renderer r = g.GetComponent<Renderer>();
+        if (r != null) sb.Append("\ntextures: " + string.Join(", ", r.sharedMaterials.Select(m => m.mainTexture == null ? "-" : m.mainTexture.name)));
         Animation a = g.GetComponent<Animation>();
         if (a != null)
             sb.Append("\nplaying: " + string.Join(", ", a.Cast<AnimationState>().Where(s => s.enabled && s.weight > 0).Select(s => string.Format(CultureInfo.InvariantCulture, "{0} {1:0.00} w={2:0.0000}", s.name, s.time, s.weight))));
