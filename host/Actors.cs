@@ -45,6 +45,9 @@ static class Actors
     };
     /// <summary>Options that hold a child whose name ends in "hotspot" (a piece that can be shown or hidden).</summary>
     static readonly Dictionary<string, string> Hotspots = new Dictionary<string, string> { { "bob", "hairclip_hotspot" }, { "hoodie", "hood_hotspot" } };
+    /// <summary>Options that narrow the clips a tag query finds while worn (CharacterPartCustomizer.AnimationFilters):
+    /// in heels a walk is a heels walk.</summary>
+    static readonly Dictionary<string, string> Filters = new Dictionary<string, string> { { "heels", "walk-heels" } };
 
     /// <summary>A body part: its options as "option:colour,colour" (the first option is the default), whether its
     /// meshes show skin (material slot 0 then takes the skin tone and slot 1 the cloth) and the bones they bind to.</summary>
@@ -160,6 +163,7 @@ static class Actors
         AddClip(animation, "idle-neutral-02", 5);
         Walk(animation, "walk-normal-01", 3);
         Walk(animation, "walk-joy-01", 3.2f);
+        Walk(animation, "walk-heels-01", 2.8f);
         foreach (string clip in BodyClips)
             AddClip(animation, clip.Split(':')[0], float.Parse(clip.Split(':')[1], System.Globalization.CultureInfo.InvariantCulture));
         // Face clips are poses: FaceBlender freezes them (speed 0) and picks the frame by activation, so they
@@ -230,7 +234,8 @@ static class Actors
         }
         materials.Add(new Material(Shader.Find("Diffuse")) { name = model + "_" + name, mainTexture = customizer.ClothTextures[0] });
         mesh.sharedMaterials = materials.ToArray();
-        string hotspot;
+        string hotspot, filter;
+        if (Filters.TryGetValue(name, out filter)) customizer.AnimationFilters.Add(filter);
         if (Hotspots.TryGetValue(name, out hotspot))
         {
             GameObject h = Child(g, hotspot, 0, 0, 0);

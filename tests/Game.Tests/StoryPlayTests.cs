@@ -31,9 +31,9 @@ public class StoryPlayTests
         float x = Pose(s, "Main Camera", "rotation")[0];
         return x > 180 ? x - 360 : x;
     }
-    static Session Tester()
+    static Session Tester(string data = null)
     {
-        var s = new Session(StorySceneTests.Onboarded(), "--scene", "CharacterTester");
+        var s = new Session(data ?? StorySceneTests.Onboarded(), "--scene", "CharacterTester");
         s.Do("wait 1");
         return s;
     }
@@ -149,7 +149,7 @@ public class StoryPlayTests
             s.Do("wait 2");
             Assert.DoesNotContain("walk-", s.Do("show sop-f"));
             Assert.Contains("idle-neutral", s.Do("show sop-f"));
-            Assert.InRange(Pose(s, "sop-f", "position")[2], -2.8f, -2.4f); // 2.5 or 2.7 m forward, facing the camera
+            Assert.InRange(Pose(s, "sop-f", "position")[2], -2.8f, -2.2f); // 2.3 to 2.7 m forward, facing the camera
             s.TapOn("\"Gesture\"");
             s.Do("wait 1");
             Assert.Contains("\"Click on a Gesture\"", s.Screen());
@@ -213,19 +213,19 @@ public class StoryPlayTests
         }
     }
 
-    /// <summary>An onboarded data folder whose saved story says the line.</summary>
-    static string StoryWithLine(string line)
+    /// <summary>An onboarded data folder whose saved story is changed so.</summary>
+    static string Saved(Action<JObject> change)
     {
         string data = StorySceneTests.Onboarded(), path = Path.Combine(data, "current.json");
         JObject story = JObject.Parse(File.ReadAllText(path));
-        story["direction"][0][0]["text"] = line;
+        change(story);
         File.WriteAllText(path, story.ToString());
         return data;
     }
     /// <summary>Online with the servers stand-in, on the story screen, ft.tts bought by the test.</summary>
     static Session Speaking(Servers.StoryServers servers, string line)
     {
-        var s = new Session(StoryWithLine(line), "--online", "--servers", "127.0.0.1:" + servers.Port);
+        var s = new Session(Saved(story => story["direction"][0][0]["text"] = line), "--online", "--servers", "127.0.0.1:" + servers.Port);
         StorySceneTests.Create(s);
         s.Buy("com.ixterex.pack.tts");
         return s;
@@ -282,6 +282,22 @@ public class StoryPlayTests
             s.Do("wait 2");
             Assert.DoesNotContain("plays ", preview);
             Assert.True(Shows(s, "PREVIEW") && !Shows(s, "STOP"), s.Screen());
+        }
+    }
+
+    [Fact]
+    public void PartsNarrowTheClipsATagQueryFindsWhileWorn()
+    {
+        using (var s = Tester(Saved(story => story["cast"]["Actor1"]["customization"]["shoes"] = "heels:False:black")))
+        {
+            Assert.Contains("heels", s.Do("show shoes"));
+            for (int i = 0; i < 3; i++)
+            {
+                s.TapOn("\"WALK\"");
+                s.Do("wait 0.5");
+                Assert.Contains("walk-heels-01 ", s.Do("show sop-f"));
+                s.Do("wait 2");
+            }
         }
     }
 }
