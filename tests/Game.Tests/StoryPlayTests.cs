@@ -260,7 +260,7 @@ public class StoryPlayTests
         {
             s.TapOn("\"PREVIEW\"");
             s.Do("wait 0.5");
-            Assert.Contains("stops playing speech", s.TapOn("\"STOP\""));
+            Assert.Matches(@"stops playing .*\.wav", s.TapOn("\"STOP\""));
             Assert.True(Shows(s, "PREVIEW") && !Shows(s, "STOP"), s.Screen());
             s.Do("wait 0.5");
             string still = s.Do("show sop-f");
