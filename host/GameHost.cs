@@ -43,13 +43,15 @@ public class GameHost
         Engine.Frame();
     }
 
-    /// <summary>Runs one typed command and returns what it printed.</summary>
+    /// <summary>Runs one typed command and returns what was printed since the last one returned (the first
+    /// command also gets what the start printed) and its answer.</summary>
     public string Execute(string line)
     {
-        output.Clear();
         string result = LastResult = Run(line.Trim());
         if (!string.IsNullOrEmpty(result)) output.Add(result);
-        return string.Join("\n", output);
+        string printed = string.Join("\n", output);
+        output.Clear();
+        return printed;
     }
 
     string Run(string line)

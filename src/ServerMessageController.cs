@@ -151,13 +151,15 @@ public class ServerMessageController : MonoBehaviour {
 
     /// <summary>
     /// The first pass only shows the head message. A second pass comes from the native "seen"
-    /// callback, which dequeues it, marks it read unless it is sticky, and then shows the next one.
+    /// callback, which dequeues it, marks it read and stores the seen ids unless it is sticky, and then
+    /// shows the next one.
     /// </summary>
     private void ProcessMessageQueue (bool secondPass) {
         if (secondPass) {
             ServerMessage msg = messageQueue.Dequeue();
             if (!msg.is_sticky) {
                 MarkMessageRead(msg.id);
+                CommitMessages();
             }
         }
 

@@ -4,6 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text.Json;
 using UnityEngine;
 
 namespace Device
@@ -15,6 +17,9 @@ namespace Device
         public string BuildNumber = "1.0 (host)";
         public string BuildName = "googleplay";
         public string ServerEnvironment = "production";
+        /// <summary>Where the phone's store looks up the app's products (ids appended): the catalog service's
+        /// listing, which holds each pack's price and description.</summary>
+        public string StoreListingUrl = "https://catalog-service.example/api/1/metadata/?include_disabled=true&ids=";
         /// <summary>The WAV file the microphone hears, and the image the camera sees; none means the phone has none.</summary>
         public string MicrophoneFile, CameraFile;
         /// <summary>Folder where the phone keeps its own state (the onboarding flag).</summary>
@@ -48,6 +53,11 @@ namespace Device
             if (Said != null) Said(line);
         }
         internal void Send(string method, string arg) { UnityPlayer.UnitySendMessage(GateObject, method, arg); }
+        /// <summary>Runs the action on the game's loop once the request has its answer.</summary>
+        internal void WhenDone(WWW request, System.Action action)
+        {
+            Engine.RunNextFrame(() => { if (request.isDone) action(); else WhenDone(request, action); });
+        }
 
         /// <summary>The user answers the open dialog; false when none is open.</summary>
         public bool Answer(bool yes)
@@ -75,6 +85,12 @@ namespace Device
         public string getServerEnvironment() { return phone.Settings.ServerEnvironment; }
         public void logAnalyticsCheckpoint(string checkpoint) { phone.Say("analytics " + checkpoint); }
         public void alertMessage(string message) { phone.Say("alert: " + message); }
+        /// <summary>A message from the app service; dismissing it (yes or no) tells the game it was seen.</summary>
+        public void alertServerMessage(string message)
+        {
+            phone.Say("server message: " + message + " (yes/no dismisses it)");
+            phone.PendingDialog = yes => UnityPlayer.UnitySendMessage("ServerMessageController", "AndroidServerMessageSeen", "");
+        }
         public bool userHasBeenOnBoarded() { return File.Exists(OnboardedFile); }
         public void setUserHasBeenOnBoarded(int value)
         {
@@ -101,16 +117,42 @@ namespace Device
         public void showRateAppPage() { phone.Say("opens page: rate the app"); }
     }
 
-    /// <summary>Billing: nothing is ever bought here. Products are listed as valid, prompts are only shown,
-    /// and restoring finds no purchase.</summary>
+    /// <summary>Billing: nothing is ever bought here. Products are looked up in the store's listing, prompts are
+    /// only shown, and restoring finds no purchase.</summary>
     public class StoreDelegate
     {
         readonly Phone phone;
         public StoreDelegate(Phone phone) { this.phone = phone; }
+        /// <summary>Each requested product on sale (a listed pack with a price) is answered with its price and
+        /// description, not owned; the rest are named invalid when the request completes.</summary>
         public void requestProducts(string productIds)
         {
             phone.Say("store: products requested " + productIds);
-            phone.Send("AndroidProductsRequestCompleted", "");
+            WWW listing = new WWW(phone.Settings.StoreListingUrl + productIds);
+            phone.WhenDone(listing, () =>
+            {
+                if (listing.error != null)
+                {
+                    phone.Send("AndroidProductsRequestFailed", "The store could not be reached: " + listing.error);
+                    return;
+                }
+                var invalid = new List<string>();
+                JsonElement[] listed = JsonDocument.Parse(listing.text).RootElement.GetProperty("objects").EnumerateArray().ToArray();
+                foreach (string id in productIds.Split(','))
+                {
+                    JsonElement pack = listed.FirstOrDefault(p => p.GetProperty("id").GetString() == id);
+                    JsonElement price;
+                    if (pack.ValueKind == JsonValueKind.Object && pack.TryGetProperty("price", out price) && price.GetString() != "0.00")
+                    {
+                        JsonElement about;
+                        string description = pack.TryGetProperty("description", out about) ? about.GetString() : "";
+                        phone.Send("InvokeMethod", "Store:ProductInfoSuccess " + id + "|" + price.GetString() + "|" + description + "|false");
+                    }
+                    else invalid.Add(id);
+                }
+                phone.Say("store: products listed; not on sale: " + (invalid.Count > 0 ? string.Join(",", invalid) : "none"));
+                phone.Send("AndroidProductsRequestCompleted", string.Join(",", invalid));
+            });
         }
         public void recoverPurchases() { phone.Say("store: restoring purchases: none found"); }
         public void purchaseProduct(string productId) { phone.Say("store: purchase of " + productId + " asked (nothing is bought here)"); }

@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Servers;
+using Xunit;
+
+public class StoreTests
+{
+    const string City = "com.ixterex.pack.city_backgrounds";
+
+    static Session Online(StoryServers servers, string data = null)
+    {
+        return new Session(data, "--online", "--servers", "127.0.0.1:" + servers.Port);
+    }
+    /// <summary>A data folder whose phone has seen the onboarding already.</summary>
+    static string Onboarded()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "story-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(data, "device"));
+        File.WriteAllText(Path.Combine(data, "device", "onboarded"), "1");
+        return data;
+    }
+    /// <summary>A copy of the servers' shipped data, to edit.</summary>
+    static string ServersData()
+    {
+        string copy = Path.Combine(Path.GetTempPath(), "story-tests", Guid.NewGuid().ToString("N"));
+        foreach (string f in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "servers-data"), "*", SearchOption.AllDirectories))
+        {
+            string to = Path.Combine(copy, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "servers-data"), f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(f, to);
+        }
+        return copy;
+    }
+    /// <summary>From the home screen: CREATE and the story screen; returns all it printed.</summary>
+    static string Create(Session s)
+    {
+        return s.Do("wait 1") + s.TapOn("[create-up]") + s.Do("wait 1");
+    }
+    static string Open(Session s, string label)
+    {
+        return s.TapOn(label) + s.Do("wait 1");
+    }
+    /// <summary>The labels of the background packs listed, in order.</summary>
+    static List<string> Packs(Session s)
+    {
+        return s.Screen().Split('\n').Where(l => l.StartsWith("Button (896,") || l.StartsWith("Style (896,"))
+            .Select(l => l.Contains('"') ? l.Split('"')[1] : "").SkipWhile(l => l != "DOODLE").Skip(1).ToList();
+    }
+    /// <summary>Whether what shows the label wears the lock badge.</summary>
+    static bool Locked(Session s, string label)
+    {
+        float[] r = s.RectOf(label);
+        string rect = string.Format(CultureInfo.InvariantCulture, "({0},{1} {2}x{3})", r[0], r[1], r[2], r[3]);
+        return s.Screen().Split('\n').Any(l => l.Contains(rect) && l.EndsWith("[locked]"));
+    }
+
+    [Fact]
+    public void OnlineTheStoreKnowsTheRemotePacksAndListsTheBackgroundPackLockedAfterTheFreeOne()
+    {
+        using (var servers = new StoryServers())
+        using (var s = Online(servers, Onboarded()))
+        {
+            string said = Create(s);
+            Assert.Contains("store: products requested com.ixterex.pack.free_backgrounds,com.ixterex.pack.basic," + City + ",com.ixterex.pack.extended_gami,com.ixterex.pack.tts", said);
+            Assert.Contains("store: products listed; not on sale: com.ixterex.pack.free_backgrounds", said);
+            Open(s, "\"BACKGROUND\"");
+            Assert.Equal(new[] { "FREE BACKGROUNDS", "CITY BACKGROUNDS" }, Packs(s));
+            Assert.Contains("\"CITY BACKGROUNDS\" [" + City + "]", s.Screen());
+            Assert.True(Locked(s, "\"CITY BACKGROUNDS\""));
+            Assert.False(Locked(s, "\"FREE BACKGROUNDS\""));
+        }
+    }
+
+    [Fact]
+    public void APurchaseUnlocksThePackAndItsFeaturesAndTheNextStartOfflineFindsThemOwned()
+    {
+        string data = Onboarded(), packs = Path.Combine(data, "packs");
+        using (var servers = new StoryServers())
+        using (var s = Online(servers, data))
+        {
+            Create(s);
+            Open(s, "\"BACKGROUND\"");
+            Assert.Contains("store: prompts the purchase of " + City, Open(s, "\"CITY BACKGROUNDS\""));
+            s.Buy(City);
+            s.Buy("com.ixterex.pack.tts");
+            Assert.False(Locked(s, "\"CITY BACKGROUNDS\""));
+            Assert.True(File.Exists(Path.Combine(packs, City + ".json")));
+            Assert.True(File.Exists(Path.Combine(packs, City + "_Android.assetbundle")));
+            Assert.True(File.Exists(Path.Combine(packs, "com.ixterex.pack.tts.json")));
+        }
+        using (var s = new Session(data))
+        {
+            Create(s);
+            Open(s, "\"BACKGROUND\"");
+            Assert.Equal(new[] { "FREE BACKGROUNDS", "CITY BACKGROUNDS" }, Packs(s));
+            Assert.False(Locked(s, "\"CITY BACKGROUNDS\""));
+            Open(s, "\"BACKGROUND\"");
+            Open(s, "\"MESSAGE\"");
+            Open(s, "\"TEXT\"");
+            Assert.False(Locked(s, "\"TYPE\""));
+        }
+    }
+
+    [Fact]
+    public void RestoreOnlineAsksTheDeviceWhichFindsNothingAndNoPackChanges()
+    {
+        string data = Onboarded();
+        using (var servers = new StoryServers())
+        using (var s = Online(servers, data))
+        {
+            Create(s);
+            Open(s, "[info-up]");
+            Assert.Contains("store: restoring purchases: none found", s.TapOn("\"RESTORE\""));
+            Create(s);
+            Open(s, "\"BACKGROUND\"");
+            Assert.True(Locked(s, "\"CITY BACKGROUNDS\""));
+            Assert.Empty(Directory.GetFiles(Path.Combine(data, "packs"), "*.json"));
+        }
+    }
+
+    [Fact]
+    public void ServerMessagesShowOneAfterAnotherAndOnlyStickyOnesComeBack()
+    {
+        string data = Onboarded();
+        using (var servers = new StoryServers())
+        {
+            var asked = new List<string>();
+            servers.Served += asked.Add;
+            using (var s = Online(servers, data))
+            {
+                string said = Create(s);
+                Assert.Contains("server message: Welcome! New city backgrounds are in the store.", said);
+                Assert.DoesNotContain("Tell us what you think", said);
+                Assert.Contains("server message: Tell us what you think", s.Do("yes"));
+                Assert.DoesNotContain("server message", s.Do("no"));
+            }
+            using (var s = Online(servers, data))
+            {
+                string said = Create(s);
+                Assert.DoesNotContain("Welcome!", said);
+                Assert.Contains("server message: Tell us what you think", said);
+            }
+            Assert.Contains(asked, l => l.StartsWith("GET /api/phonehome/?build=GGP&seen=,1 "));
+        }
+    }
+
+    [Fact]
+    public void CapabilitiesTurnedOffRefuseTextWithTheServersMessageAndAServerDownLeavesThemOn()
+    {
+        string serversData = ServersData();
+        File.WriteAllText(Path.Combine(serversData, "capabilities.json"),
+            "{\"TTS\": {\"status\": \"disabled\", \"message\": \"Speech is off today.\"}, \"LNK\": {\"status\": \"off\", \"message\": \"Links are off today.\"}}");
+        using (var servers = new StoryServers(serversData))
+        using (var s = Online(servers, Onboarded()))
+        {
+            Create(s);
+            Open(s, "\"MESSAGE\"");
+            Assert.Contains("alert: Speech is off today.", Open(s, "\"TEXT\""));
+            Assert.DoesNotContain("\"TYPE A MESSAGE\"", s.Screen());
+        }
+        using (var s = new Session(Onboarded(), "--online"))
+        {
+            Create(s);
+            Open(s, "\"MESSAGE\"");
+            Assert.DoesNotContain("alert:", Open(s, "\"TEXT\""));
+            Assert.Contains("\"TYPE A MESSAGE\"", s.Screen());
+        }
+    }
+
+    [Fact]
+    public void OfflineOnlyTheEmbeddedPacksAreKnownAndNothingIsAsked()
+    {
+        using (var servers = new StoryServers())
+        using (var s = new Session(Onboarded(), "--servers", "127.0.0.1:" + servers.Port))
+        {
+            var asked = new List<string>();
+            servers.Served += asked.Add;
+            string said = Create(s);
+            Assert.Contains("\"RESET\"", s.Screen());
+            Assert.DoesNotContain("products requested", said);
+            Assert.DoesNotContain("server message", said);
+            Open(s, "\"BACKGROUND\"");
+            Assert.Equal(new[] { "FREE BACKGROUNDS" }, Packs(s));
+            Assert.DoesNotContain(asked, l => l.Contains("tags=") || l.Contains("/api/caps/") || l.Contains("/api/phonehome/"));
+        }
+    }
+}
