@@ -86,10 +86,12 @@ public class StoreTests
             Assert.Contains("store: prompts the purchase of " + City, Open(s, "\"CITY BACKGROUNDS\""));
             s.Buy(City);
             s.Buy("com.ixterex.pack.tts");
+            s.Buy("com.ixterex.pack.basic");
             Assert.False(Locked(s, "\"CITY BACKGROUNDS\""));
             Assert.True(File.Exists(Path.Combine(packs, City + ".json")));
             Assert.True(File.Exists(Path.Combine(packs, City + "_Android.assetbundle")));
             Assert.True(File.Exists(Path.Combine(packs, "com.ixterex.pack.tts.json")));
+            Assert.True(File.Exists(Path.Combine(packs, "com.ixterex.pack.basic.json")));
         }
         using (var s = new Session(data))
         {
@@ -148,18 +150,32 @@ public class StoreTests
     }
 
     [Fact]
-    public void CapabilitiesTurnedOffRefuseTextWithTheServersMessageAndAServerDownLeavesThemOn()
+    public void CapabilitiesTurnedOffRefuseTextAndLinkSharingWithTheServersMessageAndAServerDownLeavesThemOn()
     {
-        string serversData = ServersData();
-        File.WriteAllText(Path.Combine(serversData, "capabilities.json"),
-            "{\"TTS\": {\"status\": \"disabled\", \"message\": \"Speech is off today.\"}, \"LNK\": {\"status\": \"off\", \"message\": \"Links are off today.\"}}");
+        string serversData = ServersData(), caps = Path.Combine(serversData, "capabilities.json");
         using (var servers = new StoryServers(serversData))
-        using (var s = Online(servers, Onboarded()))
         {
-            Create(s);
-            Open(s, "\"MESSAGE\"");
-            Assert.Contains("alert: Speech is off today.", Open(s, "\"TEXT\""));
-            Assert.DoesNotContain("\"TYPE A MESSAGE\"", s.Screen());
+            File.WriteAllText(caps, "{\"TTS\": {\"status\": \"disabled\", \"message\": \"Speech is off today.\"}}");
+            using (var s = Online(servers, Onboarded()))
+            {
+                Create(s);
+                Open(s, "\"MESSAGE\"");
+                Assert.Contains("alert: Speech is off today.", Open(s, "\"TEXT\""));
+                Assert.DoesNotContain("\"TYPE A MESSAGE\"", s.Screen());
+            }
+            File.WriteAllText(caps, "{\"LNK\": {\"status\": \"off\", \"message\": \"Links are off today.\"}}");
+            using (var s = Online(servers, Onboarded()))
+            {
+                Create(s);
+                s.Buy("com.ixterex.pack.tts");
+                Open(s, "\"MESSAGE\"");
+                Open(s, "\"TEXT\"");
+                Open(s, "\"TYPE\"");
+                s.Do("type Hello there");
+                s.Do("wait 2");
+                Open(s, "\"SHARE\"");
+                Assert.Contains("alert: Links are off today.", s.TapOn("\"SHARE LINK\""));
+            }
         }
         using (var s = new Session(Onboarded(), "--online"))
         {
@@ -185,6 +201,28 @@ public class StoreTests
             Open(s, "\"BACKGROUND\"");
             Assert.Equal(new[] { "FREE BACKGROUNDS" }, Packs(s));
             Assert.DoesNotContain(asked, l => l.Contains("tags=") || l.Contains("/api/caps/") || l.Contains("/api/phonehome/"));
+        }
+    }
+
+    [Fact]
+    public void BackgroundPacksListFreeThenOwnedByNameThenLockedNewestFirstAndPacksNotOnSaleAreDropped()
+    {
+        string serversData = ServersData(), city = File.ReadAllText(Path.Combine(serversData, "catalog", City + ".json"));
+        Action<string, string> serve = (name, json) =>
+        {
+            File.WriteAllText(Path.Combine(serversData, "catalog", name + ".json"), json.Replace("city", name).Replace("City", name));
+            File.Copy(Path.Combine(serversData, "thumbnails", City + ".png"), Path.Combine(serversData, "thumbnails", City.Replace("city", name) + ".png"));
+        };
+        serve("beach", city.Replace("2014-03-01", "2014-05-01"));
+        serve("old", city.Replace("\"price\": \"0.99\",", ""));
+        using (var servers = new StoryServers(serversData))
+        using (var s = Online(servers, Onboarded()))
+        {
+            Assert.Contains("not on sale: com.ixterex.pack.free_backgrounds,com.ixterex.pack.old_backgrounds", Create(s));
+            Open(s, "\"BACKGROUND\"");
+            Assert.Equal(new[] { "FREE BACKGROUNDS", "BEACH BACKGROUNDS", "CITY BACKGROUNDS" }, Packs(s));
+            s.Buy(City);
+            Assert.Equal(new[] { "FREE BACKGROUNDS", "CITY BACKGROUNDS", "BEACH BACKGROUNDS" }, Packs(s));
         }
     }
 }
