@@ -189,19 +189,21 @@ public class StoreTests
     [Fact]
     public void OfflineOnlyTheEmbeddedPacksAreKnownAndNothingIsAsked()
     {
+        var asked = new List<string>();
         using (var servers = new StoryServers())
-        using (var s = new Session(Onboarded(), "--servers", "127.0.0.1:" + servers.Port))
         {
-            var asked = new List<string>();
             servers.Served += asked.Add;
-            string said = Create(s);
-            Assert.Contains("\"RESET\"", s.Screen());
-            Assert.DoesNotContain("products requested", said);
-            Assert.DoesNotContain("server message", said);
-            Open(s, "\"BACKGROUND\"");
-            Assert.Equal(new[] { "FREE BACKGROUNDS" }, Packs(s));
-            Assert.DoesNotContain(asked, l => l.Contains("tags=") || l.Contains("/api/caps/") || l.Contains("/api/phonehome/"));
+            using (var s = new Session(Onboarded(), "--servers", "127.0.0.1:" + servers.Port))
+            {
+                string said = Create(s);
+                Assert.Contains("\"RESET\"", s.Screen());
+                Assert.DoesNotContain("products requested", said);
+                Assert.DoesNotContain("server message", said);
+                Open(s, "\"BACKGROUND\"");
+                Assert.Equal(new[] { "FREE BACKGROUNDS" }, Packs(s));
+            }
         }
+        Assert.DoesNotContain(asked, l => l.Contains("tags=") || l.Contains("/api/caps/") || l.Contains("/api/phonehome/"));
     }
 
     [Fact]
