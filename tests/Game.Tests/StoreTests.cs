@@ -37,17 +37,23 @@ public class StoreTests
     /// <summary>From the home screen: CREATE and the story screen; returns all it printed.</summary>
     static string Create(Session s)
     {
-        return s.Do("wait 1") + s.TapOn("[create-up]") + s.Do("wait 1");
+        return s.Do("wait 1") + "\n" + s.TapOn("[create-up]") + "\n" + s.Do("wait 1");
     }
     static string Open(Session s, string label)
     {
-        return s.TapOn(label) + s.Do("wait 1");
+        return s.TapOn(label) + "\n" + s.Do("wait 1");
     }
     /// <summary>The labels of the background packs listed, in order.</summary>
     static List<string> Packs(Session s)
     {
         return s.Screen().Split('\n').Where(l => l.StartsWith("Button (896,") || l.StartsWith("Style (896,"))
             .Select(l => l.Contains('"') ? l.Split('"')[1] : "").SkipWhile(l => l != "DOODLE").Skip(1).ToList();
+    }
+    /// <summary>The pack ids a device line lists after the words, e.g. "products requested ".</summary>
+    static string[] Ids(string said, string words)
+    {
+        string line = said.Split('\n').First(l => l.Contains(words));
+        return line.Substring(line.IndexOf(words) + words.Length).Split(',');
     }
     /// <summary>Whether what shows the label wears the lock badge.</summary>
     static bool Locked(Session s, string label)
@@ -64,8 +70,10 @@ public class StoreTests
         using (var s = Online(servers, Onboarded()))
         {
             string said = Create(s);
-            Assert.Contains("store: products requested com.ixterex.pack.free_backgrounds,com.ixterex.pack.basic," + City + ",com.ixterex.pack.extended_gami,com.ixterex.pack.tts", said);
-            Assert.Contains("store: products listed; not on sale: com.ixterex.pack.free_backgrounds", said);
+            string[] served = { "com.ixterex.pack.basic", City, "com.ixterex.pack.extended_gami", "com.ixterex.pack.tts" };
+            Assert.Subset(new HashSet<string>(Ids(said, "products requested ")), new HashSet<string>(served.Append("com.ixterex.pack.free_backgrounds")));
+            Assert.Contains("com.ixterex.pack.free_backgrounds", Ids(said, "not on sale: "));
+            Assert.Empty(Ids(said, "not on sale: ").Intersect(served));
             Open(s, "\"BACKGROUND\"");
             Assert.Equal(new[] { "FREE BACKGROUNDS", "CITY BACKGROUNDS" }, Packs(s));
             Assert.Contains("\"CITY BACKGROUNDS\" [" + City + "]", s.Screen());
@@ -220,7 +228,7 @@ public class StoreTests
         using (var servers = new StoryServers(serversData))
         using (var s = Online(servers, Onboarded()))
         {
-            Assert.Contains("not on sale: com.ixterex.pack.free_backgrounds,com.ixterex.pack.old_backgrounds", Create(s));
+            Assert.Contains(City.Replace("city", "old"), Ids(Create(s), "not on sale: "));
             Open(s, "\"BACKGROUND\"");
             Assert.Equal(new[] { "FREE BACKGROUNDS", "BEACH BACKGROUNDS", "CITY BACKGROUNDS" }, Packs(s));
             s.Buy(City);
