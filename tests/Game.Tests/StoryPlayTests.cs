@@ -31,6 +31,13 @@ public class StoryPlayTests
         float x = Pose(s, "Main Camera", "rotation")[0];
         return x > 180 ? x - 360 : x;
     }
+    /// <summary>A session on the story screen of an onboarded user.</summary>
+    static Session OnStory()
+    {
+        var s = new Session(StorySceneTests.Onboarded());
+        StorySceneTests.Create(s);
+        return s;
+    }
     static Session Tester(string data = null)
     {
         var s = new Session(data ?? StorySceneTests.Onboarded(), "--scene", "CharacterTester");
@@ -41,9 +48,8 @@ public class StoryPlayTests
     [Fact]
     public void EachMoodFadesInItsExpressionAndCrossFadesToItsIdle()
     {
-        using (var s = new Session(StorySceneTests.Onboarded()))
+        using (var s = OnStory())
         {
-            StorySceneTests.Create(s);
             s.TapOn("\"EMOTION\"");
             s.Do("wait 1");
             s.TapOn("\"HAPPY\"");
@@ -66,9 +72,8 @@ public class StoryPlayTests
     [Fact]
     public void PreviewWithoutARecordedVoiceOrSpeechRefusesWithTheDefaultText()
     {
-        using (var s = new Session(StorySceneTests.Onboarded()))
+        using (var s = OnStory())
         {
-            StorySceneTests.Create(s);
             Assert.Contains("alert: Hello there! Tap on the speech bubble", s.TapOn("\"PREVIEW\""));
             s.Do("wait 1");
             Assert.Contains("\"PREVIEW\"", s.Screen());
@@ -79,9 +84,8 @@ public class StoryPlayTests
     [Fact]
     public void TheBubblePointsAtTheFaceAndMovesOutOfItsWay()
     {
-        using (var s = new Session(StorySceneTests.Onboarded()))
+        using (var s = OnStory())
         {
-            StorySceneTests.Create(s);
             float x = s.RectOf("\"MESSAGE\"")[0];
             Assert.Contains("[tail-vertical]", s.Screen());
             s.Do("pinch 512 500 100 350"); // the character grows and its face rises into the bubble
@@ -98,9 +102,8 @@ public class StoryPlayTests
     [Fact]
     public void DraggingAndPinchingOnTheStageMoveAndScaleTheCharacterAndItsShadow()
     {
-        using (var s = new Session(StorySceneTests.Onboarded()))
+        using (var s = OnStory())
         {
-            StorySceneTests.Create(s);
             s.Do("drag 512 500 300 550");
             float[] at = Pose(s, "sop-f", "position");
             Assert.True(at[0] < -1 && at[2] < 0, "the character was not dragged left and nearer: " + string.Join(",", at));
@@ -185,9 +188,8 @@ public class StoryPlayTests
     [Fact]
     public void PinchScalingStopsAtATenthAndAtTen()
     {
-        using (var s = new Session(StorySceneTests.Onboarded()))
+        using (var s = OnStory())
         {
-            StorySceneTests.Create(s);
             s.Do("pinch 512 400 600 50");
             Assert.Equal(0.1f, Pose(s, "sop-f", "scale")[0]);
             s.Do("pinch 512 400 50 6000");
