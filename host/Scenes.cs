@@ -92,6 +92,7 @@ static class Scenes
         set.SetActive(true);
 
         new GameObject("CharacterShadowPlane");
+        VideoRecorderCamera();
 
         GameObject backdrop = Root("Backdrop");
         Camera cam = MainCamera(backdrop);
@@ -109,5 +110,19 @@ static class Scenes
         state.selectionGizmo = Child(backdrop, "SelectionGizmo");
         state.TwoDimensionInteractionOnly = true;
         backdrop.SetActive(true);
+    }
+
+    /// <summary>The camera that records the story for export: it follows the main camera while recording and
+    /// draws nothing otherwise; the post-roll still closes each video.</summary>
+    static void VideoRecorderCamera()
+    {
+        Camera cam = new GameObject("VideoRecorder").AddComponent<Camera>();
+        cam.clearFlags = CameraClearFlags.Nothing;
+        cam.cullingMask = 0;
+        VideoRecorder recorder = cam.gameObject.AddComponent<VideoRecorder>();
+        recorder.exportShader = Shader.Find("Hidden/VideoExport");
+        recorder.yuvShader = Shader.Find("Hidden/RGBToYUV");
+        recorder.PostRollImagePath = "Splashes/PostRoll";
+        recorder.PostRollTime = 2;
     }
 }

@@ -35,7 +35,7 @@ public class VideoExportQueue {
 			CreateQueueIfNecessary();
 			var exportJob = new QueuedJob(StartVideoCopyToCamRoll);
 			mExportingJobQueue.AddJob(exportJob);
-			OnVideoCopyDone = exportJob.JobCompleted;
+			OnVideoCopyDone += exportJob.JobCompleted;
 			mExportingJobQueue.Start();
 		}
 	}

@@ -39,6 +39,7 @@ namespace Device
             AndroidJavaObject.Register("com.ixterex.StaticContentDelegate", new StaticContentDelegate(this));
             AndroidJavaObject.Register("com.ixterex.StoreDelegate", new StoreDelegate(this));
             AndroidJavaObject.Register("com.ixterex.VideoDelegate", new VideoDelegate(this));
+            AndroidJavaObject.Register("com.ixterex.ShareDelegate", new ShareDelegate(this));
             AndroidJavaObject.Register("com.ixterex.TTSDelegate", new TTSDelegate(this));
         }
 
@@ -116,13 +117,6 @@ namespace Device
         public void purchaseProduct(string productId) { phone.Say("store: purchase of " + productId + " asked (nothing is bought here)"); }
         public void promptForPurchase(string productId) { phone.Say("store: prompts the purchase of " + productId); }
         public bool isProductUnlocked(string productId) { return false; }
-    }
-
-    public class VideoDelegate
-    {
-        readonly Phone phone;
-        public VideoDelegate(Phone phone) { this.phone = phone; }
-        public void playFullScreenVideo(string filename) { phone.Say("plays video full screen: " + filename); }
     }
 
     /// <summary>Speech: each spoken line is kept as &lt;key&gt;.wav with its visemes in &lt;key&gt;.json under the phone's tts folder.</summary>
