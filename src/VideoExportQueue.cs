@@ -299,12 +299,14 @@ public class VideoExportQueue {
 			mExportingJobQueue = null;
 		}
 
-		// The updater exists only while recording, so it is cancelled only in that branch.
 		if (VideoRecorder.Instance.IsRecording()) {
 			UnityGate.DebugLog("CANCELING RECORDING!!!");
 			VideoRecorder.Instance.CancelRecording();
-			mVideoFileStoryJSON = string.Empty;
-			// Stop the updater
+		}
+		// The updater outlives the recording until its next poll, which would cache a video whose
+		// encoding failed, so it is stopped and the cache dropped whether or not recording still runs.
+		mVideoFileStoryJSON = string.Empty;
+		if (VideoExportUpdater != null) {
 			VideoExportUpdater.Cancel();
 			VideoExportUpdater = null;
 		}

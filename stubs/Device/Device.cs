@@ -75,6 +75,7 @@ namespace Device
         public string getBuildName() { return phone.Settings.BuildName; }
         public string getServerEnvironment() { return phone.Settings.ServerEnvironment; }
         public void logAnalyticsCheckpoint(string checkpoint) { phone.Say("analytics " + checkpoint); }
+        public void logAnalyticsCheckpointWithParams(string checkpoint, string parameters) { phone.Say("analytics " + checkpoint + " " + parameters); }
         public void alertMessage(string message) { phone.Say("alert: " + message); }
         public bool userHasBeenOnBoarded() { return File.Exists(OnboardedFile); }
         public void setUserHasBeenOnBoarded(int value)

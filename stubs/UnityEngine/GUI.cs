@@ -242,8 +242,10 @@ namespace UnityEngine
             return e != null && e.type == EventType.MouseUp && enabled && r.Contains(e.mousePosition);
         }
 
+        /// <summary>The group is recorded too: Unity clips what it holds to its rect.</summary>
         public static void BeginGroup(Rect r)
         {
+            Record("Group", r, null, null);
             groups.Push(offset);
             offset += new Vector2(r.x, r.y);
             if (Event.current != null) Event.current.mousePosition -= new Vector2(r.x, r.y);
