@@ -13,7 +13,7 @@ namespace Device
     public class VideoDelegate
     {
         /// <summary>How fast an upload goes, so that it takes a few frames and can be cancelled.</summary>
-        const int UploadBytesPerSecond = 4096;
+        const int UploadBytesPerSecond = 512;
         readonly Phone phone;
         int width, height, rate, texture, frames = -1;
         /// <summary>The file the upload in progress writes; null when none is (cancelling drops it).</summary>

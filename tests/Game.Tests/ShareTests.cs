@@ -75,15 +75,28 @@ public class ShareTests
         return int.Parse(Regex.Match(head, @"(\d+) frames,").Groups[1].Value);
     }
 
+    /// <summary>The bar's fill follows the frames recorded against the story's length plus the two-second post-roll,
+    /// at half the recorder's 15 frames per second.</summary>
     [Fact]
-    public void SaveRecordsTheStoryAndCopiesTheVideoToTheCameraRoll()
+    public void SaveRecordsTheStoryWithProgressAndCopiesTheVideoToTheCameraRoll()
     {
         using (var s = Story())
         {
-            Assert.Contains("video: recording 640x480 at 7 fps", s.TapOn("\"SAVE\""));
-            Assert.Contains("\"CREATING YOUR GAMI...\"", s.Screen());
-            string printed = Finish(s);
+            string printed = s.TapOn("\"SAVE\"");
+            Assert.Contains("video: recording 640x480 at 7 fps", printed);
+            var percents = new List<int>();
+            while (s.Screen().Contains("\"CREATING YOUR GAMI...\""))
+            {
+                string[] screen = s.Screen().Split('\n');
+                int bar = Array.FindIndex(screen, l => l.EndsWith("[ProgressBackground]"));
+                percents.Add((int)Math.Round(100 * Width(screen[bar - 1]) / Width(screen[bar])));
+                printed += s.Do("wait 0.03");
+            }
+            Assert.Equal(percents.OrderBy(p => p), percents);
+            Assert.InRange(percents.Last(), 95, 100);
+            printed += Finish(s);
             Assert.Contains("video: encoded " + Frames(s) + " frames", printed);
+            Assert.InRange(Frames(s) - 7 * 2, 7 * 3, 7 * 4);
             string[] roll = Files(s, "camera-roll");
             Assert.Single(roll);
             Assert.Equal(File.ReadAllText(Device(s, "exported-video.txt")), File.ReadAllText(roll[0]));
@@ -158,7 +171,8 @@ public class ShareTests
     [Fact]
     public void CancelStopsTheRecordingAndTheUploadAndTheNextSaveRecordsAfresh()
     {
-        using (var s = Story("--online"))
+        using (var servers = new Servers.StoryServers())
+        using (var s = Story("--online", "--servers", "127.0.0.1:" + servers.Port))
         {
             s.TapOn("\"SAVE\"");
             s.Do("wait 1");
@@ -173,6 +187,7 @@ public class ShareTests
             string upload = s.TapOn("\"SHARE LINK\"");
             Assert.DoesNotContain("video: recording", upload);
             Assert.Contains("\"UPLOADING YOUR GAMI...\"", s.Screen());
+            s.Do("wait 0.5");
             Assert.Contains("video: upload cancelled", s.TapOn("\"CANCEL\""));
             Assert.DoesNotContain("share sheet", s.Do("wait 3"));
             Assert.Empty(Files(s, "uploads"));
@@ -197,28 +212,6 @@ public class ShareTests
         }
     }
 
-    /// <summary>The bar follows the frames recorded against the story's length plus the two-second post-roll, and
-    /// the video holds as many frames as the bar counted to.</summary>
-    [Fact]
-    public void ProgressRisesToAHundredAsTheFramesOfTheStoryAndThePostRollAreRecorded()
-    {
-        using (var s = Story())
-        {
-            s.TapOn("\"SAVE\"");
-            var percents = new List<int>();
-            while (s.Screen().Contains("\"CREATING YOUR GAMI...\""))
-            {
-                string[] screen = s.Screen().Split('\n');
-                int bar = Array.FindIndex(screen, l => l.EndsWith("[ProgressBackground]"));
-                if (bar > 0) percents.Add((int)Math.Round(100 * Width(screen[bar - 1]) / Width(screen[bar])));
-                s.Do("wait 0.03");
-            }
-            Assert.Equal(percents.OrderBy(p => p), percents);
-            Assert.InRange(percents.Last(), 95, 100);
-            int postRoll = 7 * 2, story = Frames(s) - postRoll;
-            Assert.InRange(story, 7 * 3, 7 * 4);
-        }
-    }
     static float Width(string drawn) { return float.Parse(Regex.Match(drawn, @" ([\d.]+)x").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture); }
 
     /// <summary>A link shared after SAVE uploads the video already made; sharing it again reuses the link.</summary>
