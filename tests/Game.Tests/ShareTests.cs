@@ -23,11 +23,6 @@ public class ShareTests
         s.Do("wait 1");
         s.TapOn("\"MESSAGE\"");
         s.Do("wait 1");
-        if (!s.Screen().Contains("\"RECORD\""))
-        {
-            s.TapOn("\"VOICE\"");
-            s.Do("wait 1");
-        }
         s.TapOn("\"RECORD\"");
         s.Do("wait 3");
         s.TapOn("\"STOP\"");
