@@ -114,6 +114,7 @@ static class Scenes
         BoxCollider ground = new GameObject("Ground").AddComponent<BoxCollider>();
         ground.center = new Vector3(0, -0.05f, 0);
         ground.size = new Vector3(40, 0.1f, 40);
+        VideoRecorderCamera();
 
         GameObject backdrop = Root("Backdrop");
         Camera cam = MainCamera(backdrop);
@@ -134,5 +135,19 @@ static class Scenes
         state.selectionGizmo = Child(backdrop, "SelectionGizmo");
         state.TwoDimensionInteractionOnly = !tester;
         backdrop.SetActive(true);
+    }
+
+    /// <summary>The camera that records the story for export: it follows the main camera while recording and
+    /// draws nothing otherwise; the post-roll still closes each video.</summary>
+    static void VideoRecorderCamera()
+    {
+        Camera cam = new GameObject("VideoRecorder").AddComponent<Camera>();
+        cam.clearFlags = CameraClearFlags.Nothing;
+        cam.cullingMask = 0;
+        VideoRecorder recorder = cam.gameObject.AddComponent<VideoRecorder>();
+        recorder.exportShader = Shader.Find("Hidden/VideoExport");
+        recorder.yuvShader = Shader.Find("Hidden/RGBToYUV");
+        recorder.PostRollImagePath = "Splashes/PostRoll";
+        recorder.PostRollTime = 2;
     }
 }

@@ -44,6 +44,7 @@ namespace Device
             AndroidJavaObject.Register("com.ixterex.StaticContentDelegate", new StaticContentDelegate(this));
             AndroidJavaObject.Register("com.ixterex.StoreDelegate", new StoreDelegate(this));
             AndroidJavaObject.Register("com.ixterex.VideoDelegate", new VideoDelegate(this));
+            AndroidJavaObject.Register("com.ixterex.ShareDelegate", new ShareDelegate(this));
             AndroidJavaObject.Register("com.ixterex.TTSDelegate", new TTSDelegate(this));
             AndroidJavaObject.Register("com.ixterex.VoiceRecordDelegate", new VoiceRecordDelegate(this));
         }
@@ -85,6 +86,7 @@ namespace Device
         public string getBuildName() { return phone.Settings.BuildName; }
         public string getServerEnvironment() { return phone.Settings.ServerEnvironment; }
         public void logAnalyticsCheckpoint(string checkpoint) { phone.Say("analytics " + checkpoint); }
+        public void logAnalyticsCheckpointWithParams(string checkpoint, string parameters) { phone.Say("analytics " + checkpoint + " " + parameters); }
         public void alertMessage(string message) { phone.Say("alert: " + message); }
         /// <summary>A message from the app service; dismissing it (yes or no) tells the game it was seen.</summary>
         public void alertServerMessage(string message)
@@ -159,12 +161,5 @@ namespace Device
         public void purchaseProduct(string productId) { phone.Say("store: purchase of " + productId + " asked (nothing is bought here)"); }
         public void promptForPurchase(string productId) { phone.Say("store: prompts the purchase of " + productId); }
         public bool isProductUnlocked(string productId) { return false; }
-    }
-
-    public class VideoDelegate
-    {
-        readonly Phone phone;
-        public VideoDelegate(Phone phone) { this.phone = phone; }
-        public void playFullScreenVideo(string filename) { phone.Say("plays video full screen: " + filename); }
     }
 }
