@@ -87,8 +87,11 @@ static class Scenes
         GameObject block = Child(story, "Block");
         block.AddComponent<StoryBlock>();
         // The speech does not hold up the mood and the gesture: they start with it, and the mood's gestures
-        // fall within its length.
-        block.AddComponent<TextEvent>().Blocking = false;
+        // fall within its length. The line a new story says is the story controller's default message, which
+        // the keyboard clears before editing.
+        TextEvent text = block.AddComponent<TextEvent>();
+        text.Blocking = false;
+        text.Text = "Hello there! Tap on the speech bubble to tell me what to say. You can type your text or record your own voice!";
         block.AddComponent<RecordedVoiceEvent>().Blocking = false;
         block.AddComponent<MoodControl>().Mood = "neutral";
         block.AddComponent<AnimationEvent>();
