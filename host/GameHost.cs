@@ -165,11 +165,23 @@ public class GameHost
         Transform t = g.transform;
         sb.AppendFormat("{0}: {1}, position {2}, rotation {3}, scale {4}", g.name, g.activeInHierarchy ? "active" : "inactive", t.position, t.eulerAngles, t.localScale);
         sb.Append("\ncomponents: " + string.Join(", ", g.GetComponents<Component>().Select(c => c.GetType().Name)));
+        Renderer r = g.GetComponent<Renderer>();
+        if (r != null) sb.Append("\nmaterials: " + string.Join("; ", r.materials.Select(DescribeMaterial)));
         if (t.childCount > 0) sb.Append("\nchildren: " + string.Join(", ", t.Cast<Transform>().Select(c => c.name)));
         Animation a = g.GetComponent<Animation>();
         if (a != null)
             sb.Append("\nplaying: " + string.Join(", ", a.Cast<AnimationState>().Where(s => s.enabled && s.weight > 0).Select(s => s.name + " " + s.time.ToString("0.00", CultureInfo.InvariantCulture))));
         return sb.ToString();
+    }
+
+    /// <summary>A material: its shader, its main texture (name and size) with the texture's scale and offset.</summary>
+    static string DescribeMaterial(Material m)
+    {
+        if (m == null) return "none";
+        Texture tex = m.mainTexture;
+        Vector2 s = m.mainTextureScale, o = m.mainTextureOffset;
+        return string.Format(CultureInfo.InvariantCulture, "{0} texture {1} scale ({2:0.00}, {3:0.00}) offset ({4:0.00}, {5:0.00})",
+            m.shader == null ? "" : m.shader.name, tex == null ? "none" : "[" + (tex.name == "" ? tex.GetType().Name : tex.name) + "] " + tex.width + "x" + tex.height, s.x, s.y, o.x, o.y);
     }
 }
 

@@ -300,7 +300,7 @@ public class BackgroundController
 
         if(UsesCapturedBackground())
         {
-            description += mBackgroundTexture.SurfaceDescription();
+            description += mCameraTexture.SurfaceDescription();
         }
 
         if (mBrushCanvas != null)

@@ -64,6 +64,7 @@ public class StoryHelper
 			if (set.image.StartsWith("file://"))
 			{
 				backgroundSelector.LoadImageBackground(set.image);
+				sBackgroundID = string.Empty;
 			}
 			else
 			{
@@ -83,12 +84,12 @@ public class StoryHelper
 				// load background if one was specified
 				sBackgroundID = !pre2_0locationToBackgroundIDMap.ContainsKey(set.image) ? 
 						set.image : pre2_0locationToBackgroundIDMap[set.image];
+			}
 
-				// Replaces, not adds to, any handler still waiting from an earlier load.
-				if (completionHandler != null)
-				{
-					StoryPrepared = completionHandler;
-				}
+			// Replaces, not adds to, any handler still waiting from an earlier load.
+			if (completionHandler != null)
+			{
+				StoryPrepared = completionHandler;
 			}
 		}
         // Blocks

@@ -25,7 +25,8 @@ public class StorySet
 
       String background_id = selector.GetSelectedTextureIdentifier();
       var pack = Store.PackForSubId(background_id, true);
-      if (pack != null && pack.isUnlocked)
+      // A picture loaded from a file (a saved photo) has no pack and is kept as its file:// url.
+      if (pack != null ? pack.isUnlocked : background_id != null && background_id.StartsWith("file://"))
       {
         imageName = background_id;
       }

@@ -87,6 +87,31 @@ namespace Device
             phone.Say("dialog: Reset the story? (yes/no)");
             phone.PendingDialog = yes => { if (yes) phone.Send("AndroidExecuteReset", ""); };
         }
+
+        /// <summary>The picker hands back the newest picture of the phone's camera-roll folder.</summary>
+        public void getCameraRollImage()
+        {
+            string folder = Path.Combine(phone.Settings.DataFolder, "camera-roll");
+            FileInfo newest = null;
+            foreach (FileInfo f in Directory.Exists(folder) ? new DirectoryInfo(folder).GetFiles() : new FileInfo[0])
+                if (f.Extension.ToLowerInvariant() is ".png" or ".jpg" or ".jpeg" && (newest == null || f.LastWriteTimeUtc > newest.LastWriteTimeUtc))
+                    newest = f;
+            if (newest == null) { phone.Say("camera roll: no pictures in " + folder); return; }
+            phone.Say("camera roll: picked " + newest.Name);
+            phone.Send("AndroidSetBackgroundFromCameraRoll", new Uri(newest.FullName).AbsoluteUri);
+        }
+
+        /// <summary>Keeps the texture as a picture of its size (no renderer, so its pixels are blank) under the
+        /// phone's data folder and hands its path back before returning: the caller (StorySet) reads the path
+        /// right after the call.</summary>
+        public void saveGLTextureToDisk(int textureId, int width, int height, string filename)
+        {
+            Directory.CreateDirectory(phone.Settings.DataFolder);
+            string path = Path.Combine(phone.Settings.DataFolder, filename);
+            File.WriteAllBytes(path, new Texture2D(width, height).EncodeToPNG());
+            phone.Say(string.Format("saved texture {0} as {1} ({2}x{3})", textureId, filename, width, height));
+            GameObject.Find(Phone.GateObject).SendMessage("AndroidSetSavedGlTexturePath", new Uri(path).AbsoluteUri);
+        }
     }
 
     public class StaticContentDelegate
