@@ -27,7 +27,7 @@ public class TextureSelector : SurfaceTextureChanger {
 	public void LoadFromBackgroundID(string id, System.Action<string, AssetBundle> onLoad = null, System.Action onFail = null) {
 
 		// An empty id or the one already shown is treated as a failure, not a reload.
-		if(id == null || id == string.Empty || id == this.identifier){
+		if(id == null || id == string.Empty || id == GetSelectedTextureIdentifier()){
 			if(onFail != null) onFail();
 			return;
 		}
