@@ -73,8 +73,9 @@ public class GameHost
             case "yes": case "no": return Phone.Answer(w[0] == "yes") ? Frames(2) : "no dialog is open";
             case "screen": return DescribeScreen();
             case "show": return Show(line.Substring(4).Trim());
+            case "drawn": return string.Join("\n", Graphics.TakeRecorded());
             case "quit": QuitRequested = true; return "";
-            default: return "unknown command: " + w[0] + " (tap, drag, pinch, rotate, type, key escape, wait, yes, no, screen, show, quit)";
+            default: return "unknown command: " + w[0] + " (tap, drag, pinch, rotate, type, key escape, wait, yes, no, screen, show, drawn, quit)";
         }
     }
 

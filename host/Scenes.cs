@@ -89,6 +89,7 @@ static class Scenes
         brush.eraseShader = Shader.Find("Brush/Erase");
         brush.clearShader = Shader.Find("Brush/Clear");
         brush.backgroundShader = Shader.Find("Brush/Background");
+        brush.brushTexture = new Texture2D(64, 64) { name = "brush" };
         set.SetActive(true);
 
         new GameObject("CharacterShadowPlane");

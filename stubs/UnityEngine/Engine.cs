@@ -59,7 +59,7 @@ namespace UnityEngine
             QuitRequested = null;
             GuiMousePosition = new Vector2(-1000, -1000);
             Time.Reset(); Input.Reset(); GUI.Reset(); Resources.Reset(); PlayerPrefs.Reset(); AndroidJavaObject.Reset();
-            RenderTexture.active = null; TouchScreenKeyboard.Reset(); Random.InitState(1);
+            RenderTexture.active = null; Graphics.TakeRecorded(); TouchScreenKeyboard.Reset(); Random.InitState(1);
         }
 
         /// <summary>Every live object of the scene, active or not.</summary>

@@ -1,6 +1,6 @@
 // Stand-in for Unity's rendering: a renderer is not rebuilt. Camera does real projection maths; textures keep
-// their size and pixels (PNG/JPEG sizes read from the header, EncodeToPNG writes a real PNG); materials,
-// meshes, Graphics and GL keep the values they are given.
+// their size and pixels (PNG/JPEG sizes read from the header, EncodeToPNG writes a real PNG); materials and
+// meshes keep the values they are given; Graphics and GL record what is drawn, where and with which material.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -132,7 +132,7 @@ namespace UnityEngine
         public void SetTextureOffset(string prop, Vector2 v) { props[prop + "_ST.offset"] = v; }
         public Vector2 GetTextureOffset(string prop) { return Get(prop + "_ST.offset", Vector2.zero); }
         public void SetInt(string prop, int v) { props[prop] = (float)v; }
-        public bool SetPass(int pass) { return true; }
+        public bool SetPass(int pass) { GL.PassMaterial = this; return true; }
     }
 
     public class Renderer : Component
@@ -399,34 +399,97 @@ namespace UnityEngine
         public static Color ambientLight = new Color(0.2f, 0.2f, 0.2f, 1);
     }
 
-    /// <summary>Blits and draws change nothing here, as no renderer is rebuilt.</summary>
+    /// <summary>Blits and draws change no pixels here, as no renderer is rebuilt; each is recorded as a line (what
+    /// went where, with which material) until the host takes them.</summary>
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
-        public static void Blit(Texture source, Material mat) { }
-        public static void DrawTexture(Rect r, Texture t) { }
-        public static void DrawTexture(Rect r, Texture t, Material mat) { }
-        public static void DrawTexture(Rect r, Texture t, Rect source, int l, int r2, int t2, int b, Material mat = null) { }
+        const int Kept = 5000;
+        static readonly Queue<string> recorded = new Queue<string>();
+        internal static void Record(string line)
+        {
+            if (recorded.Count == Kept) recorded.Dequeue();
+            recorded.Enqueue(line);
+        }
+        /// <summary>The lines drawn since the last call.</summary>
+        public static List<string> TakeRecorded()
+        {
+            var lines = recorded.ToList();
+            recorded.Clear();
+            return lines;
+        }
+        internal static string Name(Texture t) { return t == null ? "none" : t.name == "" ? t.GetType().Name : t.name; }
+        internal static string Name(Material m) { return m == null ? "none" : m.shader == null || m.shader.name == m.name ? m.name : m.name + " (" + m.shader.name + ")"; }
+        internal static string Format(Rect r)
+        {
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.##},{1:0.##} {2:0.##}x{3:0.##})", r.x + 0f, r.y + 0f, r.width, r.height); // + 0 prints -0 as 0
+        }
+
+        public static void Blit(Texture source, RenderTexture dest) { Blit(source, dest, null); }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) { Record("Blit " + Name(source) + " -> " + Name(dest) + " with " + Name(mat)); }
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { Blit(source, dest, mat); }
+        public static void Blit(Texture source, Material mat) { Blit(source, null, mat); }
+        public static void DrawTexture(Rect r, Texture t) { DrawTexture(r, t, null); }
+        public static void DrawTexture(Rect r, Texture t, Material mat)
+        {
+            Record("DrawTexture " + Name(t) + " at " + Format(r) + " on " + Name(RenderTexture.active) + " with " + Name(mat));
+        }
+        public static void DrawTexture(Rect r, Texture t, Rect source, int l, int r2, int t2, int b, Material mat = null) { DrawTexture(r, t, mat); }
     }
 
+    /// <summary>Immediate-mode drawing: each quad is recorded with where it lands on the active target (in its pixels,
+    /// origin bottom-left, through the loaded pixel matrix) and where the [0,1] square of its second texture
+    /// coordinates falls on it.</summary>
     public static class GL
     {
         public const int QUADS = 7, LINES = 1;
-        static int depth;
+        static int depth, mode = -1;
+        static float[] pixelMatrix;
+        static readonly Vector2[] texCoords = new Vector2[2];
+        static readonly List<Vector3> vertices = new List<Vector3>();
+        static readonly List<Vector2[]> vertexCoords = new List<Vector2[]>();
+        internal static Material PassMaterial;
+
         public static void PushMatrix() { depth++; }
         public static void PopMatrix() { depth--; }
-        public static void LoadPixelMatrix() { }
-        public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
-        public static void Begin(int mode) { }
-        public static void End() { }
-        public static void Vertex(Vector3 v) { }
-        public static void Vertex3(float x, float y, float z) { }
-        public static void MultiTexCoord2(int unit, float x, float y) { }
+        public static void LoadPixelMatrix() { pixelMatrix = null; }
+        public static void LoadPixelMatrix(float left, float right, float bottom, float top) { pixelMatrix = new[] { left, right, bottom, top }; }
+        public static void Begin(int mode) { GL.mode = mode; vertices.Clear(); vertexCoords.Clear(); }
+        public static void End() { mode = -1; vertices.Clear(); vertexCoords.Clear(); }
+        public static void Vertex(Vector3 v) { Vertex3(v.x, v.y, v.z); }
+        public static void Vertex3(float x, float y, float z)
+        {
+            vertices.Add(new Vector3(x, y, z));
+            vertexCoords.Add((Vector2[])texCoords.Clone());
+            if (mode == QUADS && vertices.Count == 4)
+            {
+                RecordQuad();
+                vertices.Clear();
+                vertexCoords.Clear();
+            }
+        }
+        public static void MultiTexCoord2(int unit, float x, float y) { if (unit >= 0 && unit < texCoords.Length) texCoords[unit] = new Vector2(x, y); }
         public static void Color(Color c) { }
         public static void Clear(bool depth, bool color, Color background) { }
         public static void Viewport(Rect r) { }
+
+        /// <summary>From two opposite corners of the quad: its rect and the rect where coordinates 0..1 of
+        /// texture unit 1 fall, both in the target's pixels.</summary>
+        static void RecordQuad()
+        {
+            RenderTexture target = RenderTexture.active;
+            float w = target != null ? target.width : Screen.width, h = target != null ? target.height : Screen.height;
+            float[] m = pixelMatrix ?? new[] { 0, w, 0, h };
+            Func<float, float> px = x => (x - m[0]) / (m[1] - m[0]) * w, py = y => (y - m[2]) / (m[3] - m[2]) * h;
+            Vector3 a = vertices[0], c = vertices[2];
+            Vector2 ta = vertexCoords[0][1], tc = vertexCoords[2][1];
+            Func<float, float, float, float, float, float> at = (p0, p1, t0, t1, t) => p0 + (t - t0) / (t1 - t0) * (p1 - p0);
+            Func<float, float, float, float, Rect> rect = (x0, y0, x1, y1) =>
+                new Rect(Mathf.Min(px(x0), px(x1)), Mathf.Min(py(y0), py(y1)), Mathf.Abs(px(x1) - px(x0)), Mathf.Abs(py(y1) - py(y0)));
+            string line = "GL quad on " + Graphics.Name(target) + " " + Graphics.Format(rect(a.x, a.y, c.x, c.y)) + " with " + Graphics.Name(PassMaterial);
+            if (ta.x != tc.x && ta.y != tc.y)
+                line += ": texture 1 at " + Graphics.Format(rect(at(a.x, c.x, ta.x, tc.x, 0), at(a.y, c.y, ta.y, tc.y, 0), at(a.x, c.x, ta.x, tc.x, 1), at(a.y, c.y, ta.y, tc.y, 1)));
+            Graphics.Record(line);
+        }
     }
 
     public class Light : Behaviour
