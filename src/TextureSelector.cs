@@ -90,6 +90,7 @@ public class TextureSelector : SurfaceTextureChanger {
 			loader.Load(p.id, "wtfit?");
 		}
 		else{
+			this.identifier = id;
 			Select(background.image);
 			if(onLoad != null) onLoad(background.id, null);
 		}
