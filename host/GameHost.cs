@@ -38,6 +38,7 @@ public class GameHost
             MicrophoneFile = options.MicrophoneFile, CameraFile = options.CameraFile
         });
         Phone.Said += line => output.Add("[device] " + line);
+        AudioSource.Played += (source, clip) => { string line = "[audio] " + source.name + " plays " + clip.name; Console.WriteLine(line); output.Add(line); };
         Scenes.Register();
         Application.LoadLevel(options.Scene);
         Engine.Frame();
@@ -145,7 +146,9 @@ public class GameHost
     {
         TouchScreenKeyboard k = TouchScreenKeyboard.Current;
         if (k == null || !k.active) return "no keyboard is open";
-        k.Submit(text);
+        // One key a frame after the text it opened with, as a user types, so the game sees each one before Done.
+        foreach (char c in text) { k.text += c; Engine.Frame(); }
+        k.Submit(k.text);
         Frames(2);
         return "";
     }
