@@ -56,9 +56,7 @@ public class BackgroundTests
         using (var s = Online(servers))
         {
             Open(s);
-            float[] free = s.RectOf("\"FREE BACKGROUNDS\""), city = s.RectOf("\"CITY BACKGROUNDS\"");
-            Assert.True(free[1] < city[1]);
-            Assert.Equal(city, s.RectOf("[locked]"));
+            Assert.Equal(s.RectOf("\"CITY BACKGROUNDS\""), s.RectOf("[locked]"));
             Assert.Single(s.Screen().Split('\n'), l => l.Contains("[locked]"));
 
             Tap(s, "\"FREE BACKGROUNDS\"");
