@@ -33,7 +33,7 @@ public class BackgroundTests
         s.TapOn(what);
         s.Do("wait 1");
     }
-    /// <summary>The surface's first material: its texture, scale and offset.</summary>
+    /// <summary>The surface's main texture: its name, size, scale and offset.</summary>
     static string Surface(Session s) { return s.Do("show Surface").Split('\n').Last(); }
     static float[] Transform(Session s)
     {
@@ -81,14 +81,14 @@ public class BackgroundTests
             s.Do("wait 2");
             Tap(s, "\"FREE BACKGROUNDS\"");
             Tap(s, "[" + Free + ".bg.kitchen_thumbnail]");
-            Assert.Contains("[" + Free + ".bg.kitchen] 1024x768 scale (1.00, 1.00) offset (0.00, 0.00)", Surface(s));
+            Assert.Contains(Free + ".bg.kitchen 1024x768 scale (1.00, 1.00) offset (0.00, 0.00)", Surface(s));
             Toggle(s);
         }
         Assert.Equal(Free + ".bg.kitchen", (string)SavedSet(data)["image"]);
         using (var next = new Session(data))
         {
             StorySceneTests.Create(next);
-            Assert.Contains("[" + Free + ".bg.kitchen]", Surface(next));
+            Assert.Contains(Free + ".bg.kitchen ", Surface(next));
         }
     }
 
@@ -101,9 +101,9 @@ public class BackgroundTests
             Open(s);
             Assert.Contains("prompts the purchase of " + City, s.TapOn("\"CITY BACKGROUNDS\"") + s.Do("wait 1"));
             Tap(s, "[" + City + ".bg.street_thumbnail]");
-            Assert.Contains("[" + City + ".bg.street]", Surface(s));
+            Assert.Contains(City + ".bg.street ", Surface(s));
             Toggle(s);
-            Assert.Contains("[" + Free + ".bg.park]", Surface(s));
+            Assert.Contains(Free + ".bg.park ", Surface(s));
 
             s.Buy(City);
             Toggle(s);
@@ -111,7 +111,7 @@ public class BackgroundTests
             Tap(s, "\"CITY BACKGROUNDS\"");
             Tap(s, "[" + City + ".bg.street_thumbnail]");
             Toggle(s);
-            Assert.Contains("[" + City + ".bg.street]", Surface(s));
+            Assert.Contains(City + ".bg.street ", Surface(s));
             Assert.Equal(City + ".bg.street", (string)SavedSet(s.DataFolder)["image"]);
         }
     }
@@ -125,7 +125,7 @@ public class BackgroundTests
         {
             Open(s);
             Tap(s, "\"CAMERA\"");
-            Assert.Contains("[WebCamTexture] 48x112", Surface(s));
+            Assert.Contains("WebCamTexture 48x112", Surface(s));
             Assert.DoesNotContain("\"BACKGROUND\"", s.Screen());
             Assert.Contains("\"CANCEL\"", s.Screen());
             Tap(s, "\"CAMERA\"");
@@ -141,7 +141,7 @@ public class BackgroundTests
         using (var next = new Session(data))
         {
             StorySceneTests.Create(next);
-            Assert.Contains("[Texture2D] 48x112", Surface(next));
+            Assert.Contains("Texture2D 48x112", Surface(next));
             StorySceneTests.Mood(next, "HAPPY");
         }
         Assert.Equal(new Uri(photo).AbsoluteUri, (string)SavedSet(data)["image"]);
@@ -163,7 +163,7 @@ public class BackgroundTests
             File.Copy(Path.Combine(Art, "UI", "tab-hidden.png"), Path.Combine(roll, "newer.png"));
             s.Do("wait 2");
             Tap(s, "\"LIBRARY\"");
-            Assert.Contains("[Texture2D] 48x112", Surface(s));
+            Assert.Contains("Texture2D 48x112", Surface(s));
         }
     }
 
@@ -219,10 +219,10 @@ public class BackgroundTests
             s.Do("wait 2");
             Tap(s, "\"FILL COLOR\"");
             s.Do("tap 500 420");
-            Assert.Contains("[tmpFillRT] 4x4", Surface(s));
+            Assert.Contains("tmpFillRT 4x4", Surface(s));
             s.Do("wait 2");
             Tap(s, "\"CLEAR\"");
-            Assert.Contains("[" + Free + ".bg.park]", Surface(s));
+            Assert.Contains(Free + ".bg.park ", Surface(s));
             Assert.Contains("-> brushCanvasRT with ClearFrameB", s.Do("drawn"));
         }
     }
@@ -287,7 +287,7 @@ public class BackgroundTests
             Open(s);
             Tap(s, "\"CAMERA\"");
             Assert.DoesNotContain("\"CANCEL\"", s.Screen());
-            Assert.Contains("[" + Free + ".bg.park]", Surface(s));
+            Assert.Contains(Free + ".bg.park ", Surface(s));
         }
         using (var s = new Session(StorySceneTests.Onboarded(), "--camera", Path.Combine(Art, "UI", "tab-hidden.png")))
         {
@@ -299,14 +299,14 @@ public class BackgroundTests
             Assert.NotEqual(pose, s.Do("show Main Camera").Split('\n')[0]);
             Tap(s, "\"CANCEL\"");
             Assert.Equal(pose, s.Do("show Main Camera").Split('\n')[0]);
-            Assert.Contains("[" + Free + ".bg.park]", Surface(s));
+            Assert.Contains(Free + ".bg.park ", Surface(s));
 
             Tap(s, "\"CAMERA\"");
             Tap(s, "\"CAMERA\"");
-            Assert.Contains("[WebCamTexture]", Surface(s));
+            Assert.Contains("WebCamTexture ", Surface(s));
             Tap(s, "\"FREE BACKGROUNDS\"");
             Tap(s, "[" + Free + ".bg.park_thumbnail]");
-            Assert.Contains("[" + Free + ".bg.park]", Surface(s));
+            Assert.Contains(Free + ".bg.park ", Surface(s));
         }
     }
 
