@@ -13,6 +13,14 @@ public class TextureSelector : SurfaceTextureChanger {
 	private Texture selectedTexture;
 	private Texture2D loadedTexture;
 	private string identifier = null;
+	// A picture still loading when the set is switched off (the story scene waits switched off behind
+	// the home screen) stops with it; OnEnable starts it again.
+	private string loadingURL = null;
+
+	void OnEnable() {
+		if(this.loadingURL != null)
+			StartCoroutine(LoadURL(this.loadingURL));
+	}
   
 	private void Select(Texture2D t)
   	{
@@ -128,11 +136,13 @@ public class TextureSelector : SurfaceTextureChanger {
 		// The identifier is set only after the download has been selected, so
 		// IsUsingSelectedTexture decides what is reported meanwhile.
 		this.identifier = url;
+		this.loadingURL = null;
 		www.Dispose();
 	}
 
 	public void LoadImageBackground (string url) {
 		this.identifier = null;
+		this.loadingURL = url;
 		StartCoroutine(LoadURL(url));
 	}
 
