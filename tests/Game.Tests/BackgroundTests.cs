@@ -250,13 +250,7 @@ public class BackgroundTests
     [Fact]
     public void PackListPutsTheFreePackFirstThenOwnedPacksByNameThenLockedPacksNewestFirst()
     {
-        string data = Path.Combine(Path.GetTempPath(), "story-tests", Guid.NewGuid().ToString("N"));
-        foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "servers-data"), "*", SearchOption.AllDirectories))
-        {
-            string to = Path.Combine(data, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "servers-data"), file));
-            Directory.CreateDirectory(Path.GetDirectoryName(to));
-            File.Copy(file, to);
-        }
+        string data = StoreTests.ServersData();
         JObject zoo = JObject.Parse(File.ReadAllText(Path.Combine(data, "catalog", City + ".json")));
         zoo["id"] = "com.ixterex.pack.zoo_backgrounds";
         zoo["name"] = "Zoo Backgrounds";

@@ -23,7 +23,7 @@ public class StoreTests
         return data;
     }
     /// <summary>A copy of the servers' shipped data, to edit.</summary>
-    static string ServersData()
+    internal static string ServersData()
     {
         string copy = Path.Combine(Path.GetTempPath(), "story-tests", Guid.NewGuid().ToString("N"));
         foreach (string f in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "servers-data"), "*", SearchOption.AllDirectories))
