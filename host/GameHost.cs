@@ -77,8 +77,9 @@ public class GameHost
             case "yes": case "no": return Phone.Answer(w[0] == "yes") ? Frames(2) : "no dialog is open";
             case "screen": return DescribeScreen();
             case "show": return Show(line.Substring(4).Trim());
+            case "drawn": return string.Join("\n", Graphics.TakeRecorded());
             case "quit": QuitRequested = true; return "";
-            default: return "unknown command: " + w[0] + " (tap, drag, pinch, rotate, type, key escape, tilt, wait, yes, no, screen, show, quit)";
+            default: return "unknown command: " + w[0] + " (tap, drag, pinch, rotate, type, key escape, tilt, wait, yes, no, screen, show, drawn, quit)";
         }
     }
 
@@ -174,10 +175,20 @@ public class GameHost
         if (t.childCount > 0) sb.Append("\nchildren: " + string.Join(", ", t.Cast<Transform>().Select(c => c.name)));
         Renderer r = g.GetComponent<Renderer>();
         if (r != null) sb.Append("\ntextures: " + string.Join(", ", r.sharedMaterials.Select(m => m.mainTexture == null ? "-" : m.mainTexture.name)));
+        if (r != null && r.sharedMaterial != null && r.sharedMaterial.mainTexture != null) sb.Append("\nmain texture: " + DescribeMainTexture(r.sharedMaterial));
         Animation a = g.GetComponent<Animation>();
         if (a != null)
             sb.Append("\nplaying: " + string.Join(", ", a.Cast<AnimationState>().Where(s => s.enabled && s.weight > 0).Select(s => string.Format(CultureInfo.InvariantCulture, "{0} {1:0.00} w={2:0.0000}", s.name, s.time, s.weight))));
         return sb.ToString();
+    }
+
+    /// <summary>The first material's texture (its name, or its kind when it has none), its size, scale and offset.</summary>
+    static string DescribeMainTexture(Material m)
+    {
+        Texture tex = m.mainTexture;
+        Vector2 s = m.mainTextureScale, o = m.mainTextureOffset;
+        return string.Format(CultureInfo.InvariantCulture, "{0} {1}x{2} scale ({3:0.00}, {4:0.00}) offset ({5:0.00}, {6:0.00})",
+            tex.name == "" ? tex.GetType().Name : tex.name, tex.width, tex.height, s.x, s.y, o.x, o.y);
     }
 }
 

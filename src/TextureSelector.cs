@@ -13,6 +13,14 @@ public class TextureSelector : SurfaceTextureChanger {
 	private Texture selectedTexture;
 	private Texture2D loadedTexture;
 	private string identifier = null;
+	// A picture still loading when the set is switched off (the story scene waits switched off behind
+	// the home screen) stops with it; OnEnable starts it again.
+	private string loadingURL = null;
+
+	void OnEnable() {
+		if(this.loadingURL != null)
+			StartCoroutine(LoadURL(this.loadingURL));
+	}
   
 	private void Select(Texture2D t)
   	{
@@ -27,7 +35,7 @@ public class TextureSelector : SurfaceTextureChanger {
 	public void LoadFromBackgroundID(string id, System.Action<string, AssetBundle> onLoad = null, System.Action onFail = null) {
 
 		// An empty id or the one already shown is treated as a failure, not a reload.
-		if(id == null || id == string.Empty || id == this.identifier){
+		if(id == null || id == string.Empty || id == GetSelectedTextureIdentifier()){
 			if(onFail != null) onFail();
 			return;
 		}
@@ -90,6 +98,7 @@ public class TextureSelector : SurfaceTextureChanger {
 			loader.Load(p.id, "wtfit?");
 		}
 		else{
+			this.identifier = id;
 			Select(background.image);
 			if(onLoad != null) onLoad(background.id, null);
 		}
@@ -127,11 +136,13 @@ public class TextureSelector : SurfaceTextureChanger {
 		// The identifier is set only after the download has been selected, so
 		// IsUsingSelectedTexture decides what is reported meanwhile.
 		this.identifier = url;
+		this.loadingURL = null;
 		www.Dispose();
 	}
 
 	public void LoadImageBackground (string url) {
 		this.identifier = null;
+		this.loadingURL = url;
 		StartCoroutine(LoadURL(url));
 	}
 
