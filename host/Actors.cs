@@ -159,8 +159,8 @@ static class Actors
         }
 
         Animation animation = root.AddComponent<Animation>();
-        foreach (string mood in Moods) AddClip(animation, "idle-" + mood + "-01", 4);
-        AddClip(animation, "idle-neutral-02", 5);
+        foreach (string mood in Moods) Idle(animation, "idle-" + mood + "-01", 4);
+        Idle(animation, "idle-neutral-02", 5);
         Walk(animation, "walk-normal-01", 3);
         Walk(animation, "walk-joy-01", 3.2f);
         Walk(animation, "walk-heels-01", 2.8f);
@@ -189,6 +189,14 @@ static class Actors
     {
         bones[bone.name] = bone;
         foreach (Transform child in bone) Collect(child, bones);
+    }
+
+    /// <summary>An idle holds the head at its natural size, which FaceBlender scales over in LateUpdate.</summary>
+    static void Idle(Animation animation, string name, float length)
+    {
+        AnimationClip clip = AddClip(animation, name, length);
+        foreach (string axis in new[] { "x", "y", "z" })
+            clip.SetCurve(FaceBlender.skullBase, typeof(Transform), "localScale." + axis, AnimationCurve.Linear(0, 1, length, 1));
     }
 
     /// <summary>A walk carries the body forward: its root bone travels the clip's depth less half a metre

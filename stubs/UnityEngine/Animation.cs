@@ -1,7 +1,8 @@
 // Stand-in for Unity's legacy Animation: clips are placeholders with a name and a length; each AnimationState
 // keeps its time, weight, speed, layer, wrap mode and enabled flag and advances every frame; Play, CrossFade,
-// Blend, Stop, IsPlaying and PlayQueued act on them. No pose is sampled, except the local position curves a
-// clip was given with SetCurve (a walk's root travel), which a playing state writes onto its transform.
+// Blend, Stop, IsPlaying and PlayQueued act on them. No pose is sampled, except the local position and scale
+// curves a clip was given with SetCurve (a walk's root travel, the idles' head scale), which a playing state
+// writes onto its transform.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +27,7 @@ namespace UnityEngine
         public AnimationClip() { }
         public AnimationClip(string name, float length) { this.name = name; this.length = length; }
         internal readonly List<KeyValuePair<string, AnimationCurve>> curves = new List<KeyValuePair<string, AnimationCurve>>();
-        /// <summary>Only Transform "localPosition.x|y|z" curves are kept.</summary>
+        /// <summary>Only Transform "localPosition.x|y|z" and "localScale.x|y|z" curves are kept.</summary>
         public void SetCurve(string relativePath, System.Type type, string propertyName, AnimationCurve curve)
         {
             curves.Add(new KeyValuePair<string, AnimationCurve>(relativePath + ":" + propertyName, curve));
@@ -167,9 +168,10 @@ namespace UnityEngine
                 string[] pathAndProperty = c.Key.Split(':');
                 Transform t = pathAndProperty[0].Length == 0 ? transform : transform.Find(pathAndProperty[0]);
                 if (t == null) continue;
-                Vector3 p = t.localPosition;
+                bool scale = pathAndProperty[1].StartsWith("localScale");
+                Vector3 p = scale ? t.localScale : t.localPosition;
                 p["xyz".IndexOf(pathAndProperty[1][pathAndProperty[1].Length - 1])] = c.Value.Evaluate(Mathf.Min(s.time, s.length));
-                t.localPosition = p;
+                if (scale) t.localScale = p; else t.localPosition = p;
             }
         }
 

@@ -342,10 +342,11 @@ namespace UnityEngine
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; Invoke(b, "Start", null, false); }
             Send("Update");
             RunCoroutines(false);
-            Send("LateUpdate");
+            // Animations are sampled between Update and LateUpdate, so LateUpdate can override a pose.
             foreach (Animation a in objects.Where(g => g.live && g.activeInHierarchy).SelectMany(g => g.components.OfType<Animation>()).ToList())
                 if (a.enabled) a.Advance(Time.deltaTime);
             foreach (AudioSource s in objects.Where(g => g.live).SelectMany(g => g.components.OfType<AudioSource>()).ToList()) s.Advance(Time.deltaTime);
+            Send("LateUpdate");
 
             var guiEvents = PendingEvents.ToList();
             PendingEvents.Clear();

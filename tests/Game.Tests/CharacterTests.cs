@@ -92,6 +92,7 @@ public class CharacterTests
             Assert.Contains("position (0.0, 1.9, 0.0)", s.Do("show HeadCollider"));
             Press(s, "\"HEAD\"");
             Assert.Contains("position (0.0, 1.7, 0.0)", s.Do("show HeadCollider"));
+            Assert.Contains("scale (1.0, 1.0, 1.0)", s.Do("show skullbase"));
         }
     }
 
