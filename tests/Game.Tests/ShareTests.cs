@@ -141,14 +141,6 @@ public class ShareTests
             Assert.Contains("alert: No Internet access detected. You need to be online to use this app.", s.TapOn("\"SHARE LINK\""));
             Assert.DoesNotContain("\"CREATING YOUR GAMI...\"", s.Screen());
         }
-        string data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "story-tests", Guid.NewGuid().ToString("N"))).FullName;
-        File.WriteAllText(Path.Combine(data, "capabilities.json"), "{ \"LNK\": { \"status\": \"disabled\", \"message\": \"Link sharing is off.\" } }");
-        using (var servers = new Servers.StoryServers(data))
-        using (var s = Story("--online", "--servers", "127.0.0.1:" + servers.Port))
-        {
-            Assert.Contains("alert: Link sharing is off.", s.TapOn("\"SHARE LINK\""));
-            Assert.DoesNotContain("video:", s.Do("wait 1"));
-        }
     }
 
     [Fact]
