@@ -34,8 +34,7 @@ class ButtonCornerAnim
 		Rect targetRect = button.rect.Copy();
 		
 		targetRect.x = parentWidget.rect.width - targetRect.width - layout.HorizontalMargin;
-		// Uses the width, not the height, for the bottom gap, so it only matches square buttons.
-		targetRect.y = parentWidget.rect.height - targetRect.width - layout.VerticalMargin;
+		targetRect.y = parentWidget.rect.height - targetRect.height - layout.VerticalMargin;
 				
 		SendButtonToPosition(parentWidget, targetRect);
 	}

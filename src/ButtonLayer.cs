@@ -42,7 +42,7 @@ public class ButtonLayer : UActivatedPanel
 		this.currentButtonOffset += this.layoutMargins.VerticalSpacing;
 	}
 	
-	private List<ButtonLayer> subLayers;
+	private List<ButtonLayer> subLayers = new List<ButtonLayer>();
 	
 	public void AddButtonLayer(UButton control, ButtonLayer subLayer, string layerName)
 	{
@@ -158,7 +158,7 @@ public class ButtonLayer : UActivatedPanel
 		);
 		
 		this.currentButtonOffset = 0;
-		foreach (UButton b in this.mChildButtons)
+		foreach (UAbstractButton b in this.mChildButtons)
 		{
 			// Buttons moved to another parent, for example by ButtonCornerAnim, are skipped.
 			if (b != null && b.Parent == this)

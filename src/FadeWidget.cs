@@ -51,11 +51,11 @@ public class FadeWidget : UImageWidget {
             color = new Color(startColor.r, startColor.g, startColor.b, transparency);
             base.Draw();
         }
-        // Hides itself and drops the animation once the interpolator stops, so a finished fade-in
-        // leaves nothing drawn.
+        // Drops the animation once the interpolator stops and hides itself when clear, so a finished
+        // fade-in leaves nothing drawn and a finished fade-out stays covering.
         if (fadeAnimation != null) {
             if (!fadeAnimation.IsRunning()) {
-                Visible = false;
+                Visible = transparency != 0.0f;
                 fadeAnimation = null;
             }
         }

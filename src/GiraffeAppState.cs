@@ -553,12 +553,9 @@ public class GiraffeAppState : BaseAppController
 		AddScreen(mHelpScreen);
 		SetDefaultScreen(mStoryScreen);
 
-		// The share screen is created only in 2D-only mode; other modes leave mShareScreen unset.
-		if(TwoDimensionInteractionOnly) {
-			mShareScreen = new ShareScreen(TopWindow(), layout, this);
-			mShareScreen.ActivationEvent += new UActivatedPanel.ActivationDelegate(ResetToStoryCamera);
-			AddScreen(mShareScreen);
-		}
+		mShareScreen = new ShareScreen(TopWindow(), layout, this);
+		mShareScreen.ActivationEvent += new UActivatedPanel.ActivationDelegate(ResetToStoryCamera);
+		AddScreen(mShareScreen);
 
 		mFaderScreen = new FadeWidget(TopWindow());
 		

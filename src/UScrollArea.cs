@@ -481,8 +481,8 @@ public class UScrollArea : UImageWidget
 				if (childPos.y < currentOffset) {
 					// Child top not visible, make it so
 					ApplyScrolling(childPos.y, false);
-				} else if (childPos.y + child.rect.height > currentOffset + rect.height) {
-					float offset = childPos.y - rect.height + child.rect.height;
+				} else if (childPos.y + childRect.height > currentOffset + rect.height) {
+					float offset = childPos.y - rect.height + childRect.height;
 					ApplyScrolling(Mathf.Clamp(offset, 0, maxOffset()), false);
 				}
 			}

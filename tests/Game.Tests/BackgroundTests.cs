@@ -304,6 +304,19 @@ public class BackgroundTests
         }
     }
 
+    /// <summary>The capture screen's button mover, called directly: sent to the lower-right corner, a wide button
+    /// keeps its own height above the bottom margin.</summary>
+    [Fact]
+    public void AButtonSentToTheLowerRightCornerEndsItsHeightAboveTheBottomMargin()
+    {
+        UnityEngine.Engine.Reset();
+        UWindow window = new UWindow { rect = new UnityEngine.Rect(0, 0, 1024, 768) };
+        UButton button = new UButton(window, "WIDE") { rect = new UnityEngine.Rect(0, 0, 200, 50) };
+        object anim = Activator.CreateInstance(typeof(UButton).Assembly.GetType("ButtonCornerAnim"), button, new LayoutMargins { HorizontalMargin = 16, VerticalMargin = 16 });
+        anim.GetType().GetMethod("SendButtonToLowerRight").Invoke(anim, new object[] { window });
+        Assert.Equal(new UnityEngine.Rect(808, 702, 200, 50), anim.GetType().GetField("targetRect").GetValue(anim));
+    }
+
     [Fact]
     public void StampsAreAFifthOfTheBrushApartAndTheSliderSetsTheirSize()
     {

@@ -238,4 +238,16 @@ public class CharacterTests
         Assert.Equal("bob:True:red", (string)saved["cast"]["Actor1"]["customization"]["hair"]);
         Assert.Equal("4", (string)saved["cast"]["Actor1"]["customization"]["skin-tone"]);
     }
+
+    /// <summary>The swatch lists' scroll area, called directly: a widget nested in a group of the list scrolls just
+    /// far enough for its own bottom to show.</summary>
+    [Fact]
+    public void EnsureVisibleScrollsANestedWidgetJustIntoView()
+    {
+        UnityEngine.Engine.Reset();
+        UScrollArea area = new UScrollArea(new UWindow()) { rect = new UnityEngine.Rect(0, 0, 100, 200) };
+        UWidget group = new UWidget(area.Viewport()) { rect = new UnityEngine.Rect(0, 0, 100, 1000) };
+        area.EnsureVisible(new UWidget(group) { rect = new UnityEngine.Rect(0, 500, 100, 50) });
+        Assert.Equal(350, area.ScrollOffset);
+    }
 }

@@ -124,6 +124,16 @@ public class ShareTests
     }
 
     [Fact]
+    public void TheTestersShareButtonOpensTheShareScreen()
+    {
+        using (var s = new Session(StorySceneTests.Onboarded(), "--scene", "CharacterTester"))
+        {
+            s.Do("wait 1");
+            Share(s);
+        }
+    }
+
+    [Fact]
     public void ShareLinkRecordsUploadsAndHandsTheLinkToTheShareSheet()
     {
         using (var s = Story("--online"))

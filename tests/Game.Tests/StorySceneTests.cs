@@ -216,4 +216,22 @@ public class StorySceneTests
         Assert.True(JToken.DeepEquals(story["cast"]["camera"], saved["cast"]["camera"]), saved["cast"]["camera"].ToString());
         Assert.Equal("2", (string)saved["cast"]["Actor1"]["customization"]["skin-tone"]);
     }
+
+    /// <summary>A column of buttons with sub-layers, called directly: hiding the sub-layers before any was added
+    /// does nothing, and a sub-layer holding a skinless button opens.</summary>
+    [Fact]
+    public void AButtonLayerHidesNoSubLayersAndOpensOneHoldingASkinlessButton()
+    {
+        UnityEngine.Engine.Reset();
+        UWindow window = new UWindow();
+        LayoutMargins layout = new LayoutMargins { ButtonWidth = 112, ButtonHeight = 112 };
+        ButtonLayer layer = new ButtonLayer(window, layout), sub = new ButtonLayer(window, layout);
+        layer.HideSubLayers();
+        sub.AddButton(new USkinLessButton(sub, "TAB"));
+        UButton more = new UButton(layer, "MORE");
+        layer.AddButtonLayer(more, sub, "more");
+        sub.Visible = false;
+        more.OnTap(UnityEngine.Vector2.zero);
+        Assert.True(sub.Visible);
+    }
 }

@@ -6,6 +6,7 @@ using Xunit;
 public class TimingAndQueueTests
 {
     public class Target { public float Value { get; set; } }
+    public class Painter : MonoBehaviour { public UWindow Window; void OnGUI() { Window.OnDisplay(); } }
 
     static void Advance(float seconds)
     {
@@ -52,6 +53,22 @@ public class TimingAndQueueTests
         Advance(0.5f);
         Assert.Equal(10f, target.Value);
         Assert.False(p.IsRunning());
+    }
+
+    [Fact]
+    public void AFadeOutEndsCoveringAndAFadeInEndsClear()
+    {
+        Engine.Reset();
+        UWindow window = new UWindow { rect = new Rect(0, 0, 1024, 768) };
+        new GameObject("painter", typeof(ResourceLocator)).AddComponent<Painter>().Window = window;
+        FadeWidget fade = new FadeWidget(window);
+        fade.FadeOut(0.5f);
+        Advance(1);
+        Assert.True(fade.Visible);
+        Assert.Equal(1f, fade.transparency);
+        fade.FadeIn(0.5f);
+        Advance(1);
+        Assert.False(fade.Visible);
     }
 
     [Fact]
