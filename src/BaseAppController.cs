@@ -344,6 +344,11 @@ public class BaseAppController : MonoBehaviour
 
     void FingerGestures_OnDragBegin(Vector2 fingerPos, Vector2 startPos)
     {
+        if (!CanInteract())
+        {
+            return;
+        }
+
         mWidgetManager.DispatchDragBegin(fingerPos, startPos);
 
         if (!mWidgetManager.HasDragHandler())

@@ -72,6 +72,7 @@ public class GiraffeScreen : UActivatedPanel
             this.CreateTitleBox(string.Empty);
         }
         this.AnimateTextBox(message);
+        this.mTitleBox.Visible = true;
         if (displaySeconds > 0f)
         {
             if (resetTitleBoxCall != null){ resetTitleBoxCall.Cancel(); }

@@ -9,9 +9,7 @@ public class Toolbar : UActivatedPanel {
         layout = l;
         mActivationButton = null;
         alignment = Alignment.Left;
-        // The Color components here are far above 1, so Unity clamps each channel and the result
-        // renders as white.
-        SetFlatColor("ToolbarBackground", new Color(193, 204, 210));
+        SetFlatColor("ToolbarBackground", new Color(193 / 255f, 204 / 255f, 210 / 255f));
     }
 
     public void AddActivationButton(Texture2D activatedIcon, Texture2D deactivatedIcon) {

@@ -27,7 +27,8 @@ public class UBoxLabel : UBox
 		new_rect.width = textSize.x + cornerRect.width * 2;
 		new_rect.height = textSize.y + cornerRect.height;
 		if (anchor) {
-			// Only the vertical centre is kept, so the label grows or shrinks from its left edge.
+			// Only the horizontal centre is kept, so the label grows or shrinks about its middle, down
+			// from its top edge; the screens' title boxes stay centred as their text changes.
 			center.y = new_rect.center.y;
 			new_rect.center = center;
 		}

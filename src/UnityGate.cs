@@ -503,9 +503,7 @@ public class UnityGate : MonoBehaviour {
                 json += ",\n";
             }
             first = false;
-            // Keys and values are written without escaping, so a quote or backslash in either
-            // produces invalid JSON.
-            json += string.Format("\"{0}\": \"{1}\"", item.Key, item.Value);
+            json += string.Format("{0}: {1}", Newtonsoft.Json.JsonConvert.ToString(item.Key), Newtonsoft.Json.JsonConvert.ToString(item.Value));
         }
         json += "}";
         LogAnalyticsCheckpointWithParams(checkpoint, json);
@@ -692,9 +690,9 @@ public class UnityGate : MonoBehaviour {
         Type classType = Type.GetType(classAndMethodParts[0]);
         MethodInfo methodInfo = classType.GetMethod(classAndMethodParts[1]);
         // A new instance is created for every call, so the type needs a public parameterless
-        // constructor. Every parameter is passed as a string.
+        // constructor. Every parameter is passed as a string; a method without parameters gets none.
         object classInstance = Activator.CreateInstance(classType, null);
-        methodInfo.Invoke(classInstance, paramsStringTokens);
+        methodInfo.Invoke(classInstance, methodInfo.GetParameters().Length == 0 ? null : paramsStringTokens);
     }
 
     public void AndroidLipsyncCallback(string json) {

@@ -75,4 +75,15 @@ public class HomeScreenTests
             Assert.True(s.Quit);
         }
     }
+
+    /// <summary>The phone's call into the game by method name, made directly: a method without parameters runs.</summary>
+    [Fact]
+    public void ThePhoneOpensAPageThroughAMethodWithoutParameters()
+    {
+        UnityEngine.Engine.Reset();
+        var said = new System.Collections.Generic.List<string>();
+        new Device.Phone(new Device.DeviceSettings()).Said += said.Add;
+        new UnityEngine.GameObject("UnityGate").AddComponent<UnityGate>().InvokeMethod("UnityGate:ShowTOS ");
+        Assert.Contains("opens page: terms of service", said);
+    }
 }
