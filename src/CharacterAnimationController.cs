@@ -67,6 +67,8 @@ public class CharacterAnimationController : MonoBehaviour
 
     private DelayedCall walkingCall;
 
+    private DelayedCall postureCall;
+
     private Dictionary<string, List<string>> mTagNames;
 
     private Dictionary<string, AnimationDesc> mAnimations;
@@ -102,7 +104,8 @@ public class CharacterAnimationController : MonoBehaviour
 
     /// <summary>
     /// Switching to a posture, idle or walk ends any current walk first, so EndWalk commits the
-    /// walked distance before the root is reset. Gestures play over a walk.
+    /// walked distance before the root is reset, and drops a posture's pending fade back to idle.
+    /// Gestures play over a walk or a posture.
     /// </summary>
     public void CrossFadeAnimation(AnimationDesc anim, float crossFade)
     {
@@ -116,6 +119,11 @@ public class CharacterAnimationController : MonoBehaviour
                     if (IsWalking())
                     {
                         EndWalk();
+                    }
+                    if (postureCall != null)
+                    {
+                        postureCall.Cancel();
+                        postureCall = null;
                     }
                     break;
             }
@@ -132,9 +140,9 @@ public class CharacterAnimationController : MonoBehaviour
                     break;
                 case AnimationDesc.AnimationType.POSTURE:
                     // Starts the fade back to idle crossFade seconds before the posture ends, so
-                    // the fade finishes with the clip. The call is not kept, so it cannot be
-                    // cancelled.
-                    new DelayedCall(base.animation[anim.name].length - crossFade, EndPostureHack);
+                    // the fade finishes with the clip. The call is kept, so a walk, idle or
+                    // posture started before then cancels it.
+                    postureCall = new DelayedCall(base.animation[anim.name].length - crossFade, EndPostureHack);
                     break;
             }
         }
@@ -388,6 +396,7 @@ public class CharacterAnimationController : MonoBehaviour
         mIdleAnimationName = string.Empty;
         hasWalks = false;
         hasIdles = false;
+        hasGestures = false;
         foreach (AnimationState item in base.animation)
         {
             // Classification is by name prefix, checked case-sensitively, while tags are
@@ -445,8 +454,8 @@ public class CharacterAnimationController : MonoBehaviour
                     animationDesc2.mAnimType = AnimationDesc.AnimationType.POSTURE;
                     item.layer = 3;
                 }
-                // Also set for postures; hasGestures is not reset at the start of this method.
-                hasGestures = true;
+                // Postures alone do not count as gestures, since PlayRandomGesture plays none of them.
+                hasGestures |= animationDesc2.mAnimType == AnimationDesc.AnimationType.GESTURE;
                 mAnimations.Add(item.name, animationDesc2);
                 AddAnimationToTagNames(item.name);
             }

@@ -287,6 +287,24 @@ public class StoryPlayTests
         }
     }
 
+    [SpeechFact]
+    public void AWalkStartedDuringTheStorysPostureIsNotCutOffWhenThePostureWouldHaveEnded()
+    {
+        using (var servers = new Servers.StoryServers())
+        using (var s = new Session(Saved(story => { story["direction"][0][0]["text"] = "Hello there."; story["direction"][0][3]["clip"] = "posture-crossarms-01"; }),
+            "--online", "--servers", "127.0.0.1:" + servers.Port, "--scene", "CharacterTester"))
+        {
+            s.Do("wait 1");
+            s.Buy("com.ixterex.pack.tts");
+            s.TapOn("\"PREVIEW\"");
+            s.Do("wait 2.5");
+            Assert.Contains("posture-crossarms-01 ", s.Do("show sop-f"));
+            s.TapOn("\"WALK\"");
+            s.Do("wait 1.5"); // past the 4 s posture's end
+            Assert.Matches(@"walk-[a-z]+-01 [\d.]+ w=1\.0000", s.Do("show sop-f"));
+        }
+    }
+
     [Fact]
     public void PartsNarrowTheClipsATagQueryFindsWhileWorn()
     {
