@@ -147,8 +147,7 @@ public class EyesController : MonoBehaviour
     }
 
     /// <summary>
-    /// Cancels and clears all three timers. ApplyMoodValues also uses this, so a mood change
-    /// restarts the blink and saccade schedules from scratch.
+    /// Cancels and clears all three timers.
     /// </summary>
     void CancelDelayedCalls()
     {
@@ -748,8 +747,9 @@ public class EyesController : MonoBehaviour
         eyeTrs.position = eyePos;
 
         // Euler angles above 180 are shifted into the negative range before clamping, so the clamp
-        // works on -180..180 around the rest angle. For example 350 becomes -10 for the clamp and
-        // is then restored.
+        // works on -180..180 around the rest angle, which is shifted the same way. For example 350
+        // becomes -10 for the clamp and is then restored.
+        startLocaLEuleurAngles = new Vector3(Mathf.DeltaAngle(0, startLocaLEuleurAngles.x), Mathf.DeltaAngle(0, startLocaLEuleurAngles.y), Mathf.DeltaAngle(0, startLocaLEuleurAngles.z));
         float crel = (angles.x > 180) ? 360 : 0;
         angles.x -= crel;
         angles.x = Mathf.Clamp(angles.x, startLocaLEuleurAngles.x - EyesVerticalRange, startLocaLEuleurAngles.x + EyesVerticalRange);
@@ -952,9 +952,16 @@ public class EyesController : MonoBehaviour
             saccadeBaseDelayDeviation = 0.5f;
         }
 
-        // The timers are restarted so the new timing applies at once instead of after the current
-        // delay runs out.
-        CancelDelayedCalls();
+        // The blink and saccade timers are restarted so the new timing applies at once instead of
+        // after the current delay runs out; a pending look-at re-enable is kept.
+        if (blinkCall != null)
+        {
+            blinkCall.Cancel();
+        }
+        if (saccadeCall != null)
+        {
+            saccadeCall.Cancel();
+        }
         EnqueueBlink();
         RandomizeSaccade();
     }

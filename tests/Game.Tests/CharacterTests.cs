@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -116,6 +117,21 @@ public class CharacterTests
             Assert.Contains("textures: sop-f_hair_ponytail__blonde__c", s.Do("show ponytail"));
             Press(s, "\"HAIR\"");
             Assert.Contains("textures: sop-f_hair_bob__brown__c", s.Do("show bob"));
+        }
+    }
+
+    /// <summary>The heels' animation filters reapply the mood; the eyes still follow again once the part's animation ends.</summary>
+    [Fact]
+    public void AfterPickingAPartWithAnimationFiltersTheEyesFollowAgain()
+    {
+        using (var s = Open())
+        {
+            Press(s, "\"SHOES\"");
+            Press(s, "[heels.thumb]");
+            s.Do("wait 2.5");
+            var seen = new HashSet<string>();
+            for (int i = 0; i < 6; i++, s.Do("wait 0.5")) seen.Add(s.Do("show l_eyeball_joint"));
+            Assert.True(seen.Count > 1, "the eyes stayed still: " + string.Join("", seen));
         }
     }
 
