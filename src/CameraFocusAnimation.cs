@@ -5,6 +5,7 @@ internal class CameraFocusAnimation
 
 	private Camera mTargetCamera = null;
 	private CameraInterpolator mCurrentInterpolator = null;
+	private DelayedCall mRevertCall = null;
 
 	public CameraFocusAnimation (Camera TargetCamera)
 	{
@@ -17,10 +18,15 @@ internal class CameraFocusAnimation
 	/// </summary>
 	public void PlaceCameraOnCharacter (GameObject character, float timing, float distance = 3f, float elevation = 0.5f, float pitchAngle = 0)
 	{
-		// Any running move is cancelled first so two interpolators never drive the camera at once.
+		// Any running move is cancelled first so two interpolators never drive the camera at once,
+		// and so is an earlier placement's pending revert, so it cannot stop this move.
 		if (this.mCurrentInterpolator != null) {
 			this.mCurrentInterpolator.Cancel ();
 			this.mCurrentInterpolator = null;
+		}
+		if (this.mRevertCall != null) {
+			this.mRevertCall.Cancel ();
+			this.mRevertCall = null;
 		}
 		
 		// The move always lasts 0.5 s. timing only sets when the revert runs.
@@ -43,7 +49,7 @@ internal class CameraFocusAnimation
 		#region Revert Callback
 		// A timing of zero or less leaves the camera where it ends up.
 		if (timing > 0) {
-			new DelayedCall (timing, new DelayedCall.DelayedDelegate (this.RevertToPreviousCameraPosition));
+			this.mRevertCall = new DelayedCall (timing, new DelayedCall.DelayedDelegate (this.RevertToPreviousCameraPosition));
 		}
 		#endregion
 	}

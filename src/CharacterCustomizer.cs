@@ -154,6 +154,9 @@ public class CharacterCustomizer : MonoBehaviour
 
 	private void SetDefaultTexturesForOption(GameObject part)
 	{
+		// No option is loaded when the next option is empty or its prefab failed to load.
+		if (part == null)
+			return;
 		GameObject go = FindHotSpot(part);
 		if (go != null)
 			go.SetActive(false);
@@ -516,16 +519,21 @@ public class CharacterCustomizer : MonoBehaviour
 			{
 				bones.Add(t);
 			}
-			// Renderers without a main texture add no atlas rect, which shifts the rects used by
-			// later vertex blocks.
+			// Renderers without a main texture add a blank one, so every vertex block keeps its own
+			// atlas rect.
 			if (smr.material.mainTexture != null)
 			{
 				textures.Add(smr.renderer.material.mainTexture as Texture2D);
 			}
+			else
+			{
+				textures.Add(new Texture2D(1, 1));
+			}
 			CombineInstance instance = new CombineInstance();
 			instance.mesh = smr.sharedMesh;
 			subMeshIndexes[si] = instance.mesh.vertexCount;
-			instance.transform = smr.transform.localToWorldMatrix;
+			// Vertices go into the combined renderer's space, which its bind poses map back out of.
+			instance.transform = ccroot.transform.worldToLocalMatrix * smr.transform.localToWorldMatrix;
 			instances.Add(instance);
 			
 			// Source objects are removed only at end of frame, so the loop can still read their
@@ -537,14 +545,15 @@ public class CharacterCustomizer : MonoBehaviour
 		for (int bi = 0; bi < bones.Count; bi++)
 		{
 			// There is one bind pose per appended bone, in the same order as the bone array, so
-			// the weight indices line up with both.
-			bindPoses.Add(bones[bi].worldToLocalMatrix * transform.worldToLocalMatrix);
+			// the weight indices line up with both: the bone's world-to-local times the combined
+			// renderer's local-to-world.
+			bindPoses.Add(bones[bi].worldToLocalMatrix * ccroot.transform.localToWorldMatrix);
 		}
 		
 		SkinnedMeshRenderer newMesh = ccroot.AddComponent<SkinnedMeshRenderer>();
 		newMesh.sharedMesh = new Mesh();
-		// Submeshes are merged and transforms applied, so vertices come out in world space of each
-		// source renderer.
+		// Submeshes are merged and transforms applied, so vertices come out in the space of the
+		// combined renderer.
 		newMesh.sharedMesh.CombineMeshes(instances.ToArray(), true, true);
 		
 		// PackTextures may resize the atlas; the returned rects are in 0..1 UV space, one per
@@ -560,16 +569,15 @@ public class CharacterCustomizer : MonoBehaviour
 		int newIndex = 0;
 
 		// Vertices are walked in combine order; each vertex takes the atlas rect of the renderer
-		// whose block it falls in. Example: with blocks of 100 and 50 vertices, vertices 0..100
-		// use rect 0 and the rest use rect 1, since the switch to the next block is tested after
-		// the UV is written.
+		// whose block it falls in. Example: with blocks of 100 and 50 vertices, vertices 0..99
+		// use rect 0 and the rest use rect 1.
 		for (int i = 0; i < newUv.Length; i++)
 		{
 			newUv[i].x = Mathf.Lerp(rects[oldMeshIndex].xMin, rects[oldMeshIndex].xMax, oldUv[i].x);
 			newUv[i].y = Mathf.Lerp(rects[oldMeshIndex].yMin, rects[oldMeshIndex].yMax, oldUv[i].y);
-			// The block index moves on once i reaches the running vertex total, e.g. at i = 100
-			// when the first block has 100 vertices.
-			if (i >= (subMeshIndexes[oldMeshIndex] + newIndex))
+			// The block index moves on once the next vertex reaches the running vertex total, e.g.
+			// after i = 99 when the first block has 100 vertices.
+			if (i + 1 >= (subMeshIndexes[oldMeshIndex] + newIndex))
 			{
 				newIndex += subMeshIndexes[oldMeshIndex];
 				oldMeshIndex++;
