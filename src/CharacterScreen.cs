@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 public class CharacterScreen : GiraffeMainAppScreen
 {
@@ -538,11 +539,13 @@ public class CharacterScreen : GiraffeMainAppScreen
 			}
 		}
 		
-		// Body parts without entitlements also reach here. mPartPanel then cycles whatever it
-		// holds, which could belong to another part.
+		// Body parts without entitlements cycle their options on the character itself.
 		if(invokedNextPart)
 		{
-			mPartPanel.SelectNextPart(); 
+			if(mEntitlements.ContainsKey(partName))
+				mPartPanel.SelectNextPart();
+			else
+				SelectNextPart(partName);
 		}
 	}
 	
@@ -756,9 +759,12 @@ class CustomizationPartPanel : PartDrawer
             mPartEntitlements[entitlement.Option].Add(entitlement);
         }
         currentlySelected = null;
-        // Throws when currentSelection is -1, meaning no entitlement of this part is applied, or
-        // when the list is empty.
-        OnPartSelected(entitlements[currentSelection]);
+        // A currentSelection of -1 means no entitlement of this part is applied: nothing is marked
+        // and no colours are offered until an option is picked.
+        if (currentSelection >= 0)
+            OnPartSelected(entitlements[currentSelection]);
+        else
+            colorsWidget.Viewport().ClearChildren();
         AutoLoadButtonsIcons();
 
 		foreach(UAbstractButton button in buttons)
@@ -797,16 +803,22 @@ class CustomizationPartPanel : PartDrawer
         if (p.IsUnlocked) {
             mParentScreen.SelectPartEntitlement(p);
         }
-        else
+        else if (mPartEntitlements.Values.Any((List<CharacterPartEntitlement> l) => l[0].IsUnlocked))
         {
             // Locked entitlements are skipped by recursing with the count, which forces the move
-            // to the next option. If every entitlement is locked, this recursion never ends.
+            // to the first colour of the next option; when every option's first colour is locked
+            // nothing is selected.
             SelectNextPart(option, mPartEntitlements[option].Count);
         }
     }
 
 	public void SelectNextPart()
     {
+		if (currentlySelected == null)
+		{
+			SelectNextPart(Viewport().Children()[0].name, -1);
+			return;
+		}
 		string option = currentlySelected.Option;
 		int index = 0;
 		index = mPartEntitlements[option].FindIndex((CharacterPartEntitlement opt) => opt.Color == currentlySelected.Color);
@@ -819,8 +831,8 @@ class CustomizationPartPanel : PartDrawer
 		int index = 0;
 		// Clicking another option keeps the current color where that option has it, and otherwise
 		// falls back to its first color. Clicking the selected option advances to the next color.
-		index = mPartEntitlements[option].FindIndex((CharacterPartEntitlement opt) => opt.Color == currentlySelected.Color);
-        if (option == currentlySelected.Option)
+		index = mPartEntitlements[option].FindIndex((CharacterPartEntitlement opt) => currentlySelected != null && opt.Color == currentlySelected.Color);
+        if (currentlySelected != null && option == currentlySelected.Option)
         {
             index++;
         }
