@@ -371,7 +371,8 @@ public class FaceBlender : MonoBehaviour
 	
 	public void AppendSpeechVisemeActivation(string viseme,float delayMs,float durationMs)
 	{
-		if (durationMs > 0)
+		// Tags naming a viseme the rig has no clip for are skipped.
+		if (durationMs > 0 && mFaceBlendClips.ContainsKey(viseme.ToLower()))
 		{
 			float start = delayMs / 1000;
 			float end = start + (durationMs / 1000);

@@ -61,7 +61,7 @@ public class FollowCameraController : FingerEventsController
 		
 		if (this.currentSelected < 0)
 		{
-			// Wraps both ways; with no objects the index stays -1 and no move happens.
+			// Wraps both ways; with no objects no move happens.
 			this.currentSelected = this.mGameObjects.Count - 1;
 		}
 		if (this.currentSelected >= this.mGameObjects.Count)
@@ -69,7 +69,7 @@ public class FollowCameraController : FingerEventsController
 			this.currentSelected = 0;
 		}
 		
-		if (this.currentSelected >= 0)
+		if (this.mGameObjects.Count > 0)
 		{
 			if (velocity > 5000)
 			{
@@ -96,8 +96,8 @@ public class FollowCameraController : FingerEventsController
 			{
 	            CameraInteractor.Instance.MoveCameraTo(camObj, 0.5f);
 				
-				// This is so we can come back
-				this.currentSelected++;
+				// This is so we can come back: the next left swipe returns to the current object
+				this.currentSelected--;
 			}
 		}
 	}

@@ -109,8 +109,11 @@ public class StageController
 				{
 					UnityGate.DebugLog("Loading Character Prefab:" + mAppState.ActorResourcePath + secondName);
 					GameObject secondObject = Resources.Load(mAppState.ActorResourcePath + secondName) as GameObject;
-					second = GameObject.Instantiate(secondObject) as GameObject;
-					loadedObjects.Add(secondName,second);
+					if (secondObject != null)
+					{
+						second = GameObject.Instantiate(secondObject) as GameObject;
+						loadedObjects.Add(secondName,second);
+					}
 				}
 
 				if (second != null) {
