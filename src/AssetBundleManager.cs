@@ -127,10 +127,11 @@ public static class AssetBundleManager
 	/// <summary>
 	/// If multiple requests come in for the same asset bundle while
 	/// it's in the process of being downloaded from the server, just
-	/// attach the handler to these events so they're fired upon
-	/// success.
+	/// attach the handlers to these events, by cache key, so they're fired upon
+	/// success or failure.
 	/// </summary>
-	private static Action<AssetBundle> DeferredDownloadSuccess;
+	private static Dictionary<string, Action<AssetBundle>> DeferredDownloadSuccess = new Dictionary<string, Action<AssetBundle>>();
+	private static Dictionary<string, Action<string>> DeferredDownloadError = new Dictionary<string, Action<string>>();
 
 	/// <summary>
 	/// Downloads an asset bundle and stores it in the cache, or uses an
@@ -153,12 +154,19 @@ public static class AssetBundleManager
 		Action<string> errorHandler,
 		Action<ProgressInfo> progressHandler
 	) {
+		Action<AssetBundle> deferredSuccess;
+		Action<string> deferredError;
+		if (progressHandler == null)
+			progressHandler = delegate {};
 		lock (_locker) {
-			// A repeat request for a key in progress only registers its success handler. It gets
-			// no progress or error callbacks.
+			// A repeat request for a key in progress only registers its success and error handlers.
+			// It gets no progress callbacks.
 			if (currentDownloads.Contains(url + version.ToString())) {
 				// Defer this until after the bundle has been downloaded.
-				DeferredDownloadSuccess += successHandler;
+				DeferredDownloadSuccess.TryGetValue(url + version.ToString(), out deferredSuccess);
+				DeferredDownloadError.TryGetValue(url + version.ToString(), out deferredError);
+				DeferredDownloadSuccess[url + version.ToString()] = deferredSuccess + successHandler;
+				DeferredDownloadError[url + version.ToString()] = deferredError + errorHandler;
 				yield break;
 			}
 
@@ -236,9 +244,12 @@ public static class AssetBundleManager
 					if (download.error != null)			
 					{
 						Debug.Log (string.Format ("AssetBundleManager: Download error: {0}", download.error));
+						EndDownload (url + version.ToString (), out deferredSuccess, out deferredError);
 						
 						if (errorHandler != null)
 							errorHandler (download.error);		
+						if (deferredError != null)
+							deferredError (download.error);
 						
 						yield break;
 					}				
@@ -267,9 +278,7 @@ public static class AssetBundleManager
 			// or the download), so all outstanding requests are triggered.
 			cache [url + version.ToString ()] = new Payload(url, version, bundle);
 			
-			lock (_locker) {
-				currentDownloads.Remove(url + version.ToString());
-			}
+			EndDownload (url + version.ToString (), out deferredSuccess, out deferredError);
 
 			if (bundle == null)
 			{
@@ -277,6 +286,8 @@ public static class AssetBundleManager
 				// We should check in the cache if so and delete it or move it.
 				if (errorHandler != null)
 					errorHandler ("Bundle could not be loaded. Please try using the pack again.");
+				if (deferredError != null)
+					deferredError ("Bundle could not be loaded. Please try using the pack again.");
 				yield break;
 			}
 			
@@ -289,12 +300,23 @@ public static class AssetBundleManager
 
 			if (successHandler != null)
 				successHandler (bundle);
-			if (DeferredDownloadSuccess != null) {
-				// Cleared before invoking, so each deferred handler fires exactly once.
-				var deferred = DeferredDownloadSuccess;
-				DeferredDownloadSuccess = null;
-				deferred (bundle);
-			}
+			if (deferredSuccess != null)
+				deferredSuccess (bundle);
+		}
+	}
+
+	/// <summary>
+	/// Ends the download of a cache key and hands back the handlers deferred on it, so each fires
+	/// exactly once.
+	/// </summary>
+	private static void EndDownload (string key, out Action<AssetBundle> deferredSuccess, out Action<string> deferredError)
+	{
+		lock (_locker) {
+			currentDownloads.Remove(key);
+			DeferredDownloadSuccess.TryGetValue(key, out deferredSuccess);
+			DeferredDownloadError.TryGetValue(key, out deferredError);
+			DeferredDownloadSuccess.Remove(key);
+			DeferredDownloadError.Remove(key);
 		}
 	}
 

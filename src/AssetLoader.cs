@@ -152,7 +152,8 @@ public class AssetLoader : MonoBehaviour, System.IDisposable {
 	
 	/// <summary>
 	/// The newest pack chosen by CatalogApi becomes the public pack; TestAllAssetBundlesLoaded
-	/// dereferences it, so this event must arrive before the bundle event.
+	/// dereferences it, so a bundle event that comes before it (another loader's of the same
+	/// pack) is not taken.
 	/// </summary>
 	void HandleAssetPackMetadataNewestLoaded( string id, AssetPack obj ) {
 		if( id == go.name ) {
@@ -162,10 +163,11 @@ public class AssetLoader : MonoBehaviour, System.IDisposable {
 	
 	void HandleAssetBundleLoaded( string id, TGAssetBundle obj ) {
 
-		if( id == go.name ) {
+		if( id == go.name && pack != null ) {
 			
 			assetBundle = obj;
 			assetBundleLoadAttemped = true;
+			loading = false;
 			
 			TestAllAssetBundlesLoaded();
 		}
@@ -204,8 +206,8 @@ public class AssetLoader : MonoBehaviour, System.IDisposable {
 		if( LoadAssetProgressChanged != null ) {
 			LoadAssetProgressChanged(obj);
 		}
-		// Any progress report marks a download in flight; the flag is never cleared, so later
-		// pauses still count as interrupted downloads.
+		// Any progress report marks a download in flight; the flag is cleared when the bundle
+		// arrives, so later pauses do not count as interrupted downloads.
 		loading = true;
 	}
 	
@@ -252,18 +254,16 @@ public class AssetLoader : MonoBehaviour, System.IDisposable {
 	void TestAllAssetBundlesLoaded() {
 	
 		bool bundleLoaded = assetBundleLoadAttemped;
-		// True when no bundle is required or one was delivered, despite the name.
-		bool isBundleMissingButRequired = !pack.MustHaveBundle() || assetBundle != null;
+		bool isBundleMissingButRequired = pack.MustHaveBundle() && assetBundle == null;
 
-		// Loaded is only set when a listener handles AssetsLoaded; with no listener the outcome is
-		// reported through LoadAssetsFailed.
-		if( bundleLoaded && isBundleMissingButRequired) {
+		// A required bundle that did not arrive is reported through LoadAssetsFailed.
+		if( bundleLoaded && !isBundleMissingButRequired) {
 			if( AssetsLoaded != null ) {
 				AssetsLoaded( this );
-				Loaded = true;
-			} else {
-				HandleLoadPackListFailed("Required Asset Bundles could not be loaded");
 			}
+			Loaded = true;
+		} else if( bundleLoaded ) {
+			HandleLoadPackListFailed("Required Asset Bundles could not be loaded");
 		}
 		
 	}

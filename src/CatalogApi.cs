@@ -313,11 +313,11 @@ public class CatalogApi : MonoBehaviourSingleton<CatalogApi>
         string remoteUrl = PackMetadataUrl( productId, env);
         Debug.Log("Loading remote metadata: " + remoteUrl);
 
-        // The remote metadata URL returns a manifest, yet here it is parsed as a single AssetPack.
-        RequestObjectFromJson<AssetPack>(remoteUrl, AssetPack.CreateFromJson,
-        (AssetPack pack) => {
+        // The remote metadata URL returns a manifest; its first object is the remote copy.
+        RequestObjectFromJson<AssetPackManifest>(remoteUrl, AssetPackManifest.CreateFromJson,
+        (AssetPackManifest manifest) => {
             remoteLoaded = true;
-            remote = pack;
+            remote = manifest.objects.Count > 0 ? manifest.objects[0] : null;
         }, 
         (string e) => {
             Debug.Log("Error fetching remote metadata: " + e);
@@ -469,9 +469,11 @@ public class CatalogApi : MonoBehaviourSingleton<CatalogApi>
         }
         else
         {
-            // No bundle is needed; listeners get a null bundle, and this throws
-            // NullReferenceException if no one subscribed.
-            this.AssetBundleLoaded(usedPack.id, null);
+            // No bundle is needed; listeners get a null bundle.
+            if( this.AssetBundleLoaded != null)
+            {
+                this.AssetBundleLoaded(usedPack.id, null);
+            }
         }
     }
 

@@ -23,6 +23,7 @@ public class CatalogItem
 	virtual public void Unlock()
 	{
 		isUnlocked = true;
-		entitlement.Unlock();
+		if (entitlement != null)
+			entitlement.Unlock();
 	}
 }

@@ -96,8 +96,10 @@ public class Store {
         mAllPacks = new Dictionary<string, AssetPack>();
         numLocalPacks = 0;
 
-        ParseEmbeddedPacks();
+        // Owned packs are counted first, so the embedded packs that initialize at once cannot
+        // complete the count alone.
         ParseOwnedPacks();
+        ParseEmbeddedPacks();
         ParseRemotePacks();
     }
 
@@ -405,6 +407,7 @@ public class Store {
         loader.LoadAssetsFailed += (string message) =>  {
             loader.Dispose();
             UnityGate.ErrorLog("ERROR - failed to load latest bundle for:" + pack.id + " - " + message);
+            IncrementLocalPackCounter();
         };
         loader.Load(pack.id);
     }

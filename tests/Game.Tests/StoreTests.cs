@@ -3,12 +3,28 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Servers;
+using UnityEngine;
 using Xunit;
 
 public class StoreTests
 {
     const string City = "com.ixterex.pack.city_backgrounds";
+
+    /// <summary>The store's own classes alone, without the scenes: a new storage folder, the .example servers at the port.</summary>
+    static string Bare(int port = 9)
+    {
+        UnityEngine.Object.DestroyImmediate(CatalogApi.Instance.gameObject);
+        Engine.Reset();
+        string data = Onboarded();
+        Directory.CreateDirectory(Path.Combine(data, "packs"));
+        Application.persistentDataPath = data;
+        WWW.HostMap["example"] = "127.0.0.1:" + port;
+        new Device.Phone(new Device.DeviceSettings { DataFolder = Path.Combine(data, "device") });
+        return data;
+    }
+    static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Frame(); }
 
     static Session Online(StoryServers servers, string data = null)
     {
@@ -67,9 +83,10 @@ public class StoreTests
     public void OnlineTheStoreKnowsTheRemotePacksAndListsTheBackgroundPackLockedAfterTheFreeOne()
     {
         using (var servers = new StoryServers())
-        using (var s = Online(servers, Onboarded()))
+        using (var s = Online(servers, StorySceneTests.Onboarded()))
         {
             string said = Create(s);
+            Assert.DoesNotContain("Exception", said);
             string[] served = { "com.ixterex.pack.basic", City, "com.ixterex.pack.extended_gami", "com.ixterex.pack.tts" };
             Assert.Subset(new HashSet<string>(Ids(said, "products requested ")), new HashSet<string>(served.Append("com.ixterex.pack.free_backgrounds")));
             Assert.Contains("com.ixterex.pack.free_backgrounds", Ids(said, "not on sale: "));
@@ -100,17 +117,87 @@ public class StoreTests
             Assert.True(File.Exists(Path.Combine(packs, City + "_Android.assetbundle")));
             Assert.True(File.Exists(Path.Combine(packs, "com.ixterex.pack.tts.json")));
             Assert.True(File.Exists(Path.Combine(packs, "com.ixterex.pack.basic.json")));
+            Open(s, "[" + City + ".bg.street_thumbnail]");
+            Open(s, "\"BACKGROUND\"");
         }
         using (var s = new Session(data))
         {
             Create(s);
+            Assert.Contains(City + ".bg.street ", s.Do("show Surface"));
             Open(s, "\"BACKGROUND\"");
             Assert.Equal(new[] { "FREE BACKGROUNDS", "CITY BACKGROUNDS" }, Packs(s));
             Assert.False(Locked(s, "\"CITY BACKGROUNDS\""));
+            Open(s, "\"FREE BACKGROUNDS\"");
+            Open(s, "[com.ixterex.pack.free_backgrounds.bg.kitchen_thumbnail]");
             Open(s, "\"BACKGROUND\"");
             Open(s, "\"MESSAGE\"");
             Open(s, "\"TEXT\"");
             Assert.False(Locked(s, "\"TYPE\""));
+        }
+        File.Delete(Path.Combine(packs, City + "_Android.assetbundle"));
+        using (var s = new Session(data))
+        {
+            Create(s);
+            Assert.Contains("com.ixterex.pack.free_backgrounds.bg.kitchen ", s.Do("show Surface"));
+        }
+    }
+
+    [Fact]
+    public void ABundleThatFailedToDownloadIsAskedForAgainOnTheNextTap()
+    {
+        string serversData = ServersData(), bundle = Path.Combine(serversData, "bundles", City);
+        Directory.Move(bundle, bundle + ".away");
+        using (var servers = new StoryServers(serversData))
+        using (var s = Online(servers, Onboarded()))
+        {
+            Create(s);
+            Open(s, "\"BACKGROUND\"");
+            Assert.Contains("alert: The pack failed to load.", Open(s, "\"CITY BACKGROUNDS\""));
+            Directory.Move(bundle + ".away", bundle);
+            Open(s, "\"CITY BACKGROUNDS\"");
+            Assert.Contains("[" + City + ".bg.street_thumbnail]", s.Screen());
+        }
+    }
+
+    [Fact]
+    public void EachBundleRequestGetsItsOwnBundleOrErrorAndNeedsNoProgressHandler()
+    {
+        string data = Bare(), a = Path.Combine(data, "a.assetbundle"), b = Path.Combine(data, "b.assetbundle");
+        File.Copy(CatalogApi.ProductAssetPathEmbedded("com.ixterex.pack.free_backgrounds"), a);
+        File.Copy(a, b);
+        var got = new List<string>();
+        Action<string, string, Action<ProgressInfo>> ask = (who, path, progress) => CatalogApi.Instance.RequestAssetBundle(
+            CatalogApi.PathToUrl(path), 1, who, bundle => got.Add(who + ": " + bundle.name), error => got.Add(who + ": failed"), progress);
+        ask("a", a, null);
+        ask("b", b, p => { });
+        ask("b again", b, p => { });
+        ask("c", Path.Combine(data, "c.assetbundle"), p => { });
+        ask("c again", Path.Combine(data, "c.assetbundle"), p => { });
+        Frames(3);
+        Assert.Equal(new[] { "a: a", "b again: b", "b: b", "c again: failed", "c: failed" }, got.OrderBy(g => g));
+    }
+
+    [Fact]
+    public void APackLoadsWithoutASuccessListenerKeepsItsDownloadThroughAPauseAndTheNewestCopyIsTheServedOne()
+    {
+        using (var servers = new StoryServers())
+        {
+            Bare(servers.Port);
+            var said = new List<string>();
+            CatalogApi.Instance.AssetPackMetadataNewestLoaded += (id, pack) => said.Add(id + " " + pack.version);
+            string tts = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "servers-data", "catalog", "com.ixterex.pack.tts.json"));
+            CatalogApi.Instance.RequestNewestAssetBundle(AssetPack.CreateFromJson(tts), null, null);
+            CatalogApi.Instance.RequestAssetPackMetadataNewest(City);
+            AssetLoader loader = AssetLoader.Create(City);
+            loader.LoadAssetsFailed += said.Add;
+            loader.Load(City);
+            Frames(10);
+            Assert.True(loader.Loaded);
+            loader.OnApplicationPause(true);
+            Frames(2);
+            loader.OnApplicationPause(false);
+            Assert.True(File.Exists(CatalogApi.ProductAssetPathLocal(City)));
+            Assert.Equal(new[] { City + " 1", City + " 1", "com.ixterex.pack.tts 1" }, said.OrderBy(l => l));
         }
     }
 
@@ -225,6 +312,9 @@ public class StoreTests
         };
         serve("beach", city.Replace("2014-03-01", "2014-05-01"));
         serve("old", city.Replace("\"price\": \"0.99\",", ""));
+        JObject bare = JObject.Parse(city);
+        bare["backgrounds"][1]["entitlement"].Parent.Remove();
+        File.WriteAllText(Path.Combine(serversData, "catalog", City + ".json"), bare.ToString());
         using (var servers = new StoryServers(serversData))
         using (var s = Online(servers, Onboarded()))
         {
