@@ -158,22 +158,21 @@ public class BrushCanvasEffect : SurfaceTextureChanger {
 	}
 
 	public void FillBackground(Color bgColor) {
-		// Pending strokes are merged and drawOutput is reset before the surface texture is
-		// replaced. With nextReset set to TEXTURE, Reset would read the old surface texture.
+		// Pending strokes are merged before the surface texture is replaced; drawOutput is reset
+		// after it, so that with nextReset set to TEXTURE Reset reads the fill.
 		Merge();
-		Reset();
 	
 		Texture whiteTexture = ResourceLocator.FindResource<Texture2D>("UI/WhitePixel");
 		
 		Material tempMat;
-		// The DRAW_TEX_PLUS path builds a new material. The other path tints the shared draw
-		// material, so later strokes also use bgColor until SetBrushColor is called.
+		// The DRAW_TEX_PLUS path builds a new material. The other path tints a copy of the draw
+		// material, so the blit neither tints nor rebinds the one strokes use.
 		if (this.shaderMode == shaderModeType.DRAW_TEX_PLUS) {
 			Shader combMainTexShader = (UnityEngine.Resources.Load("Shaders/CombineMainTex") as UnityEngine.Shader);
 			tempMat = new Material(combMainTexShader);
 			tempMat.color = bgColor;
 		} else {
-			tempMat = drawMaterial;
+			tempMat = new Material(drawMaterial);
 			tempMat.color = bgColor;
 		}
 		
@@ -187,6 +186,7 @@ public class BrushCanvasEffect : SurfaceTextureChanger {
 		RenderTexture.active = this.filledBackgroundTexture;
 		Graphics.Blit(whiteTexture, this.filledBackgroundTexture, tempMat);
 		RenderTexture.active = null;
+		Object.Destroy(tempMat);
 
 		// The original texture is remembered only once. Filling again keeps it instead of
 		// overwriting it with the fill texture, so Clear can restore it.
@@ -195,6 +195,7 @@ public class BrushCanvasEffect : SurfaceTextureChanger {
 			
 			Surface.gameObject.renderer.materials[0].mainTexture = this.filledBackgroundTexture;
 		}
+		Reset();
 		
 		this.initTexture = this.filledBackgroundTexture;
 		backgroundDescription = GenerateRandomDescription();
@@ -281,9 +282,12 @@ public class BrushCanvasEffect : SurfaceTextureChanger {
 			GL.Vertex3(tcd["L"].z, tcd["B"].z, 0);
 		} else if (this.shaderMode == shaderModeType.ST_BLIT) {
 			mat.SetTextureOffset("_StampTex", GetStampTexTranslate(point, this.stampScaleInv));
-			// Source and destination are the same texture, so each point needs a full-screen pass
-			// over "output".
-			Graphics.Blit(this.output, this.output, mat);
+			// Each point needs a full-screen pass over "output". A texture cannot be read and written
+			// in one blit, so the pass goes to a temporary texture that is copied back.
+			RenderTexture stamped = RenderTexture.GetTemporary(this.output.width, this.output.height);
+			Graphics.Blit(this.output, stamped, mat);
+			Graphics.Blit(stamped, this.output);
+			RenderTexture.ReleaseTemporary(stamped);
 		} else if (this.shaderMode == shaderModeType.DRAW_TEX_PLUS) {
 			Graphics.DrawTexture(new Rect(point.x - this.brushWidth * 0.5f, point.y - this.brushHeight * 0.5f, this.brushWidth, this.brushHeight), this.brushTexture, mat);
 		}
@@ -415,12 +419,11 @@ public class BrushCanvasEffect : SurfaceTextureChanger {
 	}
 	
 	/// <summary>
-	/// Order matters: the materials need the shaders, and they bind "output" before it may be
-	/// created on the first run. SetBrushSize touches "output", so it comes after.
+	/// Order matters: the materials need the shaders, and they bind "output", so they are made
+	/// after it is created on the first run. SetBrushSize touches both, so it comes after.
 	/// </summary>
 	private void Init() {
 		SetShaders();
-		SetMaterials();
 		
 		SetSurfaceMaterials();
 	
@@ -429,6 +432,7 @@ public class BrushCanvasEffect : SurfaceTextureChanger {
 			this.output.name = "brushCanvasRT";
 			Clear();
 		}
+		SetMaterials();
 
 		if (this.brushSize <= 0) {
 			SetBrushSize(16.0f, (16.0f / 9.0f));
@@ -446,9 +450,12 @@ public class BrushCanvasEffect : SurfaceTextureChanger {
 			mergeEraseMaterial.SetTexture("_MainTex", this.output);
 			mergeEraseMaterial.SetTexture("_DrawTex", this.drawOutput);
 		
+			RenderTexture merged = RenderTexture.GetTemporary(this.output.width, this.output.height);
+			Graphics.Blit(this.output, merged, mergeEraseMaterial);
 			RenderTexture.active = this.output;
-			Graphics.Blit(this.output, this.output, mergeEraseMaterial);
+			Graphics.Blit(merged, this.output);
 			RenderTexture.active = null;
+			RenderTexture.ReleaseTemporary(merged);
 		
 		} else if (this.nextMerge == nextMergeType.DRAW) {
 			Shader mergeDrawShader = (UnityEngine.Resources.Load("Shaders/BrushCanvasDrawMerge") as UnityEngine.Shader);
@@ -456,9 +463,12 @@ public class BrushCanvasEffect : SurfaceTextureChanger {
 			mergeDrawMaterial.SetTexture("_MainTex", this.output);
 			mergeDrawMaterial.SetTexture("_DrawTex", this.drawOutput);
 		
+			RenderTexture merged = RenderTexture.GetTemporary(this.output.width, this.output.height);
+			Graphics.Blit(this.output, merged, mergeDrawMaterial);
 			RenderTexture.active = this.output;
-			Graphics.Blit(this.output, this.output, mergeDrawMaterial);
+			Graphics.Blit(merged, this.output);
 			RenderTexture.active = null;
+			RenderTexture.ReleaseTemporary(merged);
 		}
 	}
 
@@ -553,12 +563,11 @@ public class BrushCanvasEffect : SurfaceTextureChanger {
 	}
 
 	void Update() {
-		// SetBrushSize runs before Init, so for a changed mode it still uses the old materials.
-		// Init then makes new materials that have not received the stamp scale.
+		// Init makes the new mode's materials first, so SetBrushSize gives them the stamp scale.
 		if (prevShaderMode != shaderMode) {
 			prevShaderMode = shaderMode;
-			SetBrushSize(this.brushSize, (16.0f / 9.0f));
 			Init();
+			SetBrushSize(this.brushSize, (16.0f / 9.0f));
 		}
 		
 		if (doTakeScreenShot) {

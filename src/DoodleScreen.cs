@@ -60,6 +60,7 @@ public class DoodleScreen : GiraffeMainAppScreen {
         b.rect = Layout.BottomRightButtonRect(ActivatedRect);
         b.OnClick += mCanvas.Clear;
         b.OnClick += CloseDrawers;
+        b.OnClick += DisableErase;
 
         mEraseWidget = new UImageWidget(Parent);
         mEraseWidget.Image = mCanvas.brushTexture;
@@ -107,6 +108,7 @@ public class DoodleScreen : GiraffeMainAppScreen {
         // Closing all drawers first means at most one drawer is ever open; reading the state
         // beforehand lets a second click close it.
         CloseDrawers();
+        DisableErase();
 
         if (mDrawers.ContainsKey(name)) {
             mDrawers[name].Activated = !wasActivated;

@@ -356,6 +356,9 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite rw) : this(width, height, depth, format) { }
         public bool Create() { created = true; return true; }
         public void Release() { created = false; }
+        /// <summary>Nothing is pooled here: each temporary is a new render texture of the size asked.</summary>
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) { return new RenderTexture(width, height, depthBuffer); }
+        public static void ReleaseTemporary(RenderTexture temp) { }
     }
 
     public struct WebCamDevice
@@ -425,7 +428,8 @@ namespace UnityEngine
         }
 
         public static void Blit(Texture source, RenderTexture dest) { Blit(source, dest, null); }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { Record("Blit " + Name(source) + " -> " + Name(dest) + " with " + Name(mat)); }
+        /// <summary>As in Unity, the source becomes the material's _MainTex.</summary>
+        public static void Blit(Texture source, RenderTexture dest, Material mat) { if (mat != null) mat.mainTexture = source; Record("Blit " + Name(source) + " -> " + Name(dest) + " with " + Name(mat)); }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { Blit(source, dest, mat); }
         public static void Blit(Texture source, Material mat) { Blit(source, null, mat); }
         public static void DrawTexture(Rect r, Texture t) { DrawTexture(r, t, null); }
@@ -437,8 +441,8 @@ namespace UnityEngine
     }
 
     /// <summary>Immediate-mode drawing: each quad is recorded with where it lands on the active target (in its pixels,
-    /// origin bottom-left, through the loaded pixel matrix) and where the [0,1] square of its second texture
-    /// coordinates falls on it.</summary>
+    /// origin bottom-left, through the loaded pixel matrix), where the [0,1] square of its second texture
+    /// coordinates falls on it, and its material's main texture.</summary>
     public static class GL
     {
         public const int QUADS = 7, LINES = 1;
@@ -488,6 +492,7 @@ namespace UnityEngine
             string line = "GL quad on " + Graphics.Name(target) + " " + Graphics.Format(rect(a.x, a.y, c.x, c.y)) + " with " + Graphics.Name(PassMaterial);
             if (ta.x != tc.x && ta.y != tc.y)
                 line += ": texture 1 at " + Graphics.Format(rect(at(a.x, c.x, ta.x, tc.x, 0), at(a.y, c.y, ta.y, tc.y, 0), at(a.x, c.x, ta.x, tc.x, 1), at(a.y, c.y, ta.y, tc.y, 1)));
+            if (PassMaterial != null) line += "; main texture " + Graphics.Name(PassMaterial.mainTexture);
             Graphics.Record(line);
         }
     }

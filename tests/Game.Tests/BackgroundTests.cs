@@ -41,10 +41,10 @@ public class BackgroundTests
         return Enumerable.Range(1, 4).Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
     }
     static JToken SavedSet(string data) { return JObject.Parse(File.ReadAllText(Path.Combine(data, "current.json")))["cast"]["set"]; }
-    /// <summary>The stamps drawn with a material since the last look: their rects on the canvas.</summary>
+    /// <summary>The stamps drawn over the canvas with a material since the last look: their rects on the canvas.</summary>
     static List<float[]> Stamps(Session s, string material)
     {
-        return s.Do("drawn").Split('\n').Where(l => l.Contains("with " + material))
+        return s.Do("drawn").Split('\n').Where(l => l.Contains("with " + material) && l.EndsWith("main texture brushCanvasRT"))
             .Select(l => Regex.Match(l, @"texture 1 at \(([\d.]+),([\d.]+) ([\d.]+)x([\d.]+)\)"))
             .Select(m => Enumerable.Range(1, 4).Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray()).ToList();
     }
@@ -212,6 +212,12 @@ public class BackgroundTests
                 Assert.Equal(new[] { 36f, 32f }, new[] { r[2], r[3] });
             }
             s.Do("wait 2");
+            // Opening a drawer (or CLEAR, below) ends erasing, as the ERASE button then shows.
+            Tap(s, "\"ERASE\"");
+            Tap(s, "\"BRUSH\"");
+            s.Do("drag 400 600 420 600");
+            Assert.NotEmpty(Stamps(s, "tmpBrushDrawMaterial"));
+            s.Do("wait 2");
             Tap(s, "\"ERASE\"");
             s.Do("drag 400 600 420 600");
             Assert.NotEmpty(Stamps(s, "tmpBrushEraseMaterial (BrushEraseB)"));
@@ -220,10 +226,27 @@ public class BackgroundTests
             Tap(s, "\"FILL COLOR\"");
             s.Do("tap 500 420");
             Assert.Contains("tmpFillRT 4x4", Surface(s));
+            Assert.DoesNotContain("brushCanvasRT -> brushCanvasRT", s.Do("drawn")); // merges read no canvas they write
             s.Do("wait 2");
+            s.Do("drag 200 700 300 700");
+            Assert.NotEmpty(Stamps(s, "tmpBrushDrawMaterial"));
+            s.Do("wait 2");
+            Tap(s, "\"ERASE\"");
             Tap(s, "\"CLEAR\"");
             Assert.Contains(Free + ".bg.park ", Surface(s));
             Assert.Contains("-> brushCanvasRT with ClearFrameB", s.Do("drawn"));
+            s.Do("drag 200 700 300 700");
+            Assert.NotEmpty(Stamps(s, "tmpBrushDrawMaterial"));
+        }
+        // Started in the character tester, the canvas has been enabled once only.
+        using (var s = new Session(StorySceneTests.Onboarded(), "--scene", "CharacterTester"))
+        {
+            s.Do("wait 1");
+            Toggle(s);
+            Tap(s, "\"DOODLE\"");
+            s.Do("drawn");
+            s.Do("drag 400 600 420 600");
+            Assert.NotEmpty(Stamps(s, "tmpBrushDrawMaterial"));
         }
     }
 
