@@ -120,6 +120,9 @@ public class BrushCanvasEffectPlus : SurfaceTextureChanger {
             tcd.Add("B", new Vector3(0,  0 * stampScale.y, 1 * output.height));
         }
         else if(shaderMode == shaderModeType.ST_BLIT) {
+            stampScale = GetStampTexScale();
+            stampScaleInv.x = 1f / stampScale.x;
+            stampScaleInv.y = 1f / stampScale.y;
             drawMaterial.SetTextureScale("_StampTex", GetStampTexScale());
             eraseMaterial.SetTextureScale("_StampTex", GetStampTexScale());
         }
@@ -191,8 +194,11 @@ public class BrushCanvasEffectPlus : SurfaceTextureChanger {
         
         Texture whiteTexture = Resources.Load("UI/WhitePixel") as Texture2D;
         
-        drawMaterial.color = bgColor;
-        Graphics.Blit(whiteTexture, filledBackgroundTexture, drawMaterial);
+        // A copy is tinted and blitted with, so strokes keep the draw material's colour and textures.
+        Material fillMaterial = new Material(drawMaterial);
+        fillMaterial.color = bgColor;
+        Graphics.Blit(whiteTexture, filledBackgroundTexture, fillMaterial);
+        Destroy(fillMaterial);
         
         
         // The original texture is saved only when the fill is not already showing. Filling twice
@@ -310,9 +316,12 @@ public class BrushCanvasEffectPlus : SurfaceTextureChanger {
         }
         else if(shaderMode == shaderModeType.ST_BLIT) {
             mat.SetTextureOffset("_StampTex", GetStampTexTranslate(point, stampScaleInv));
-            // Reads from and writes to output within the same blit, so each point costs one
-            // full-screen pass.
-            Graphics.Blit(output, output, mat);
+            // Each point costs one full-screen pass. It cannot read and write output in one blit,
+            // so it goes to a temporary texture that is copied back.
+            RenderTexture stamped = RenderTexture.GetTemporary(output.width, output.height);
+            Graphics.Blit(output, stamped, mat);
+            Graphics.Blit(stamped, output);
+            RenderTexture.ReleaseTemporary(stamped);
         }
         else if(shaderMode == shaderModeType.DRAW_TEX_PLUS) {
             Graphics.DrawTexture(new Rect(point.x - brushWidth*0.5f, point.y - brushHeight*0.5f, brushWidth, brushHeight), brushTexture, mat);
@@ -365,9 +374,7 @@ public class BrushCanvasEffectPlus : SurfaceTextureChanger {
         tmpScale.x = brushSize / output.width;
         tmpScale.y = brushSize / output.height;
         
-        // This is an integer division, so a 1024x512 output gives exactly 2 and a 1000x600 output
-        // gives 1.
-        float outputRatio = output.width/output.height;
+        float outputRatio = (float)output.width/output.height;
         tmpScale.x *= outputRatio;
         tmpScale.x /= tmpScaleX;
         
@@ -461,7 +468,7 @@ public class BrushCanvasEffectPlus : SurfaceTextureChanger {
             drawMaterial = new Material(drawShader);
             drawMaterial.name = "tmpBrushDrawMaterial";
             
-            if(shaderMode == shaderModeType.TEXCOORD_BLIT) {
+            if(shaderMode == shaderModeType.TEXCOORD_BLIT || shaderMode == shaderModeType.ST_BLIT) {
                 drawMaterial.SetTexture("_MainTex", output);
                 drawMaterial.SetTexture("_StampTex", brushTexture);
             }
@@ -495,6 +502,9 @@ public class BrushCanvasEffectPlus : SurfaceTextureChanger {
             // above.
             SetBrushSize(16, 16f/9f);
         }
+        else {
+            SetBrushSize(brushSize, 16f/9f);
+        }
         
         
     }
@@ -525,9 +535,12 @@ public class BrushCanvasEffectPlus : SurfaceTextureChanger {
 		Transform planeC = testGroup.transform.FindChild("PlaneC");
 		planeC.renderer.material =mat;
 		
+		RenderTexture merged = RenderTexture.GetTemporary(output.width, output.height);
+		Graphics.Blit(output, merged, mat);
 		RenderTexture.active = output;
-        Graphics.Blit(output, output, mat);
+        Graphics.Blit(merged, output);
         RenderTexture.active = null;
+		RenderTexture.ReleaseTemporary(merged);
         
 	}
 	
@@ -632,11 +645,12 @@ public class BrushCanvasEffectPlus : SurfaceTextureChanger {
         }
         
 		GameObject testGroup = GameObject.FindGameObjectWithTag("TestGroup");
-		// A new material is made and assigned every frame.
+		// A new material is made and assigned every frame; the one it replaces is destroyed.
 		Material mat = new Material(Shader.Find("Transparent/Diffuse"));
 		mat.SetTexture("_MainTex", drawOutput);
 		
 		Transform planeB = testGroup.transform.FindChild("PlaneB");
+		Destroy(planeB.renderer.material);
 		planeB.renderer.material =mat;
 		
 		

@@ -51,19 +51,23 @@ public class ThumbGenEffectD : MonoBehaviour {
 		Graphics.Blit(this.fullRenderTexture, this.smallRenderTexture);
 		RenderTexture.active = null;
 		
-		//apply alpha mask
+		//apply alpha mask (into a temporary texture: a blit cannot read and write the same texture)
 		Material maskMaterial = new Material(Shader.Find("Texture Alpha Mask"));
 		maskMaterial.SetTexture ("_Mask", this.maskTexture);
-		RenderTexture.active = this.smallRenderTexture;
-		Graphics.Blit(this.smallRenderTexture, this.smallRenderTexture, maskMaterial);
+		RenderTexture masked = RenderTexture.GetTemporary(this.smallRenderTexture.width, this.smallRenderTexture.height);
+		RenderTexture.active = masked;
+		Graphics.Blit(this.smallRenderTexture, masked, maskMaterial);
 		RenderTexture.active = null;
 		
 		//premultiply alpha
 		Shader premultiplyAlphaShader = Shader.Find("Texture Pre-Multiply");
 		Material premultiplyAlphaMaterial = new Material(premultiplyAlphaShader);
 		RenderTexture.active = this.smallRenderTexture;
-		Graphics.Blit(this.smallRenderTexture, this.smallRenderTexture, premultiplyAlphaMaterial);
+		Graphics.Blit(masked, this.smallRenderTexture, premultiplyAlphaMaterial);
 		RenderTexture.active = null;
+		RenderTexture.ReleaseTemporary(masked);
+		Destroy(maskMaterial);
+		Destroy(premultiplyAlphaMaterial);
 		
 	}
 	
