@@ -39,6 +39,9 @@ public class GiraffeStoryController
 		this.RefreshEventReferences();
 		mRecordedVoiceEvent.Enabled = false;
 		mTextEvent.Enabled = true;
+		mStory.OnStoryReady += DispatchStoryReady;
+		mStory.OnStoryStarted += DispatchStoryStarted;
+		mStory.OnStoryFinished += DispatchStoryFinished;
 	}
 	
 	public void RefreshEventReferences ()
@@ -73,8 +76,8 @@ public class GiraffeStoryController
 		if (OnStoryStopped != null)
 			OnStoryStopped ();
 
-		// mMoodControl is not null-checked here, unlike in the properties.
-		this.mMoodControl.CancelQueuedActions ();
+		if (this.mMoodControl != null)
+			this.mMoodControl.CancelQueuedActions ();
 	}
 	
 	public bool StoryIsPlaying ()

@@ -38,7 +38,7 @@ public class RecordedVoiceEvent : StoryEvent {
     }
 
     public override void Outro() {
-        if (Elapsed <= this.Length) {
+        if (mController != null && Elapsed <= this.Length) {
             UnityGate.StopPlayingRecordedVoice();
             mController.StopAllVisemeActivations();
         }

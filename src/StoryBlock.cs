@@ -132,6 +132,7 @@ public class StoryBlock : MonoBehaviour, FSM
     public void MoveEvent(List<StoryEvent> list, StoryEvent item, int relativeIndex)
     {
         int index = list.IndexOf(item);
+        if (index + relativeIndex < 0 || index + relativeIndex >= list.Count) return;
         list[index] = list[index + relativeIndex];
         list[index + relativeIndex] = item;
     }

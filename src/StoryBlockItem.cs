@@ -79,6 +79,7 @@ public abstract class StoryBlockItem
 	{
 		StoryEvent sevent = GetBlockComponent(block);
 		
+		sevent.Actor		= Actor;
 		sevent.Blocking 	= Blocking;
 		sevent.Delay 		= Delay;
 		sevent.ForcedLength = ForcedLength;
@@ -193,6 +194,7 @@ public class SoundBlockItem : StoryBlockItem
 	public override StoryEvent GetBlockComponent(GameObject block)
 	{
 		SoundEvent soundEvent = block.AddComponent<SoundEvent>();
+        soundEvent.Clip = Clip;
         return soundEvent;
 	}
 }

@@ -115,7 +115,8 @@ public class StoryHelper
 		}
 		else
 		{
-			// Subscribes without unsubscribing, so each load that waits here adds another handler.
+			// One handler waits, whatever the number of loads; it removes itself when it runs.
+			Store.OwnedPacksInitialized -= DelayedStoryLoader;
 			Store.OwnedPacksInitialized += DelayedStoryLoader;
 		}
 	}
@@ -141,6 +142,7 @@ public class StoryHelper
 	
 	private static void DelayedStoryLoader()
 	{
+		Store.OwnedPacksInitialized -= DelayedStoryLoader;
 		StageController stage = UnityGate.GetAppState().GetStage();
 		
 		// setup character

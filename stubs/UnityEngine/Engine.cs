@@ -264,6 +264,7 @@ namespace UnityEngine
         {
             MethodInfo mc = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
             Object o = (Object)mc.Invoke(original, null);
+            o.instanceID = Object.NewInstanceID();
             o.name = original.name + "(Clone)";
             return o;
         }

@@ -25,7 +25,11 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
         public Object() { name = ""; }
 
-        public int GetInstanceID() { return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this); }
+        // A field, as Unity's: a MemberwiseClone keeps it, Instantiate gives a new one.
+        static int lastInstanceID;
+        internal static int NewInstanceID() { return System.Threading.Interlocked.Increment(ref lastInstanceID); }
+        internal int instanceID = NewInstanceID();
+        public int GetInstanceID() { return instanceID; }
         public override string ToString() { return name + " (" + GetType().Name + ")"; }
         public override bool Equals(object o) { return ReferenceEquals(this, o) || (o is Object x && x.destroyed && destroyed); }
         public override int GetHashCode() { return GetInstanceID(); }

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
+using UnityEngine;
 using Xunit;
 
 public class StoryPlayTests
@@ -301,5 +303,30 @@ public class StoryPlayTests
                 s.Do("wait 2");
             }
         }
+    }
+
+    [Fact]
+    public void TheControllerReportsItsFirstStoryPlayedToTheEndWithoutAFaceOrAMoodAndStopsIt()
+    {
+        Engine.Reset();
+        GameObject story = new GameObject("GiraffeStory"), block = new GameObject("Block1");
+        story.AddComponent<Story>();
+        block.transform.parent = story.transform;
+        block.AddComponent<StoryBlock>();
+        block.AddComponent<TextEvent>();
+        RecordedVoiceEvent voice = block.AddComponent<RecordedVoiceEvent>();
+        voice.Actor = new GameObject("no face");
+        voice.mVisemes = new[] { new TgaTag { name = "Aa", durationMs = 5000 } };
+        block.GetComponent<StoryBlock>().RefreshEventList();
+        var seen = new List<string>();
+        var controller = new GiraffeStoryController(story.GetComponent<Story>());
+        controller.OnStoryStarted += () => seen.Add("started");
+        controller.OnStoryFinished += () => seen.Add("finished");
+        controller.OnStoryStopped += () => seen.Add("stopped");
+        controller.ActivateRecording();
+        controller.PlayStory();
+        for (int i = 0; i < 30; i++) Engine.Frame();
+        controller.StopStory();
+        Assert.Equal(new[] { "started", "finished", "stopped" }, seen);
     }
 }

@@ -1,5 +1,8 @@
 using System.IO;
+using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using UnityEngine;
 using Xunit;
 
 public class StorySceneTests
@@ -215,5 +218,24 @@ public class StorySceneTests
         Assert.True(JToken.DeepEquals(story["direction"], saved["direction"]), saved["direction"].ToString());
         Assert.True(JToken.DeepEquals(story["cast"]["camera"], saved["cast"]["camera"]), saved["cast"]["camera"].ToString());
         Assert.Equal("2", (string)saved["cast"]["Actor1"]["customization"]["skin-tone"]);
+    }
+
+    [Fact]
+    public void ALoadedEventKeepsItsActorAndClipAndMovesWithinItsBlock()
+    {
+        Engine.Reset();
+        GameObject actor = new GameObject("sop-f"), block = new GameObject("Block1");
+        StoryBlock storyBlock = block.AddComponent<StoryBlock>();
+        block.AddComponent<TextEvent>();
+        SoundBlockItem item = JsonConvert.DeserializeObject<SoundBlockItem>("{\"actor\":{\"type\":\"character\",\"name\":\"sop-f\"},\"clip\":\"Voices/Peter\"}");
+        SoundEvent sound = (SoundEvent)item.AttachToBlock(block);
+        Assert.Same(actor, sound.Actor);
+        Assert.Equal("Peter", sound.Clip.name);
+        storyBlock.MoveUp(block.GetComponent<TextEvent>());
+        storyBlock.MoveDown(block.GetComponent<SoundEvent>());
+        Assert.Equal("TextEvent SoundEvent", string.Join(" ", block.GetComponents<StoryEvent>().Select(e => e.GetType().Name)));
+        storyBlock.MoveUp(block.GetComponent<SoundEvent>());
+        Assert.Equal("SoundEvent TextEvent", string.Join(" ", block.GetComponents<StoryEvent>().Select(e => e.GetType().Name)));
+        Assert.Same(actor, block.GetComponent<SoundEvent>().Actor);
     }
 }
