@@ -102,7 +102,7 @@ public class KeyboardVoiceScreen : GiraffeMainAppScreen
         keyboard.active = false;
 
         //Add background color
-        SetFlatColor("KeyboardBackground", new Color(233f, 241f, 244f));
+        SetFlatColor("KeyboardBackground", new Color(233f/255f, 241f/255f, 244f/255f));
 
         float buttonHeight = ButtonHeightForDevice();
         Rect r = new Rect(margins.HorizontalMargin, margins.VerticalMargin/2, margins.ButtonWidth, buttonHeight);

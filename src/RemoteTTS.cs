@@ -87,6 +87,10 @@ public class RemoteTTS  {
         if (w.error == null) {
 
             this.ParseResult(w.text);
+            if (this.error != null) {
+                CompletionDelegate(this);
+                yield break;
+            }
 
             w = new WWW(mVisemeURL);
 
@@ -169,7 +173,7 @@ public class RemoteTTS  {
     }
 
     /// <summary>
-    /// A missing "audio" or "metadata" key throws and is only logged, leaving the URLs unset.
+    /// A missing "audio" or "metadata" key, or a reply that is not JSON, sets error.
     /// </summary>
     void ParseResult(string json) {
         try {
@@ -180,6 +184,7 @@ public class RemoteTTS  {
 
         } catch (System.Exception) {
             UnityGate.DebugLog("The TTS farm result is invalid, please contact ixterex support. Result was \n\"" + json + "\"");
+            this.error = "Invalid TTS farm result: " + json;
         }
     }
 

@@ -175,6 +175,7 @@ public class TTSCache : MonoBehaviour {
             if (tts.Audio != null) { // this runs iff there was a cache miss for phone, but hit for remote server
                 TgaTag[] t = tts.Visemes;;
                 r.visemes = t;
+                r.speechClip = tts.Audio;
                 AddRequest(key, r);
             } else { // This was a remote TTS fetch, there were no errors, and we don't have audio data, so fetch it from phone
                 // Staged here so AddCompletedRequest keeps this voice and text instead of creating
@@ -212,10 +213,9 @@ public class TTSCache : MonoBehaviour {
         
         // Don't duplicate functionality if we already have a request, but lets chain the callbacks so its either or.
         if (!mRequestCallbacks.ContainsKey(hashCode)) {
-            mRequestCallbacks[hashCode] = callBack;
+            if (callBack != null) mRequestCallbacks[hashCode] = callBack;
         } else {
-            // A null callBack is harmless to chain; the first null stored still leaves a null
-            // entry, which would throw when invoked.
+            // A null callBack is harmless to chain.
             mRequestCallbacks[hashCode] += callBack;
         }
         AndroidJavaObject unity = new AndroidJavaObject("com.ixterex.TTSDelegate", new object[0]);
@@ -290,6 +290,7 @@ public class TTSCache : MonoBehaviour {
         public TgaTag[] visemes;
         public string cachedAudioPath;
         public AudioClip speechClip;
+        private AudioSource mSpeechSource;
         public string mAudioURL;
         public TTSRequest(string voice, string t) {
             voiceID = voice;
@@ -319,11 +320,19 @@ public class TTSCache : MonoBehaviour {
             if (blend != null) {
                 blend.PerformVisemeActivation(visemes);
             }
-            TTSCache.GetInstance().NativePlayRequest(this, character);
+            // Speech the server sent as a clip plays on the character; the phone plays its own files.
+            if (speechClip != null && character.audio != null) {
+                mSpeechSource = character.audio;
+                mSpeechSource.clip = speechClip;
+                mSpeechSource.Play();
+            } else {
+                TTSCache.GetInstance().NativePlayRequest(this, character);
+            }
         }
         
         public void Stop()
         {     
+            if (mSpeechSource != null) mSpeechSource.Stop();
             TTSCache.GetInstance().StopPlaying();
         }
         

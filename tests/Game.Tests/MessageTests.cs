@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using UnityEngine;
 using Xunit;
 
 /// <summary>A test whose line is spoken by Debian's espeak-ng (CI installs it); skipped only where it is absent.</summary>
@@ -263,5 +265,41 @@ public class MessageTests
             Assert.DoesNotContain("recording: stopped", s.Do("wait 31"));
             Assert.Contains("recording: stopped, 31.", s.TapOn("\"STOP\""));
         }
+    }
+
+    [Fact]
+    public void TheVoicePanelIsOpenOnEachReturnToTheMessageScreen()
+    {
+        using (var s = new Session(null, "--microphone", Microphone()))
+        {
+            Message(s);
+            for (int visit = 0; visit < 3; visit++)
+            {
+                Assert.Contains("\"RECORD YOUR VOICE\"", s.Screen());
+                Story(s);
+                s.TapOn("\"MESSAGE\"");
+                s.Do("wait 1");
+            }
+        }
+    }
+
+    [SpeechFact]
+    public void SpeechAskedForWithoutACallbackIsKeptWithoutAnError()
+    {
+        Engine.Reset();
+        var log = new List<string>();
+        Action<string> logged = log.Add;
+        Debug.Logged += logged;
+        try
+        {
+            new Device.Phone(new Device.DeviceSettings { DataFolder = Path.Combine(Path.GetTempPath(), "story-tests", Guid.NewGuid().ToString("N")) });
+            new GameObject("UnityGate").AddComponent<UnityGate>();
+            TTSCache cache = new GameObject("TTSCache").AddComponent<TTSCache>();
+            cache.FetchRequest("usenglishmale", "Hi.", null);
+            Engine.Frame();
+            Assert.NotNull(cache.GetRequest("usenglishmale", "Hi."));
+            Assert.DoesNotContain(log, l => l.StartsWith("Exception"));
+        }
+        finally { Debug.Logged -= logged; }
     }
 }
