@@ -33,6 +33,7 @@ public class CubeTest : MonoBehaviour
 		nextTranslation.Target = new StagedActor<ObjectState> ("the cube");
 		nextTranslation.Translation = new Vector3(0, -5, 0);
 		nextTranslation.Time = 3;
+		immediateTranslation.NextActions.Add (nextTranslation);
 
 		//setup performer
 

@@ -89,7 +89,7 @@ public class Sequencer : MonoBehaviour
 			Debug.Log ("finished");
 			ArchiveActivity (newActivity);
 			
-			SpawnNextActivities (action);
+			SpawnNextActivities (newActivity.Action);
 
 		}
 		else
