@@ -105,6 +105,7 @@ public class Phrase : IEnumerable, IXmlSerializable, IEnumerable<char>
 		prefilled = tempPrefilleds.Select(b => b == '0' ? false : true).ToArray();
 		string tempHints = reader.ReadElementString("Hints");
 		hints = tempHints.Split(new char[] { c_hintDelimiter }, StringSplitOptions.RemoveEmptyEntries).ToList();
+		reader.ReadEndElement();
 
 		return;
 	}

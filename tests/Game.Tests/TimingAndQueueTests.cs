@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The game's own timing and job rules that the screens, the toolbar and the export rest on.</summary>
+/// <summary>The game's own timing and job rules that the screens, the toolbar and the export rest on, and its own data reading.</summary>
 public class TimingAndQueueTests
 {
     public class Target { public float Value { get; set; } }
@@ -83,5 +85,14 @@ public class TimingAndQueueTests
         again.Start();
         Assert.Equal("finished", log[log.Count - 1]);
         Assert.False(again.IsRunning());
+    }
+
+    [Fact]
+    public void PhrasesReadBackFromXmlOneAfterAnother()
+    {
+        var xml = new XmlSerializer(typeof(List<Phrase>));
+        var text = new StringWriter();
+        xml.Serialize(text, new List<Phrase> { new Phrase("hello"), new Phrase("world") });
+        Assert.Equal("HELLO WORLD", string.Join(" ", (List<Phrase>)xml.Deserialize(new StringReader(text.ToString()))));
     }
 }
