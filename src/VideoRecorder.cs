@@ -112,9 +112,9 @@ public class VideoRecorder : MonoBehaviour
     }
     
     /// <summary>
-    /// Tells the native side that the stream has ended, then restores normal frame timing and
-    /// detaches the camera from the capture textures. This must run with a story set, because it
-    /// unsubscribes from exportingStory without a null check.
+    /// Tells the native side that the stream has ended, then restores normal frame timing,
+    /// detaches the camera from the capture textures and destroys them. A timed capture has no
+    /// story to unsubscribe from.
     /// </summary>
     void FinishEncoding()
     {
@@ -137,11 +137,16 @@ public class VideoRecorder : MonoBehaviour
 
         RenderTexture.active = null;
 
+        Destroy(videoRecorderTexture);
+        Destroy(outputRecorderTexture);
         videoRecorderTexture = null;
         outputRecorderTexture = null;
 
-        exportingStory.OnStoryStarted -= RecordingReady;
-        exportingStory.OnStoryFinished -= StopRecording;
+        if (exportingStory != null)
+        {
+            exportingStory.OnStoryStarted -= RecordingReady;
+            exportingStory.OnStoryFinished -= StopRecording;
+        }
         exportingStory = null; 
     }
     
@@ -247,7 +252,7 @@ public class VideoRecorder : MonoBehaviour
         if (IsRecording())
         {
             // Only timed captures end here. Story captures end through OnStoryFinished.
-            if (Time.time > endRecordTime && exportingStory == null)
+            if (Time.time > endRecordTime && exportingStory == null && !exportingPostRoll)
             {
                 StopRecording();
                 

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -83,5 +85,35 @@ public class TimingAndQueueTests
         again.Start();
         Assert.Equal("finished", log[log.Count - 1]);
         Assert.False(again.IsRunning());
+    }
+
+    /// <summary>A recording with no story (a timed one) records its time, then the post-roll still, and ends; cancelling
+    /// one ends it at once. Its render textures go with it.</summary>
+    [Fact]
+    public void ATimedRecordingEndsAfterItsPostRollAndCancellingOneEndsItLeavingNoRenderTexture()
+    {
+        Engine.Reset();
+        var said = new List<string>();
+        new Device.Phone(new Device.DeviceSettings { DataFolder = Path.Combine(Path.GetTempPath(), "story-tests", Guid.NewGuid().ToString("N")) }).Said += said.Add;
+        Resources.RegisterPrefab("UI/ResourceLocator", () => new GameObject("ResourceLocator").AddComponent<ResourceLocator>().gameObject);
+        new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        VideoRecorder recorder = new GameObject("VideoRecorder").AddComponent<Camera>().gameObject.AddComponent<VideoRecorder>();
+        recorder.exportShader = recorder.yuvShader = Shader.Find("Hidden/VideoExport");
+        recorder.PostRollImagePath = "Splashes/PostRoll";
+        recorder.PostRollTime = 2;
+        recorder.captureTime = 1;
+        Engine.Frame();
+
+        recorder.StartRecording(null);
+        RenderTexture target = recorder.camera.targetTexture;
+        Advance(4);
+        Assert.False(recorder.IsRecording());
+        Assert.Contains(said, l => l.StartsWith("video: encoded 21 frames"));
+        Assert.True(target == null, "the recording's render texture was left behind");
+
+        recorder.StartRecording(null);
+        Advance(0.5f);
+        recorder.CancelRecording();
+        Assert.False(recorder.IsRecording());
     }
 }
