@@ -312,6 +312,7 @@ public class VideoExportQueue {
 		}
 		deferredEvent = null;
 		UnityGate.CancelMovieUpload();
+		CleanupUploadAnimation();
 	}
 	
 	public void ResumeEvent() {

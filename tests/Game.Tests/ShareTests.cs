@@ -178,6 +178,12 @@ public class ShareTests
             Assert.Contains("video: upload cancelled", s.TapOn("\"CANCEL\""));
             Assert.DoesNotContain("share sheet", s.Do("wait 3"));
             Assert.Empty(Files(s, "uploads"));
+
+            // The next upload completes once, as a first one does: the cancelled one left no handler behind.
+            string again = s.TapOn("\"SHARE LINK\"") + Finish(s);
+            using (var fresh = Story("--online"))
+                Assert.Equal(Regex.Matches(fresh.TapOn("\"SHARE LINK\"") + Finish(fresh), "PANEL:share").Count, Regex.Matches(again, "PANEL:share").Count);
+            Assert.Contains("share sheet: link", again);
         }
     }
 
