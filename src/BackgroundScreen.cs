@@ -41,11 +41,6 @@ public class BackgroundScreen : GiraffeMainAppScreen
 		// whole pack list.
 		Store.StoreInitialized += () => LoadPacks( null );
 
-		// If the store finished initializing before this screen was built, the StoreInitialized
-		// event has already fired, so packs are loaded here directly.
-		if ( Store.IsInitialized )
-			LoadPacks();
-
 		Store.PackUnlocked += LoadPacks;
 		Store.RecoveredPurchase += LoadPacks;
 
@@ -134,6 +129,11 @@ public class BackgroundScreen : GiraffeMainAppScreen
 		AutoLoadButtonsIcons();
 
 		DeactivationEvent += DeactivateCheck;
+
+		// If the store finished initializing before this screen was built, the StoreInitialized
+		// event has already fired, so packs are loaded here directly, once the pack list exists.
+		if ( Store.IsInitialized )
+			LoadPacks();
 	}
 
 	/// <summary>
@@ -247,12 +247,20 @@ public class BackgroundScreen : GiraffeMainAppScreen
 
 		loader.AssetsLoaded += ( AssetLoader ldr ) =>
 		{
-			// A newly loaded bundle replaces mBundle while the previous one is kept in mOldBundle,
-			// so thumbnails already shown stay valid until a background from the new bundle has
-			// been applied.
+			// A pack left or replaced before its bundle loaded lists nothing.
+			if ( mPack != pack )
+			{
+				ldr.Dispose();
+				return;
+			}
+
+			// A newly loaded bundle replaces mBundle while the one of the pack left before stays in
+			// mOldBundle (DeselectPack), so the background shown stays valid until a background
+			// from the new bundle has been applied; reopening that pack takes it back.
 			if ( ldr.assetBundle.Bundle != mBundle )
 			{
-				mOldBundle = mBundle;
+				if ( ldr.assetBundle.Bundle == mOldBundle )
+					mOldBundle = null;
 				mBundle = ldr.assetBundle.Bundle;
 			}
 
@@ -302,6 +310,8 @@ public class BackgroundScreen : GiraffeMainAppScreen
 	private void DeselectPack()
 	{
 		mPack = null;
+		if ( mBundle != null )
+			mOldBundle = mBundle;
 		mBundle = null;
 
 		List< UWidget > packButtons = mScrollArea.Viewport().FindChildrenWithTag( PackButtonTag );

@@ -66,6 +66,11 @@ public class BackgroundTests
             Assert.Contains("[" + City + ".bg.street_thumbnail]", screen);
             Assert.Contains("[" + City + ".bg.rooftop_thumbnail]", screen);
             Assert.DoesNotContain("[" + Free + ".bg.park_thumbnail]", screen);
+
+            // Once a background of the new pack is shown, the bundle of the pack left is unloaded: it loads afresh.
+            Tap(s, "[" + City + ".bg.street_thumbnail]");
+            Assert.Contains("Getting Asset Bundle from file: " + new Uri(Path.Combine(AppContext.BaseDirectory, "StreamingAssets", Free + "_Android.assetbundle")).AbsoluteUri,
+                s.TapOn("\"FREE BACKGROUNDS\"") + s.Do("wait 1"));
         }
     }
 
