@@ -310,6 +310,7 @@ public class VideoExportQueue {
 			VideoExportUpdater.Cancel();
 			VideoExportUpdater = null;
 		}
+		mAppState.GetStoryController().GetStory().OnStoryStarted -= mAppState.LogExportAnalytics;
 		deferredEvent = null;
 		UnityGate.CancelMovieUpload();
 		CleanupUploadAnimation();

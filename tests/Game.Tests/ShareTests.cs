@@ -168,8 +168,10 @@ public class ShareTests
             Assert.Contains("\"SHARE YOUR GAMI\"", s.Screen());
             Assert.DoesNotContain("camera roll", after);
             Assert.Empty(Files(s, "camera-roll"));
-            Assert.Contains("video: recording", s.TapOn("\"SAVE\""));
-            Finish(s);
+            string resave = s.TapOn("\"SAVE\"");
+            Assert.Contains("video: recording", resave);
+            // The cancelled recording left no analytics handler behind: this export is logged once.
+            Assert.Single(Regex.Matches(resave + Finish(s), "analytics export-story"));
 
             string upload = s.TapOn("\"SHARE LINK\"");
             Assert.DoesNotContain("video: recording", upload);
