@@ -310,8 +310,10 @@ public class VideoExportQueue {
 			VideoExportUpdater.Cancel();
 			VideoExportUpdater = null;
 		}
+		mAppState.GetStoryController().GetStory().OnStoryStarted -= mAppState.LogExportAnalytics;
 		deferredEvent = null;
 		UnityGate.CancelMovieUpload();
+		CleanupUploadAnimation();
 	}
 	
 	public void ResumeEvent() {

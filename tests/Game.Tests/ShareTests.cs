@@ -178,8 +178,10 @@ public class ShareTests
             Assert.Contains("\"SHARE YOUR GAMI\"", s.Screen());
             Assert.DoesNotContain("camera roll", after);
             Assert.Empty(Files(s, "camera-roll"));
-            Assert.Contains("video: recording", s.TapOn("\"SAVE\""));
-            Finish(s);
+            string resave = s.TapOn("\"SAVE\"");
+            Assert.Contains("video: recording", resave);
+            // The cancelled recording left no analytics handler behind: this export is logged once.
+            Assert.Single(Regex.Matches(resave + Finish(s), "analytics export-story"));
 
             string upload = s.TapOn("\"SHARE LINK\"");
             Assert.DoesNotContain("video: recording", upload);
@@ -188,6 +190,12 @@ public class ShareTests
             Assert.Contains("video: upload cancelled", s.TapOn("\"CANCEL\""));
             Assert.DoesNotContain("share sheet", s.Do("wait 3"));
             Assert.Empty(Files(s, "uploads"));
+
+            // The next upload completes once, as a first one does: the cancelled one left no handler behind.
+            string again = s.TapOn("\"SHARE LINK\"") + Finish(s);
+            using (var fresh = Story("--online"))
+                Assert.Equal(Regex.Matches(fresh.TapOn("\"SHARE LINK\"") + Finish(fresh), "PANEL:share").Count, Regex.Matches(again, "PANEL:share").Count);
+            Assert.Contains("share sheet: link", again);
         }
     }
 
