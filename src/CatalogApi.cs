@@ -168,7 +168,7 @@ public class CatalogApi : MonoBehaviourSingleton<CatalogApi>
 
     public void RequestPacks(
         Action<AssetPackManifest> successHandler = null,
-        Action<string> errorandler = null,
+        Action<string> errorHandler = null,
         UnityGate.ServerEnvironment env = defaultEnvironment)
     {
         // One request for all content types; backgroundShape sits in the list as a tag of its own.
@@ -184,7 +184,7 @@ public class CatalogApi : MonoBehaviourSingleton<CatalogApi>
 
         string allLabels = string.Join(",", types);
 
-        RequestPackList(allLabels, successHandler, errorandler, env);
+        RequestPackList(allLabels, successHandler, errorHandler, env);
     }
 
     public event Action<AssetPackManifest> PackListLoaded;
