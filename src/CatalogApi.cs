@@ -55,14 +55,12 @@ public class CatalogApi : MonoBehaviourSingleton<CatalogApi>
     public static string PackRequestUrl( string tags, UnityGate.ServerEnvironment env = defaultEnvironment )
     {
         // Tags are appended unescaped; a null tags value yields an empty "tags=" query.
-        string url = ApiBaseUrl(env) + "/" + buildVersion + "/metadata/?tags=" + tags;
-        return url;
+        return ApiBaseUrl(env) + "/" + buildVersion + "/metadata/?tags=" + tags;
     }
     public static string PackMetadataUrl( string productId, UnityGate.ServerEnvironment env = defaultEnvironment )
     {
         // include_disabled=true lets metadata of disabled packs still be fetched by id.
-        string url = ApiBaseUrl(env) + "/" + buildVersion + "/metadata/?include_disabled=true&ids=" + productId;
-        return url;
+        return ApiBaseUrl(env) + "/" + buildVersion + "/metadata/?include_disabled=true&ids=" + productId;
     }
     public static string ProductAssetUrl( string productId, UnityGate.ServerEnvironment env = defaultEnvironment )
     {
@@ -216,7 +214,7 @@ public class CatalogApi : MonoBehaviourSingleton<CatalogApi>
         {
             // TypeNameHandling.Auto lets the JSON name derived types, e.g. subclasses held in
             // base-typed members.
-            var pack = JsonHelper.DeserializeJson<AssetPack>( (asset as TextAsset).text, JsonHelper.PolymorphicSettings(TypeNameHandling.Auto));
+            var pack = JsonHelper.DeserializeJson<AssetPack>( asset.text, JsonHelper.PolymorphicSettings(TypeNameHandling.Auto));
             if( pack != null)
             {
                 if( this.AssetPackMetadataEmbeddedLoaded != null)
