@@ -505,7 +505,7 @@ public class CatalogApi : MonoBehaviourSingleton<CatalogApi>
             throw new ArgumentNullException("errorHandler");
         }
 
-        T json = null;
+        T result = null;
 
         using(var download = new WWW(url))
         {
@@ -524,13 +524,13 @@ public class CatalogApi : MonoBehaviourSingleton<CatalogApi>
                 // Parser exceptions are swallowed; a throw and a null result both lead to the same
                 // error callback.
                 try {
-                    json = parseHandler( download.text );
+                    result = parseHandler( download.text );
                 }
                 catch
                 {
                 }
 
-                if(json == null) 
+                if(result == null) 
                 {
                     if( errorHandler != null)
                     {
@@ -545,7 +545,7 @@ public class CatalogApi : MonoBehaviourSingleton<CatalogApi>
 
         if( successHandler != null)
         {
-            successHandler(json);
+            successHandler(result);
         }
     }
 
