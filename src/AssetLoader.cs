@@ -31,7 +31,7 @@ public class AssetLoader : MonoBehaviour, System.IDisposable {
 	private bool remotePackLoadAttempted;
 	
 	private bool metadataOnly = false;
-	private bool assetBundleLoadAttemped = false;
+	private bool assetBundleLoadAttempted = false;
 
 	private bool loading = false;
 
@@ -166,7 +166,7 @@ public class AssetLoader : MonoBehaviour, System.IDisposable {
 		if( id == go.name && pack != null ) {
 			
 			assetBundle = obj;
-			assetBundleLoadAttemped = true;
+			assetBundleLoadAttempted = true;
 			loading = false;
 			
 			TestAllAssetBundlesLoaded();
@@ -174,18 +174,18 @@ public class AssetLoader : MonoBehaviour, System.IDisposable {
 	}
 	
 		
-	void HandleLoadAssetPackMetadataEmbeddedFailed( string id, string obj ) {
+	void HandleLoadAssetPackMetadataEmbeddedFailed( string id, string error ) {
 		if( id == go.name ) {
-			Debug.Log("HandleLoadPackMetadataEmbeddedFailed: " + obj);
+			Debug.Log("HandleLoadPackMetadataEmbeddedFailed: " + error);
 			packEmbedded = null;
 			embeddedPackLoadAttempted = true;
 			TryLoadPackBundle(packEmbedded, packLocal, packRemote);
 		}
 	}
 
-	void HandleLoadAssetPackMetadataLocalFailed( string id, string obj ) {
+	void HandleLoadAssetPackMetadataLocalFailed( string id, string error ) {
 		if( id == go.name ) {
-			Debug.Log("HandleLoadPackMetadataLocalFailed: " + obj);
+			Debug.Log("HandleLoadPackMetadataLocalFailed: " + error);
 			packLocal = null;
 			localPackLoadAttempted = true;
 			TryLoadPackBundle(packEmbedded, packLocal, packRemote);
@@ -193,9 +193,9 @@ public class AssetLoader : MonoBehaviour, System.IDisposable {
 		}
 	}
 	
-	void HandleLoadAssetPackMetadataRemoteFailed( string id, string obj ) {
+	void HandleLoadAssetPackMetadataRemoteFailed( string id, string error ) {
 		if( id == go.name ) {
-			Debug.Log("HandleLoadPackMetadataRemoteFailed: " + obj);
+			Debug.Log("HandleLoadPackMetadataRemoteFailed: " + error);
 			packRemote = null;
 			remotePackLoadAttempted = true;
 			TryLoadPackBundle(packEmbedded, packLocal, packRemote);
@@ -253,7 +253,7 @@ public class AssetLoader : MonoBehaviour, System.IDisposable {
 
 	void TestAllAssetBundlesLoaded() {
 	
-		bool bundleLoaded = assetBundleLoadAttemped;
+		bool bundleLoaded = assetBundleLoadAttempted;
 		bool isBundleMissingButRequired = pack.MustHaveBundle() && assetBundle == null;
 
 		// A required bundle that did not arrive is reported through LoadAssetsFailed.
