@@ -69,9 +69,9 @@ public static class AssetBundleManager
 		// The version is appended as text, so "…/pack" with version 3 becomes the key "…/pack3".
 		string cacheKey = url + version.ToString ();
 
-		Payload cachedAssetBundle;
-		if (cache.TryGetValue(cacheKey, out cachedAssetBundle))
-			return cachedAssetBundle.assetBundle;
+		Payload cached;
+		if (cache.TryGetValue(cacheKey, out cached))
+			return cached.assetBundle;
 
 		return null;
 	}
@@ -196,9 +196,9 @@ public static class AssetBundleManager
 				// Check in disk Cache.
 				cachePath = AssetBundleManager.GetAssetBundleCachePath (url, version);
 				Debug.Log (string.Format ("Checking disk cache for asset bundle at cachePath: {0}", cachePath));
-				var ge = GetAssetBundleFromDisk (cachePath);
-				while (ge.MoveNext ())
-					yield return ge.Current;
+				var diskLoad = GetAssetBundleFromDisk (cachePath);
+				while (diskLoad.MoveNext ())
+					yield return diskLoad.Current;
 				bundle = cachedAssetBundle;
 				// Cleared so a later disk miss cannot pick up this bundle.
 				cachedAssetBundle = null;
