@@ -63,8 +63,8 @@ public class TGAssetBundle : IDisposable
                 Debug.LogError("No character with ID '" + character.id + "' was found in the bundle");
             }
             // Fall back to the first asset in the bundle
-            object[] bundles = Bundle.LoadAll();
-            perfObj = bundles[0] as GameObject;
+            object[] assets = Bundle.LoadAll();
+            perfObj = assets[0] as GameObject;
         }
 
         this.Performer = (GameObject)UnityEngine.Object.Instantiate(perfObj);
