@@ -124,7 +124,7 @@ public class ResourceLocator : MonoBehaviour
 	                               	out string		resourceLocation,
 	                               	out int 		matchedTags )
 	{
-		string path1 = basePath + "/" + resourceName;
+		string untaggedPath = basePath + "/" + resourceName;
 		int bestMatchedTags				= 0;
 		Object bestObject				= null;
 		string bestResourceLocation		= string.Empty;
@@ -162,11 +162,11 @@ public class ResourceLocator : MonoBehaviour
 			return	bestObject;
 		}
 		
-		Object resultObject			= Resources.Load( path1 );
+		Object resultObject			= Resources.Load( untaggedPath );
 		matchedTags				= 0;
 		if( resultObject != null )
 		{
-			resourceLocation	= path1;
+			resourceLocation	= untaggedPath;
 			return resultObject;
 		}
 		resourceLocation			= string.Empty;
