@@ -572,9 +572,9 @@ class StorePackInfoWidget : UBox
         descLabel.font = isc.FontMgr.LoadClosestFont("nevis", 24, false);
         
         
-        string priceStr = "Three beautiful vector illustrations perfect for your next school project!";
+        string shortDescription = "Three beautiful vector illustrations perfect for your next school project!";
         
-        descriptionH = layout.LabelHeight() * (priceStr.Split('\n').Length + 1f);
+        descriptionH = layout.LabelHeight() * (shortDescription.Split('\n').Length + 1f);
         widgetRect = new Rect(widgetRect.x,
                               widgetRect.y + widgetRect.height,
                               widgetRect.width,
@@ -583,7 +583,7 @@ class StorePackInfoWidget : UBox
         descLabel = new ULabel(descScrollArea.Viewport());
         descLabel.rect = widgetRect;
         descLabel.alignment = TextAnchor.UpperLeft;
-        descLabel.Text = priceStr;
+        descLabel.Text = shortDescription;
         descLabel.DisplayBorders = showBorders;
         descLabel.font = isc.FontMgr.LoadClosestFont("nevis", 20, false);
             
@@ -845,11 +845,11 @@ public class TimerLabel : UBox
         
         ResetDisplay();
         
-        string s = "UI/TimeBox/";
-        this.CornerImage =  ResourceLocator.FindResource<Texture2D>(s + "time-corner");
-        this.HSideCorner =  ResourceLocator.FindResource<Texture2D>(s + "time-top");
-        this.VSideImage =  ResourceLocator.FindResource<Texture2D>(s + "time-side");
-        this.BGImage =  ResourceLocator.FindResource<Texture2D>(s + "time-bg");
+        string folder = "UI/TimeBox/";
+        this.CornerImage =  ResourceLocator.FindResource<Texture2D>(folder + "time-corner");
+        this.HSideCorner =  ResourceLocator.FindResource<Texture2D>(folder + "time-top");
+        this.VSideImage =  ResourceLocator.FindResource<Texture2D>(folder + "time-side");
+        this.BGImage =  ResourceLocator.FindResource<Texture2D>(folder + "time-bg");
     }
     
     public void ResetDisplay()
