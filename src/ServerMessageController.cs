@@ -170,8 +170,7 @@ public class ServerMessageController : MonoBehaviour {
     }
     
     public static void ServerMessageSeen (string filler) {
-        ServerMessageController smc = GetInstance();
-        smc.ProcessMessageQueue(true);
+        GetInstance().ProcessMessageQueue(true);
     }
     
     /// <summary>
