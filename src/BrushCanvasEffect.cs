@@ -267,18 +267,18 @@ public class BrushCanvasEffect : SurfaceTextureChanger {
 		} else if (this.shaderMode == shaderModeType.TEXCOORD_BLIT) {
 			// Each point adds four vertices to the open quad batch. The stamp UVs are shifted so
 			// that the brush centre lands on the point.
-			Vector2 out3 = GetStampTexTranslate(point, this.stampScaleInv);
+			Vector2 stampOffset = GetStampTexTranslate(point, this.stampScaleInv);
 			GL.MultiTexCoord2( 0, tcd["L"].x, tcd["T"].x );
-			GL.MultiTexCoord2( 1, tcd["L"].y+out3.x, tcd["T"].y+out3.y );
+			GL.MultiTexCoord2( 1, tcd["L"].y+stampOffset.x, tcd["T"].y+stampOffset.y );
 			GL.Vertex3(tcd["L"].z, tcd["T"].z, 0);
 			GL.MultiTexCoord2( 0, tcd["R"].x, tcd["T"].x );
-			GL.MultiTexCoord2( 1, tcd["R"].y+out3.x, tcd["T"].y+out3.y );
+			GL.MultiTexCoord2( 1, tcd["R"].y+stampOffset.x, tcd["T"].y+stampOffset.y );
 			GL.Vertex3(tcd["R"].z, tcd["T"].z, 0);
 			GL.MultiTexCoord2( 0, tcd["R"].x, tcd["B"].x );
-			GL.MultiTexCoord2( 1, tcd["R"].y+out3.x, tcd["B"].y+out3.y );
+			GL.MultiTexCoord2( 1, tcd["R"].y+stampOffset.x, tcd["B"].y+stampOffset.y );
 			GL.Vertex3(tcd["R"].z, tcd["B"].z, 0);
 			GL.MultiTexCoord2( 0, tcd["L"].x, tcd["B"].x );
-			GL.MultiTexCoord2( 1, tcd["L"].y+out3.x, tcd["B"].y+out3.y );
+			GL.MultiTexCoord2( 1, tcd["L"].y+stampOffset.x, tcd["B"].y+stampOffset.y );
 			GL.Vertex3(tcd["L"].z, tcd["B"].z, 0);
 		} else if (this.shaderMode == shaderModeType.ST_BLIT) {
 			mat.SetTextureOffset("_StampTex", GetStampTexTranslate(point, this.stampScaleInv));
