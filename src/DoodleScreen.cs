@@ -257,18 +257,17 @@ public class DoodleScreen : GiraffeMainAppScreen {
         public BrushDrawer(UWidget parent, float width, BrushCanvasEffect brush)
             : base(parent) {
             mBrush = brush;
-            float maxScreenSize = 96f;
-            // Despite the name, this is the on-screen size of the largest brush (96), used to size
-            // the preview slot.
-            float minScreenSize = DoodleScreen.BrushSizeToScreenSize(brush, maxScreenSize);
+            float maxBrushSize = 96f;
+            // The on-screen size of the largest brush (96), used to size the preview slot.
+            float maxBrushScreenSize = DoodleScreen.BrushSizeToScreenSize(brush, maxBrushSize);
             Rect r;
             r = Layout.TopLeftButtonRect();
-            r.height = minScreenSize;
-            r.width = width - (2 * Layout.HorizontalMargin) - minScreenSize - Layout.HorizontalSpacing;
+            r.height = maxBrushScreenSize;
+            r.width = width - (2 * Layout.HorizontalMargin) - maxBrushScreenSize - Layout.HorizontalSpacing;
             Rect r2 = Layout.NextHorizontal(r);
-            r2.width = minScreenSize;
+            r2.width = maxBrushScreenSize;
             sizePicker = new USlider(this);
-            sizePicker.SetRange(4, maxScreenSize);
+            sizePicker.SetRange(4, maxBrushSize);
             var c = r.center;
             r.height = Layout.LabelHeight();
             r.center = c;
