@@ -89,11 +89,11 @@ public class DoodleScreen : GiraffeMainAppScreen {
 
     void OnEraseClicked() {
         UButton b = UWidget.sender() as UButton;
-        bool wasToggeld = b.Toggled;
+        bool wasToggled = b.Toggled;
         CloseDrawers();
         // Closing drawers clears every toggle, so the erase state is read first and flipped
         // afterwards.
-        b.Toggled = !wasToggeld;
+        b.Toggled = !wasToggled;
         mCanvas.doErase = b.Toggled;
     }
 
