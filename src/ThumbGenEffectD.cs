@@ -23,13 +23,13 @@ public class ThumbGenEffectD : MonoBehaviour {
 		// ReadPixels reads from the active render texture, so it must be set before reading.
 		RenderTexture.active = this.smallRenderTexture;
 		
-		Texture2D thumbail = new Texture2D(128,128);
-		thumbail.ReadPixels( new Rect(0, 0, smallRenderTexture.width, smallRenderTexture.height), 0, 0);
-		thumbail.Apply();
+		Texture2D thumbnail = new Texture2D(128,128);
+		thumbnail.ReadPixels( new Rect(0, 0, smallRenderTexture.width, smallRenderTexture.height), 0, 0);
+		thumbnail.Apply();
 		
 		RenderTexture.active = null; //can help avoid errors 
-		byte[] png = thumbail.EncodeToPNG();
-		Destroy(thumbail);
+		byte[] png = thumbnail.EncodeToPNG();
+		Destroy(thumbnail);
 
 		FileStream file = new FileStream(snapshotFilePath, FileMode.Create);
 		BinaryWriter binaryWriter = new BinaryWriter(file);
