@@ -109,12 +109,12 @@ public class BackgroundController
         if (mCameraTexture != null)
         {
             // Pre - Capture the story camera
-            TransformValues storyCameraValues = new TransformValues(mCameraTexture.Surface);
+            TransformValues surfaceValues = new TransformValues(mCameraTexture.Surface);
 
             mCameraTexture.StopCapturing();
 
             // go back to previous story camera values to proper alignment.
-            storyCameraValues.Assign(mCameraTexture.Surface);
+            surfaceValues.Assign(mCameraTexture.Surface);
 
             // NOTE: Bad hack to fix shader wierdness with Server UI
             RenderSettings.ambientLight = TextureSelector.GetDefaultAmbient();
