@@ -96,7 +96,7 @@ public class BackgroundScreen : GiraffeMainAppScreen
 			if ( mBackgroundTextureSelector != null )
 			{
 				buttonRect = layout.NextVertical( buttonRect );
-				UButton libraryButton = new UButton( mScrollArea.Viewport(), ( Texture )null, "LIBRARY" );
+				UButton libraryButton = new UButton( mScrollArea.Viewport(), null, "LIBRARY" );
 				libraryButton.rect = buttonRect;
 				libraryButton.OnClick += LibraryButtonClicked;
 				libraryButton.name = "library";
@@ -107,7 +107,7 @@ public class BackgroundScreen : GiraffeMainAppScreen
 				if ( hasDoodleCanvas )
 				{
 					buttonRect = layout.NextVertical( buttonRect );
-					UButton doodleButton = new UButton( mScrollArea.Viewport(), ( Texture )null, "DOODLE" );
+					UButton doodleButton = new UButton( mScrollArea.Viewport(), null, "DOODLE" );
 					doodleButton.rect = buttonRect;
 					doodleButton.OnClick += DoodleButtonClicked;
 					doodleButton.name = "doodle";
