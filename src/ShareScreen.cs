@@ -66,14 +66,14 @@ public class ShareScreen : GiraffeMainAppScreen
         label.rect = labelSize;      
         buttonRect.y = buttonRect.y + labelSize.height + layout.VerticalSpacing;
 
-        menubutton = new UButton(this, (Texture)null, "SHARE LINK");
+        menubutton = new UButton(this, null, "SHARE LINK");
         menubutton.OnClick += LinkShareButtonClicked;
         menubutton.name = "link";
         menubutton.rect = buttonRect;
         mShareLinkButton = menubutton;
         
         buttonRect = layout.NextHorizontal(buttonRect);
-        menubutton = new UButton(this, (Texture)null, "SHARE VIDEO");
+        menubutton = new UButton(this, null, "SHARE VIDEO");
         // Video sharing goes straight to the export queue with no access check, unlike link
         // sharing.
         menubutton.OnClick += mVideoExportQueue.NativeVideoShare;
@@ -106,7 +106,7 @@ public class ShareScreen : GiraffeMainAppScreen
         if (mAppState.CanShareLinks() == true)
         {
             // Only the button named "link" triggers a share.
-            string type = (string)UWidget.sender().name;
+            string type = UWidget.sender().name;
             if (type == "link")
             {
                 mVideoExportQueue.NativeLinkShare();

@@ -356,7 +356,7 @@ public class VideoRecorder : MonoBehaviour
 		camera.cullingMask = Camera.main.cullingMask;
 		// The aspect is taken from the render texture so the capture keeps width/height regardless
 		// of screen shape.
-		camera.aspect = (float)videoRecorderTexture.width / (float)videoRecorderTexture.height;
+		camera.aspect = (float)videoRecorderTexture.width / videoRecorderTexture.height;
 
         using (var videoDelegate = new AndroidJavaClass("com.ixterex.VideoDelegate"))
         {
