@@ -17,7 +17,7 @@ public class SetRenderQueue : MonoBehaviour {
 	/// Only updates the stored values; materials change on the next Awake.
 	/// </summary>
 	public void SetRenderQueueValue(int value) {
-		for (int i = 0; i < m_queues.Length && i < m_queues.Length; ++i) {
+		for (int i = 0; i < m_queues.Length; ++i) {
 			m_queues[i] = value;
 		}
 	}
