@@ -11,29 +11,29 @@ public class ExportProgressScreen : GiraffeMainAppScreen
     {
         SetFullScreen();
         mExportMessage = new ULabel(this, string.Empty);
-        Rect mlabelRect = ActivatedRect;
-        mlabelRect.y = ScreenHelper.Height() / 2f - l.ButtonHeight;
-        mlabelRect.height = l.ButtonHeight / 2;
-        mExportMessage.rect = mlabelRect;
+        Rect labelRect = ActivatedRect;
+        labelRect.y = ScreenHelper.Height() / 2f - l.ButtonHeight;
+        labelRect.height = l.ButtonHeight / 2;
+        mExportMessage.rect = labelRect;
 
         // Setup the Progress Bar!
         float progressWidth = (4 * l.ButtonWidth) + (l.HorizontalMargin + l.ButtonWidth);
-        mlabelRect.x = (ScreenHelper.Width() - progressWidth) / 2.0f;
+        labelRect.x = (ScreenHelper.Width() - progressWidth) / 2.0f;
         // Reuses the label's rect so the bar sits directly under the message, half a button height
         // lower.
-        mlabelRect.y += l.ButtonHeight / 2;
-        mlabelRect.width = progressWidth - (l.ButtonWidth / 2);
+        labelRect.y += l.ButtonHeight / 2;
+        labelRect.width = progressWidth - (l.ButtonWidth / 2);
 
         mExportProgress = new UProgressBar(this);
         mExportProgress.ProgressImageScaling = layout.scalingRatio;
-        mExportProgress.rect = mlabelRect;
+        mExportProgress.rect = labelRect;
 
         Background = "Splashes/Ixterex_Splash_BlueBG";
         color = Color.white;
 
         UButton cancelButton = new UButton(this, "CANCEL");
         // The cancel button goes to the right of the progress bar rect, not the label.
-        Rect minButtonRect = l.NextHorizontal(mlabelRect);
+        Rect minButtonRect = l.NextHorizontal(labelRect);
         minButtonRect.width = l.ButtonWidth;
         cancelButton.rect = minButtonRect;
         cancelButton.OnClick += OnCancelPressed;
