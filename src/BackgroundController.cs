@@ -5,7 +5,7 @@ public class BackgroundController
     private GiraffeAppState mAppState;
 
     private CameraTexture mCameraTexture;
-    private TextureSelector mBackgroundTexture;
+    private TextureSelector mBackgroundTextureSelector;
     private BrushCanvasEffect mBrushCanvas;
 
     public delegate void CaptureEvent();
@@ -26,7 +26,7 @@ public class BackgroundController
         if (setObject != null)
         {
             mCameraTexture = setObject.GetComponent<CameraTexture>();
-            mBackgroundTexture = setObject.GetComponent<TextureSelector>();
+            mBackgroundTextureSelector = setObject.GetComponent<TextureSelector>();
             mBrushCanvas = setObject.GetComponent<BrushCanvasEffect>();
 
             // NOTE: Bypass the camera support if it has been disabled
@@ -40,7 +40,7 @@ public class BackgroundController
         else
         {
             mCameraTexture = null;
-            mBackgroundTexture = null;
+            mBackgroundTextureSelector = null;
             mBrushCanvas = null;
         }
 
@@ -56,15 +56,15 @@ public class BackgroundController
     public bool HasBackground()
     {
         // A selected picture alone is enough to count as having a background.
-        return mCameraTexture != null || mBackgroundTexture != null;
+        return mCameraTexture != null || mBackgroundTextureSelector != null;
     }
 
     public void LoadImageBackground(string url)
     {
-        if (mBackgroundTexture != null)
+        if (mBackgroundTextureSelector != null)
         {
             MakeSureBackgroundIsVanilla();
-            mBackgroundTexture.LoadImageBackground(url);
+            mBackgroundTextureSelector.LoadImageBackground(url);
         }
     }
 
@@ -192,7 +192,7 @@ public class BackgroundController
 
     public TextureSelector GetBackgroundTextureSelector()
     {
-        return mBackgroundTexture;
+        return mBackgroundTextureSelector;
     }
 
     /// <summary>
@@ -295,7 +295,7 @@ public class BackgroundController
 
         if(UsesBackground())
         {
-            description += mBackgroundTexture.SurfaceDescription();
+            description += mBackgroundTextureSelector.SurfaceDescription();
         }
 
         if(UsesCapturedBackground())
