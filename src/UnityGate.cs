@@ -586,7 +586,7 @@ public class UnityGate : MonoBehaviour {
         }
     }
 
-    private static void ExecuteReset(string pasrapopot) {
+    private static void ExecuteReset(string unused) {
         GiraffeAppState state = GetAppState();
         if (state != null) {
             state.ResetToInitialPositions();
@@ -719,7 +719,7 @@ public class UnityGate : MonoBehaviour {
         SetBackgroundFromCameraRoll(url);
     }
 
-    public void AndroidGoToStoryScreen(string junk) {
+    public void AndroidGoToStoryScreen(string unused) {
         GiraffeHomeAppState state = GetHomeAppState();
         if (state != null) {
             state.GoToStoryScreen();
@@ -738,8 +738,8 @@ public class UnityGate : MonoBehaviour {
         SetSavedGlTexturePath(path);
     }
 
-    public void AndroidExecuteReset(string blah) {
-        ExecuteReset(blah);
+    public void AndroidExecuteReset(string unused) {
+        ExecuteReset(unused);
     }
 
     public void AndroidLoadStoryJSON(string json) {
