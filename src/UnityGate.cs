@@ -151,34 +151,33 @@ public class UnityGate : MonoBehaviour {
     }
 
     /// <summary>
-    /// These availability checks live on ShareDelegate, not JavaUtils, despite the local variable
-    /// name.
+    /// These availability checks live on ShareDelegate, not JavaUtils.
     /// </summary>
     public static bool CanUseEMail() {
-        using (AndroidJavaClass JavaUtilsAndroidPlugin =
+        using (AndroidJavaClass shareDelegateAndroidPlugin =
         new AndroidJavaClass("com.ixterex.ShareDelegate")) {
-            return JavaUtilsAndroidPlugin.CallStatic<bool>("canUseEmail");
+            return shareDelegateAndroidPlugin.CallStatic<bool>("canUseEmail");
         }
     }
 
     public static bool CanUseFacebook() {
-        using (AndroidJavaClass JavaUtilsAndroidPlugin =
+        using (AndroidJavaClass shareDelegateAndroidPlugin =
         new AndroidJavaClass("com.ixterex.ShareDelegate")) {
-            return JavaUtilsAndroidPlugin.CallStatic<bool>("canUseFacebook");
+            return shareDelegateAndroidPlugin.CallStatic<bool>("canUseFacebook");
         }
     }
 
     public static bool CanUseTwitter() {
-        using (AndroidJavaClass JavaUtilsAndroidPlugin =
+        using (AndroidJavaClass shareDelegateAndroidPlugin =
         new AndroidJavaClass("com.ixterex.ShareDelegate")) {
-            return JavaUtilsAndroidPlugin.CallStatic<bool>("canUseTwitter");
+            return shareDelegateAndroidPlugin.CallStatic<bool>("canUseTwitter");
         }
     }
 
     public static bool CanUseSMS() {
-        using (AndroidJavaClass JavaUtilsAndroidPlugin =
+        using (AndroidJavaClass shareDelegateAndroidPlugin =
         new AndroidJavaClass("com.ixterex.ShareDelegate")) {
-            return JavaUtilsAndroidPlugin.CallStatic<bool>("canUseSMS");
+            return shareDelegateAndroidPlugin.CallStatic<bool>("canUseSMS");
         }
     }
 
