@@ -487,7 +487,7 @@ public class HelpScreen : GiraffeMainAppScreen {
 			characterCam = go.AddComponent<Camera>();
 			characterCam.targetTexture = characterTexture;
 			// The camera renders only layers 8 and 20.
-			characterCam.cullingMask = (1 << 8) | (1 << 20);
+			characterCam.cullingMask = LayersConstants.CHARACTER_LAYER_MASK | LayersConstants.CUSTOMIZATION_GROUP_LAYER_MASK;
 			
 			// take over touch control
 			mHelpScreen.mFingerController = mAppState.GetDefaultScreen().GetEventController();
