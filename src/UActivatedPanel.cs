@@ -200,9 +200,9 @@ public class UActivatedPanel : UImageWidget
 	void AutoLoadButtonIcons (UWidget w)
 	{
 		foreach (var child in w.Children()) {
-			var foo = child as UAbstractButton;
-			if (foo != null)
-				foo.LoadIcons ("UI/Skin/" + name + "/" + foo.name);
+			var button = child as UAbstractButton;
+			if (button != null)
+				button.LoadIcons ("UI/Skin/" + name + "/" + button.name);
 			else
 				AutoLoadButtonIcons (child);
 		}
@@ -216,11 +216,11 @@ public class UActivatedPanel : UImageWidget
 	public void ToggleButton (string name)
 	{
 		foreach (var child in Children()) {
-			var ucb = child as UAbstractButton;
+			var button = child as UAbstractButton;
 			// Buttons with no name are left unchanged; the one whose name matches is toggled on
 			// and the rest off.
-			if (ucb != null && child.name != null && child.name.Length > 0)
-				ucb.Toggled = (child.name == name);
+			if (button != null && child.name != null && child.name.Length > 0)
+				button.Toggled = (child.name == name);
 		}
 	}
 
