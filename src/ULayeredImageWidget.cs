@@ -74,10 +74,10 @@ public class ULayeredImageWidget : UWidget
 		return l;
 	}
 
-	public TextureLayer AddLayer (Texture text)
+	public TextureLayer AddLayer (Texture texture)
 	{
 		var l = AddLayer ();
-		l.Image = text;
+		l.Image = texture;
 		return l;
 	}
 
