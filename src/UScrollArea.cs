@@ -274,42 +274,42 @@ public class UScrollArea : UImageWidget
 		CancelScrollAnimation ();
 
 		// Swipe to the right or downward becomes a negative velocity, moving toward offset 0.
-		float angularVelocity = velocity * .5f;
+		float scrollVelocity = velocity * .5f;
 		switch (direction) {
 		case FingerGestures.SwipeDirection.Left:
 			if (ScrollOrientation == Orientation.Vertical) {
-				angularVelocity = 0f; // not moving along the specified orientation
+				scrollVelocity = 0f; // not moving along the specified orientation
 			}
 			break;
 
 		case FingerGestures.SwipeDirection.Right:
 			if (ScrollOrientation == Orientation.Vertical) {
-				angularVelocity = 0f;
+				scrollVelocity = 0f;
 			}
 			else {
-				angularVelocity = -angularVelocity;
+				scrollVelocity = -scrollVelocity;
 			}
 			break;
 
 		case FingerGestures.SwipeDirection.Up:
 			if (ScrollOrientation == Orientation.Horizontal) {
-				angularVelocity = 0f;
+				scrollVelocity = 0f;
 			}
 			break;
 
 		case FingerGestures.SwipeDirection.Down:
 			if (ScrollOrientation == Orientation.Horizontal) {
-				angularVelocity = 0f;
+				scrollVelocity = 0f;
 			}
 			else {
-				angularVelocity = -angularVelocity;
+				scrollVelocity = -scrollVelocity;
 			}
 			break;
 		}
 
-		if (angularVelocity != 0) {
+		if (scrollVelocity != 0) {
 			var anim = new VelocityPropertyInterpolator (1.5f);
-			anim.Velocity = angularVelocity;
+			anim.Velocity = scrollVelocity;
 			// Animates through ScrollOffset so every step is clamped to the valid range.
 			anim.SetTarget (this, "ScrollOffset");
 			anim.Start ();
