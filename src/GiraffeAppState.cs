@@ -684,8 +684,8 @@ public class GiraffeAppState : BaseAppController
             // Runs when loading completes: every event in every block is bound to the currently
             // active character, whatever actor was stored.
             foreach(StoryBlock block in mStoryController.GetStory().GetBlocks()) {
-                foreach(StoryEvent seven in block.GetEvents()) {
-                    seven.Actor = sc.GetActiveCharacter();
+                foreach(StoryEvent storyEvent in block.GetEvents()) {
+                    storyEvent.Actor = sc.GetActiveCharacter();
                 }
             }
             if (completionHandler != null) {
