@@ -47,13 +47,13 @@ public class HomeScreen : GiraffeScreen
         showVersionButton.rect = r2;
 
         UnityEngine.Rect r3 = layout.GetWideButtonRect(layout.TopLeftButtonRect());
-        ULabel clr = new ULabel(this, mAppState.CopyrightNotice);
+        ULabel copyrightLabel = new ULabel(this, mAppState.CopyrightNotice);
         r3.height = layout.LabelHeight();
         r3.x = 0;
         r3.width = rect.width;
         r3.y = rect.height - r3.height;
-        clr.rect = r3;
-        clr.Style = GetSkin().customStyles[1];
+        copyrightLabel.rect = r3;
+        copyrightLabel.Style = GetSkin().customStyles[1];
 
         int paddingButtons = 5;
         button = new UButton (this, "TERMS");
