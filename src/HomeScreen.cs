@@ -55,7 +55,7 @@ public class HomeScreen : GiraffeScreen
         copyrightLabel.rect = r3;
         copyrightLabel.Style = GetSkin().customStyles[1];
 
-        int paddingButtons = 5;
+        int legalButtonCount = 5;
         button = new UButton (this, "TERMS");
         button.Style = GetSkin().customStyles[1];
         button.OnClick += DisplayTermsOfService;
@@ -64,7 +64,7 @@ public class HomeScreen : GiraffeScreen
         r3.x = layout.HorizontalMargin;
         // Splits the row into five equal widths, one per legal button; with a width of 1000,
         // margins of 20 and spacing of 10 each is (1000 - 40 - 40) / 5 = 184.
-        r3.width = (rect.width - 2* layout.HorizontalMargin - (paddingButtons-1)*layout.HorizontalSpacing)/paddingButtons;
+        r3.width = (rect.width - 2* layout.HorizontalMargin - (legalButtonCount-1)*layout.HorizontalSpacing)/legalButtonCount;
         button.rect = r3;
 
         button = new UButton (this, "PRIVACY");
