@@ -539,14 +539,14 @@ public class HelpScreen : GiraffeMainAppScreen {
 			if (character == null) {
 				return;
 			}
-			FaceBlender cgb = FaceBlender.Get(character);
-			if( cgb == null )
+			FaceBlender faceBlender = FaceBlender.Get(character);
+			if( faceBlender == null )
 				return;
 			// Screen coordinates have y pointing up, while the UI has y pointing down, hence the
 			// flip on the next step.
-			Vector3 strokePos = mAppState.GetMainCamera().WorldToScreenPoint(cgb.GetFacePosition());
+			Vector3 facePos = mAppState.GetMainCamera().WorldToScreenPoint(faceBlender.GetFacePosition());
 			// Invert Y axis to get screen position
-			strokePos.y = ScreenHelper.Height() - strokePos.y;
+			facePos.y = ScreenHelper.Height() - facePos.y;
 			// Move to edges of face
 			
 			float hOffset = (character.transform.localScale.x / 4);
@@ -556,10 +556,10 @@ public class HelpScreen : GiraffeMainAppScreen {
 			// cycles.
 			float aScaling = animationScaling * (Layout.ButtonWidth/3);
 
-			firstRect.center = new Vector2(strokePos.x - hOffset * 5 * Layout.ButtonWidth / 4 - aScaling,
-				                           strokePos.y + hOffset * Layout.ButtonHeight - aScaling);
-			secondRect.center = new Vector2(strokePos.x + hOffset * 5 * Layout.ButtonWidth / 4 + aScaling,
-				                           strokePos.y + 2 * hOffset * Layout.ButtonHeight + aScaling);			
+			firstRect.center = new Vector2(facePos.x - hOffset * 5 * Layout.ButtonWidth / 4 - aScaling,
+				                           facePos.y + hOffset * Layout.ButtonHeight - aScaling);
+			secondRect.center = new Vector2(facePos.x + hOffset * 5 * Layout.ButtonWidth / 4 + aScaling,
+				                           facePos.y + 2 * hOffset * Layout.ButtonHeight + aScaling);			
 			firstPinch.rect = firstRect;
 			secondPinch.rect = secondRect;
 		}
