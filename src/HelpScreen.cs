@@ -138,8 +138,8 @@ public class HelpScreen : GiraffeMainAppScreen {
 		currentPanel = NewPanel();
 		float currentY = rect.height / 5.5f;
 		float currentHeight = rect.height / 5.5f;
-		Texture2D tt = ResourceLocator.FindResource<Texture2D>("UI/Skin/help/TGLogo_White_OnboardingSlide1");
-		currentPanel.AddCenteredImage(tt, currentY, currentHeight);		
+		Texture2D logo = ResourceLocator.FindResource<Texture2D>("UI/Skin/help/TGLogo_White_OnboardingSlide1");
+		currentPanel.AddCenteredImage(logo, currentY, currentHeight);		
 		currentHeight = rect.height / 10f;
 		currentY = (rect.height - currentHeight) / 2;
 		ULabel mt = currentPanel.AddCenteredLabel(null, "Create and share a quick, animated",
