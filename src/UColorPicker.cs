@@ -57,8 +57,7 @@ public class UColorPicker : UWidget
 	public Color color {
 		get { return _color.ToColor (); }
 		set {
-			var new_color = HSVColor.FromColor (value);
-			colorHSV = new_color;
+			colorHSV = HSVColor.FromColor (value);
 		}
 	}
 
