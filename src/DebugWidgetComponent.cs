@@ -10,7 +10,7 @@ public class DebugWidgetComponent : MonoBehaviour {
     public Rect rect;
     public Rect globalRect;
 
-    private UWidget parentWidget; // keeping track of actual widget to set events
+    private UWidget trackedWidget; // keeping track of actual widget to set events
 
     public bool DisplayBorders; // this should allow to toggle borders on and off
     public bool AutoRefresh;
@@ -23,37 +23,37 @@ public class DebugWidgetComponent : MonoBehaviour {
     /// </summary>
     void Update() {
         if (AutoRefresh) {
-            SetInformation(parentWidget);
+            SetInformation(trackedWidget);
         }
     }
 
     public void SetInformation(UWidget widget) {
-        parentWidget = widget;
+        trackedWidget = widget;
         UpdateInformation();
     }
 
     /// <summary>
-    /// Requires SetInformation to have run first; parentWidget is null until then.
+    /// Requires SetInformation to have run first; trackedWidget is null until then.
     /// </summary>
     public void UpdateInformation() {
-        WidgetType = parentWidget.GetType().ToString();
-        string name = parentWidget.name;
+        WidgetType = trackedWidget.GetType().ToString();
+        string name = trackedWidget.name;
         if (name == string.Empty) {
             name = "unamed";
         }
         gameObject.name = WidgetType + "[" + name + "]";
 
-        rect = parentWidget.rect;
-        globalRect = parentWidget.GlobalRect();
-        IsVisible = parentWidget.Visible;
-        ClipsChildren = parentWidget.ClipChildren;
+        rect = trackedWidget.rect;
+        globalRect = trackedWidget.GlobalRect();
+        IsVisible = trackedWidget.Visible;
+        ClipsChildren = trackedWidget.ClipChildren;
 
         // While auto-refreshing, a border toggle changed in the inspector is pushed to the widget;
         // otherwise the widget's value wins.
-        if (AutoRefresh && (DisplayBorders != parentWidget.DisplayBorders)) {
-            parentWidget.DisplayBorders = DisplayBorders;
+        if (AutoRefresh && (DisplayBorders != trackedWidget.DisplayBorders)) {
+            trackedWidget.DisplayBorders = DisplayBorders;
         } else {
-            DisplayBorders = parentWidget.DisplayBorders;
+            DisplayBorders = trackedWidget.DisplayBorders;
         }
     }
 }
