@@ -138,8 +138,8 @@ public class HelpScreen : GiraffeMainAppScreen {
 		currentPanel = NewPanel();
 		float currentY = rect.height / 5.5f;
 		float currentHeight = rect.height / 5.5f;
-		Texture2D tt = ResourceLocator.FindResource<Texture2D>("UI/Skin/help/TGLogo_White_OnboardingSlide1");
-		currentPanel.AddCenteredImage(tt, currentY, currentHeight);		
+		Texture2D logo = ResourceLocator.FindResource<Texture2D>("UI/Skin/help/TGLogo_White_OnboardingSlide1");
+		currentPanel.AddCenteredImage(logo, currentY, currentHeight);		
 		currentHeight = rect.height / 10f;
 		currentY = (rect.height - currentHeight) / 2;
 		ULabel mt = currentPanel.AddCenteredLabel(null, "Create and share a quick, animated",
@@ -487,7 +487,7 @@ public class HelpScreen : GiraffeMainAppScreen {
 			characterCam = go.AddComponent<Camera>();
 			characterCam.targetTexture = characterTexture;
 			// The camera renders only layers 8 and 20.
-			characterCam.cullingMask = (1 << 8) | (1 << 20);
+			characterCam.cullingMask = LayersConstants.CHARACTER_LAYER_MASK | LayersConstants.CUSTOMIZATION_GROUP_LAYER_MASK;
 			
 			// take over touch control
 			mHelpScreen.mFingerController = mAppState.GetDefaultScreen().GetEventController();
@@ -539,14 +539,14 @@ public class HelpScreen : GiraffeMainAppScreen {
 			if (character == null) {
 				return;
 			}
-			FaceBlender cgb = FaceBlender.Get(character);
-			if( cgb == null )
+			FaceBlender faceBlender = FaceBlender.Get(character);
+			if( faceBlender == null )
 				return;
 			// Screen coordinates have y pointing up, while the UI has y pointing down, hence the
 			// flip on the next step.
-			Vector3 strokePos = mAppState.GetMainCamera().WorldToScreenPoint(cgb.GetFacePosition());
+			Vector3 facePos = mAppState.GetMainCamera().WorldToScreenPoint(faceBlender.GetFacePosition());
 			// Invert Y axis to get screen position
-			strokePos.y = ScreenHelper.Height() - strokePos.y;
+			facePos.y = ScreenHelper.Height() - facePos.y;
 			// Move to edges of face
 			
 			float hOffset = (character.transform.localScale.x / 4);
@@ -556,10 +556,10 @@ public class HelpScreen : GiraffeMainAppScreen {
 			// cycles.
 			float aScaling = animationScaling * (Layout.ButtonWidth/3);
 
-			firstRect.center = new Vector2(strokePos.x - hOffset * 5 * Layout.ButtonWidth / 4 - aScaling,
-				                           strokePos.y + hOffset * Layout.ButtonHeight - aScaling);
-			secondRect.center = new Vector2(strokePos.x + hOffset * 5 * Layout.ButtonWidth / 4 + aScaling,
-				                           strokePos.y + 2 * hOffset * Layout.ButtonHeight + aScaling);			
+			firstRect.center = new Vector2(facePos.x - hOffset * 5 * Layout.ButtonWidth / 4 - aScaling,
+				                           facePos.y + hOffset * Layout.ButtonHeight - aScaling);
+			secondRect.center = new Vector2(facePos.x + hOffset * 5 * Layout.ButtonWidth / 4 + aScaling,
+				                           facePos.y + 2 * hOffset * Layout.ButtonHeight + aScaling);			
 			firstPinch.rect = firstRect;
 			secondPinch.rect = secondRect;
 		}

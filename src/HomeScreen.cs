@@ -47,15 +47,15 @@ public class HomeScreen : GiraffeScreen
         showVersionButton.rect = r2;
 
         UnityEngine.Rect r3 = layout.GetWideButtonRect(layout.TopLeftButtonRect());
-        ULabel clr = new ULabel(this, mAppState.CopyrightNotice);
+        ULabel copyrightLabel = new ULabel(this, mAppState.CopyrightNotice);
         r3.height = layout.LabelHeight();
         r3.x = 0;
         r3.width = rect.width;
         r3.y = rect.height - r3.height;
-        clr.rect = r3;
-        clr.Style = GetSkin().customStyles[1];
+        copyrightLabel.rect = r3;
+        copyrightLabel.Style = GetSkin().customStyles[1];
 
-        int paddingButtons = 5;
+        int legalButtonCount = 5;
         button = new UButton (this, "TERMS");
         button.Style = GetSkin().customStyles[1];
         button.OnClick += DisplayTermsOfService;
@@ -64,7 +64,7 @@ public class HomeScreen : GiraffeScreen
         r3.x = layout.HorizontalMargin;
         // Splits the row into five equal widths, one per legal button; with a width of 1000,
         // margins of 20 and spacing of 10 each is (1000 - 40 - 40) / 5 = 184.
-        r3.width = (rect.width - 2* layout.HorizontalMargin - (paddingButtons-1)*layout.HorizontalSpacing)/paddingButtons;
+        r3.width = (rect.width - 2* layout.HorizontalMargin - (legalButtonCount-1)*layout.HorizontalSpacing)/legalButtonCount;
         button.rect = r3;
 
         button = new UButton (this, "PRIVACY");

@@ -151,34 +151,33 @@ public class UnityGate : MonoBehaviour {
     }
 
     /// <summary>
-    /// These availability checks live on ShareDelegate, not JavaUtils, despite the local variable
-    /// name.
+    /// These availability checks live on ShareDelegate, not JavaUtils.
     /// </summary>
     public static bool CanUseEMail() {
-        using (AndroidJavaClass JavaUtilsAndroidPlugin =
+        using (AndroidJavaClass shareDelegateAndroidPlugin =
         new AndroidJavaClass("com.ixterex.ShareDelegate")) {
-            return JavaUtilsAndroidPlugin.CallStatic<bool>("canUseEmail");
+            return shareDelegateAndroidPlugin.CallStatic<bool>("canUseEmail");
         }
     }
 
     public static bool CanUseFacebook() {
-        using (AndroidJavaClass JavaUtilsAndroidPlugin =
+        using (AndroidJavaClass shareDelegateAndroidPlugin =
         new AndroidJavaClass("com.ixterex.ShareDelegate")) {
-            return JavaUtilsAndroidPlugin.CallStatic<bool>("canUseFacebook");
+            return shareDelegateAndroidPlugin.CallStatic<bool>("canUseFacebook");
         }
     }
 
     public static bool CanUseTwitter() {
-        using (AndroidJavaClass JavaUtilsAndroidPlugin =
+        using (AndroidJavaClass shareDelegateAndroidPlugin =
         new AndroidJavaClass("com.ixterex.ShareDelegate")) {
-            return JavaUtilsAndroidPlugin.CallStatic<bool>("canUseTwitter");
+            return shareDelegateAndroidPlugin.CallStatic<bool>("canUseTwitter");
         }
     }
 
     public static bool CanUseSMS() {
-        using (AndroidJavaClass JavaUtilsAndroidPlugin =
+        using (AndroidJavaClass shareDelegateAndroidPlugin =
         new AndroidJavaClass("com.ixterex.ShareDelegate")) {
-            return JavaUtilsAndroidPlugin.CallStatic<bool>("canUseSMS");
+            return shareDelegateAndroidPlugin.CallStatic<bool>("canUseSMS");
         }
     }
 
@@ -586,7 +585,7 @@ public class UnityGate : MonoBehaviour {
         }
     }
 
-    private static void ExecuteReset(string pasrapopot) {
+    private static void ExecuteReset(string unused) {
         GiraffeAppState state = GetAppState();
         if (state != null) {
             state.ResetToInitialPositions();
@@ -719,7 +718,7 @@ public class UnityGate : MonoBehaviour {
         SetBackgroundFromCameraRoll(url);
     }
 
-    public void AndroidGoToStoryScreen(string junk) {
+    public void AndroidGoToStoryScreen(string unused) {
         GiraffeHomeAppState state = GetHomeAppState();
         if (state != null) {
             state.GoToStoryScreen();
@@ -738,8 +737,8 @@ public class UnityGate : MonoBehaviour {
         SetSavedGlTexturePath(path);
     }
 
-    public void AndroidExecuteReset(string blah) {
-        ExecuteReset(blah);
+    public void AndroidExecuteReset(string unused) {
+        ExecuteReset(unused);
     }
 
     public void AndroidLoadStoryJSON(string json) {
