@@ -48,8 +48,8 @@ public class CharacterAnimationController : MonoBehaviour
     }
 
     /// <summary>
-    /// These constants mirror the literal layers 3 and 5 set in RefreshCharacterAnimations; idles,
-    /// walks and postures share layer 3, below gestures on 5.
+    /// Layers set in RefreshCharacterAnimations; idles, walks and postures share layer 3, below
+    /// gestures on 5.
     /// </summary>
     private const int ANIM_IDLE_LAYER = 3;
 
@@ -86,19 +86,19 @@ public class CharacterAnimationController : MonoBehaviour
         return null;
     }
 
-    public void PlayAnimation(string clipNAme)
+    public void PlayAnimation(string clipName)
     {
-        CrossFadeAnimation(clipNAme, 0.25f);
+        CrossFadeAnimation(clipName, 0.25f);
     }
 
     /// <summary>
     /// Unknown clip names are ignored silently.
     /// </summary>
-    public void CrossFadeAnimation(string clipNAme, float crossFade)
+    public void CrossFadeAnimation(string clipName, float crossFade)
     {
-        if (mAnimations.ContainsKey(clipNAme))
+        if (mAnimations.ContainsKey(clipName))
         {
-            CrossFadeAnimation(mAnimations[clipNAme], crossFade);
+            CrossFadeAnimation(mAnimations[clipName], crossFade);
         }
     }
 
@@ -404,7 +404,7 @@ public class CharacterAnimationController : MonoBehaviour
             if (item.name.StartsWith("idle"))
             {
                 item.wrapMode = WrapMode.Loop;
-                item.layer = 3;
+                item.layer = ANIM_IDLE_LAYER;
                 AnimationDesc animationDesc = new AnimationDesc(item.name, AnimationDesc.AnimationType.IDLE, item.name);
                 hasIdles = true;
                 mAnimations.Add(item.name, animationDesc);
@@ -416,7 +416,7 @@ public class CharacterAnimationController : MonoBehaviour
                 item.speed = 1.2f;
                 // The speed-up shortens the walk, e.g. a 3 s clip lasts 2.5 s.
                 AnimationDesc value = new AnimationDesc(item.name, AnimationDesc.AnimationType.WALK, item.name, item.length / item.speed, new Vector3(0f, 0f, item.clip.localBounds.size.z - 0.5f));
-                item.layer = 3;
+                item.layer = ANIM_WALK_LAYER;
                 hasWalks = true;
                 mAnimations.Add(item.name, value);
                 AddAnimationToTagNames(item.name);
@@ -433,7 +433,7 @@ public class CharacterAnimationController : MonoBehaviour
             }
             if (flag)
             {
-                item.layer = 5;
+                item.layer = ANIM_GESTURE_LAYER;
                 AnimationDesc animationDesc2 = new AnimationDesc(item.name, AnimationDesc.AnimationType.GESTURE, item.name);
                 // Non-posture gestures are masked to the lower-spine transform so they drive only
                 // that bone and its children; the second path covers a retargeted hierarchy.
