@@ -243,11 +243,11 @@ public class CharacterAnimationController : MonoBehaviour
     /// </summary>
     private void EndWalk()
     {
-        Transform transform = base.transform.Find(walkRootTransformPath);
-        if (transform != null)
+        Transform walkRoot = base.transform.Find(walkRootTransformPath);
+        if (walkRoot != null)
         {
-            base.transform.position += base.transform.rotation * new Vector3(0f, 0f, transform.localPosition.z);
-            transform.localPosition += new Vector3(0f, 0f, 0f - transform.localPosition.z);
+            base.transform.position += base.transform.rotation * new Vector3(0f, 0f, walkRoot.localPosition.z);
+            walkRoot.localPosition += new Vector3(0f, 0f, -walkRoot.localPosition.z);
         }
         if (walkingCall != null)
         {
@@ -272,14 +272,14 @@ public class CharacterAnimationController : MonoBehaviour
     {
         // IndexOf gives -1 when the last name is absent, so play restarts at index 0; the list
         // rotates through entries in order. An empty list throws.
-        int num = animations.IndexOf(lastPlayedAnimationName) + 1;
-        if (num < 0 || num >= animations.Count)
+        int index = animations.IndexOf(lastPlayedAnimationName) + 1;
+        if (index < 0 || index >= animations.Count)
         {
-            num = 0;
+            index = 0;
         }
-        string text = animations[num];
-        lastPlayedAnimationName = text;
-        PlayAnimation(text);
+        string nextName = animations[index];
+        lastPlayedAnimationName = nextName;
+        PlayAnimation(nextName);
     }
 
     /// <summary>
@@ -288,24 +288,18 @@ public class CharacterAnimationController : MonoBehaviour
     /// </summary>
     private void AddAnimationToTagNames(string animName)
     {
-        string[] array = animName.ToLower().Split('-');
-        string[] array2 = array;
-        foreach (string text in array2)
+        foreach (string tag in animName.ToLower().Split('-'))
         {
-            if (mTagNames.ContainsKey(text))
+            if (mTagNames.ContainsKey(tag))
             {
-                if (!mTagNames[text].Contains(animName))
+                if (!mTagNames[tag].Contains(animName))
                 {
-                    mTagNames[text].Add(animName);
+                    mTagNames[tag].Add(animName);
                 }
             }
             else
             {
-                List<string> value = new List<string>
-                {
-                    animName
-                };
-                mTagNames.Add(text, value);
+                mTagNames.Add(tag, new List<string> { animName });
             }
         }
     }
@@ -336,37 +330,36 @@ public class CharacterAnimationController : MonoBehaviour
         {
             RefreshCharacterAnimations();
         }
-        CharacterCustomizer component = base.gameObject.GetComponent<CharacterCustomizer>();
-        if (component != null)
+        CharacterCustomizer customizer = base.gameObject.GetComponent<CharacterCustomizer>();
+        if (customizer != null)
         {
-            List<string> collection = component.GatherAnimationFilters(tagNames);
-            tagNames.AddRange(collection);
+            tagNames.AddRange(customizer.GatherAnimationFilters(tagNames));
         }
         foreach (string tagName in tagNames)
         {
             string key = tagName.ToLower();
             if (mTagNames.ContainsKey(key))
             {
-                List<string> list = mTagNames[key];
+                List<string> tagged = mTagNames[key];
                 if (result == null)
                 {
                     result = new List<string>();
-                    foreach (string item in list)
+                    foreach (string name in tagged)
                     {
-                        result.Add(item);
+                        result.Add(name);
                     }
                 }
                 else
                 {
-                    List<string> list2 = new List<string>();
-                    foreach (string item2 in result)
+                    List<string> common = new List<string>();
+                    foreach (string name in result)
                     {
-                        if (list.Contains(item2))
+                        if (tagged.Contains(name))
                         {
-                            list2.Add(item2);
+                            common.Add(name);
                         }
                     }
-                    result = list2;
+                    result = common;
                 }
             }
             else
@@ -415,48 +408,46 @@ public class CharacterAnimationController : MonoBehaviour
             {
                 item.speed = 1.2f;
                 // The speed-up shortens the walk, e.g. a 3 s clip lasts 2.5 s.
-                AnimationDesc value = new AnimationDesc(item.name, AnimationDesc.AnimationType.WALK, item.name, item.length / item.speed, new Vector3(0f, 0f, item.clip.localBounds.size.z - 0.5f));
+                AnimationDesc walkDesc = new AnimationDesc(item.name, AnimationDesc.AnimationType.WALK, item.name, item.length / item.speed, new Vector3(0f, 0f, item.clip.localBounds.size.z - 0.5f));
                 item.layer = ANIM_WALK_LAYER;
                 hasWalks = true;
-                mAnimations.Add(item.name, value);
+                mAnimations.Add(item.name, walkDesc);
                 AddAnimationToTagNames(item.name);
                 continue;
             }
-            bool flag = true;
-            FaceBlender faceBlender = null;
+            bool isBodyClip = true;
             // Facial clips are left out of the gesture set, so they are neither indexed nor
             // relayered here.
             if (FaceBlender.HasFacialAnimation(base.gameObject))
             {
-                faceBlender = FaceBlender.Get(base.gameObject);
-                flag = !faceBlender.IsFacialAnimationClip(item.name);
+                isBodyClip = !FaceBlender.Get(base.gameObject).IsFacialAnimationClip(item.name);
             }
-            if (flag)
+            if (isBodyClip)
             {
                 item.layer = ANIM_GESTURE_LAYER;
-                AnimationDesc animationDesc2 = new AnimationDesc(item.name, AnimationDesc.AnimationType.GESTURE, item.name);
+                AnimationDesc animationDesc = new AnimationDesc(item.name, AnimationDesc.AnimationType.GESTURE, item.name);
                 // Non-posture gestures are masked to the lower-spine transform so they drive only
                 // that bone and its children; the second path covers a retargeted hierarchy.
                 if (!item.name.StartsWith("posture"))
                 {
-                    Transform mixingTransformTest = base.transform.Find("master/reference/body_locator/sacroiliac/vl5");
-                    if (mixingTransformTest == null)
+                    Transform mixingTransform = base.transform.Find("master/reference/body_locator/sacroiliac/vl5");
+                    if (mixingTransform == null)
                     {
-                        mixingTransformTest = base.transform.Find("Container/dst:master/dst:reference/dst:body_locator/dst:sacroiliac/dst:vl5");
+                        mixingTransform = base.transform.Find("Container/dst:master/dst:reference/dst:body_locator/dst:sacroiliac/dst:vl5");
                     }
-                    if (mixingTransformTest != null)
+                    if (mixingTransform != null)
                     {
-                        item.AddMixingTransform(mixingTransformTest);
+                        item.AddMixingTransform(mixingTransform);
                     }
                 }
                 else
                 {
-                    animationDesc2.mAnimType = AnimationDesc.AnimationType.POSTURE;
+                    animationDesc.mAnimType = AnimationDesc.AnimationType.POSTURE;
                     item.layer = 3;
                 }
                 // Postures alone do not count as gestures, since PlayRandomGesture plays none of them.
-                hasGestures |= animationDesc2.mAnimType == AnimationDesc.AnimationType.GESTURE;
-                mAnimations.Add(item.name, animationDesc2);
+                hasGestures |= animationDesc.mAnimType == AnimationDesc.AnimationType.GESTURE;
+                mAnimations.Add(item.name, animationDesc);
                 AddAnimationToTagNames(item.name);
             }
         }
