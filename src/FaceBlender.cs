@@ -376,18 +376,18 @@ public class FaceBlender : MonoBehaviour
 		{
 			float start = delayMs / 1000;
 			float end = start + (durationMs / 1000);
-			float ep = visemeActivationWindow;
+			float rampWindow = visemeActivationWindow;
 			// The ramp-up window is halved until it fits inside the tag. For example, a 30 ms tag
 			// with a 0.1 s window ends up with 0.025 s. Tags with zero or negative duration are
 			// ignored.
-			while (start+ep > end)
+			while (start+rampWindow > end)
 			{
-				ep /= 2;
+				rampWindow /= 2;
 			}
 			
 			// Each tag queues a rise to 1 at its offset and a fall to 0 at its end. Both delays
 			// are counted from now, in seconds.
-			mActivationCommands.Add(new VisemeActivationCommand(viseme,1.0f,start,ep));
+			mActivationCommands.Add(new VisemeActivationCommand(viseme,1.0f,start,rampWindow));
 			mActivationCommands.Add(new VisemeActivationCommand(viseme,0.0f,end,visemeActivationWindow));
 		}
 	}
@@ -598,13 +598,13 @@ public class FaceBlender : MonoBehaviour
 		GUI.Label(new Rect(sliderX,sliderY,w*2,45),blendname); 
 		sliderY += 40;
 		float v = GUI.VerticalSlider(new Rect(sliderX,sliderY,w,h),mFaceBlendClips[blendname].mActivation * 100.0f,0.0f,100.0f);
-		float colorWeight = v / 100.0f;
-		if (colorWeight != mFaceBlendClips[blendname].mActivation)
+		float activation = v / 100.0f;
+		if (activation != mFaceBlendClips[blendname].mActivation)
 		{
-			mFaceBlendClips[blendname].SetActivation(colorWeight);
+			mFaceBlendClips[blendname].SetActivation(activation);
 		}
 		GUI.VerticalSlider(new Rect(sliderX+w,sliderY,w,h),mFaceBlendClips[blendname].GetWeight(),0.001f,1.0f);
-		GUI.Label(new Rect(sliderX,sliderY+h+10,w,30),string.Empty + colorWeight);
+		GUI.Label(new Rect(sliderX,sliderY+h+10,w,30),string.Empty + activation);
 		return sliderX + w*2 + 10;
 	}
 	private void OnGUI()
@@ -670,7 +670,7 @@ public class FaceBlender : MonoBehaviour
 
 		}
 	}
-	void AddFaceClips(string name,FaceBlendClip.ClipType clipType,float weigthOverride = 0.0f)
+	void AddFaceClips(string name,FaceBlendClip.ClipType clipType,float weightOverride = 0.0f)
 	{
 		FaceBlendClip fbc = new FaceBlendClip();
 		fbc.name = name;
@@ -697,9 +697,9 @@ public class FaceBlender : MonoBehaviour
 		fbc.AssignMixingTransforms();
 		// A non-zero override replaces the multiplier set by AssignMixingTransforms. F_V and P_M_B
 		// use 0.1 instead of 0.015.
-		if (weigthOverride != 0)
+		if (weightOverride != 0)
 		{
-			fbc.mWeightMultiplier = weigthOverride;	
+			fbc.mWeightMultiplier = weightOverride;	
 		}
 		
 		// Keys are lower-cased, so a second name that differs only in case throws on Add.
@@ -773,10 +773,10 @@ public class FaceBlender : MonoBehaviour
 
 	void UpdateHeadCollider()
 	{
-		GameObject HC = this.gameObject.FindImmediateChildWithName(HEAD_COLLIDER_NAME);
-		if (HC != null)
+		GameObject headColliderObject = this.gameObject.FindImmediateChildWithName(HEAD_COLLIDER_NAME);
+		if (headColliderObject != null)
 		{
-			SphereCollider sphereHeadCollider = HC.GetComponent<SphereCollider>();
+			SphereCollider sphereHeadCollider = headColliderObject.GetComponent<SphereCollider>();
 			
 			float CollisionUnitHeadRadius 			= 0.15f;
 		
