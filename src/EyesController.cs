@@ -736,7 +736,7 @@ public class EyesController : MonoBehaviour
         return false;
     }
 
-    void ApplyEyeLookAt(Transform eyeTrs, Vector3 startLocaLEuleurAngles, Vector3 offsettedPos, Vector3 targetPos)
+    void ApplyEyeLookAt(Transform eyeTrs, Vector3 startLocalEulerAngles, Vector3 offsettedPos, Vector3 targetPos)
     {
         // The eye is moved to the midpoint only to compute LookAt, and its position is put back
         // right afterwards.
@@ -749,21 +749,21 @@ public class EyesController : MonoBehaviour
         // Euler angles above 180 are shifted into the negative range before clamping, so the clamp
         // works on -180..180 around the rest angle, which is shifted the same way. For example 350
         // becomes -10 for the clamp and is then restored.
-        startLocaLEuleurAngles = new Vector3(Mathf.DeltaAngle(0, startLocaLEuleurAngles.x), Mathf.DeltaAngle(0, startLocaLEuleurAngles.y), Mathf.DeltaAngle(0, startLocaLEuleurAngles.z));
-        float crel = (angles.x > 180) ? 360 : 0;
-        angles.x -= crel;
-        angles.x = Mathf.Clamp(angles.x, startLocaLEuleurAngles.x - EyesVerticalRange, startLocaLEuleurAngles.x + EyesVerticalRange);
-        angles.x += crel;
+        startLocalEulerAngles = new Vector3(Mathf.DeltaAngle(0, startLocalEulerAngles.x), Mathf.DeltaAngle(0, startLocalEulerAngles.y), Mathf.DeltaAngle(0, startLocalEulerAngles.z));
+        float wrapOffset = (angles.x > 180) ? 360 : 0;
+        angles.x -= wrapOffset;
+        angles.x = Mathf.Clamp(angles.x, startLocalEulerAngles.x - EyesVerticalRange, startLocalEulerAngles.x + EyesVerticalRange);
+        angles.x += wrapOffset;
 
-        crel = (angles.y > 180) ? 360 : 0;
-        angles.y -= crel;
-        angles.y = Mathf.Clamp(angles.y, startLocaLEuleurAngles.y - EyesHorizontalRange, startLocaLEuleurAngles.y + EyesHorizontalRange);
-        angles.y += crel;
+        wrapOffset = (angles.y > 180) ? 360 : 0;
+        angles.y -= wrapOffset;
+        angles.y = Mathf.Clamp(angles.y, startLocalEulerAngles.y - EyesHorizontalRange, startLocalEulerAngles.y + EyesHorizontalRange);
+        angles.y += wrapOffset;
 
-        crel = (angles.z > 180) ? 360 : 0;
-        angles.z -= crel;
-        angles.z = Mathf.Clamp(angles.z, startLocaLEuleurAngles.z - EyesHorizontalRange, startLocaLEuleurAngles.z + EyesHorizontalRange);
-        angles.z += crel;
+        wrapOffset = (angles.z > 180) ? 360 : 0;
+        angles.z -= wrapOffset;
+        angles.z = Mathf.Clamp(angles.z, startLocalEulerAngles.z - EyesHorizontalRange, startLocalEulerAngles.z + EyesHorizontalRange);
+        angles.z += wrapOffset;
 
         // The saccade offset is added after clamping, so a flick can take the eye slightly past
         // the range limits.
