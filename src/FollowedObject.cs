@@ -23,9 +23,9 @@ public class FollowedObject : MonoBehaviour {
 			if (lockVerticalRotation) {
 				// Only the Y euler angle is zeroed, so the follower keeps the source's pitch and
 				// roll but always faces yaw zero.
-				Vector3 triggerSourceEuleurAngles = this.gameObject.transform.eulerAngles;
-				triggerSourceEuleurAngles.y = 0.0f;
-				this.LockedObject.transform.eulerAngles = triggerSourceEuleurAngles;
+				Vector3 sourceEulerAngles = this.gameObject.transform.eulerAngles;
+				sourceEulerAngles.y = 0.0f;
+				this.LockedObject.transform.eulerAngles = sourceEulerAngles;
 			} else {
 
 				this.LockedObject.transform.rotation = this.gameObject.transform.rotation;
