@@ -430,7 +430,7 @@ public class CharacterAnimationController : MonoBehaviour
                 // that bone and its children; the second path covers a retargeted hierarchy.
                 if (!item.name.StartsWith("posture"))
                 {
-                    Transform mixingTransform = base.transform.Find("master/reference/body_locator/sacroiliac/vl5");
+                    Transform mixingTransform = base.transform.Find(FaceBlender.bodyBase);
                     if (mixingTransform == null)
                     {
                         mixingTransform = base.transform.Find("Container/dst:master/dst:reference/dst:body_locator/dst:sacroiliac/dst:vl5");

@@ -384,11 +384,11 @@ public class EyesController : MonoBehaviour
         {
             // Bone paths are fixed to this rig's hierarchy; for each bone a second naming is tried
             // when the first is missing.
-            Transform eyeGrpTrs = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase/eyes_grpJnt");
+            Transform eyeGrpTrs = this.transform.Find(FaceBlender.skullBase + "/eyes_grpJnt");
 
             if (eyeGrpTrs == null)
             {
-                eyeGrpTrs = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase/eyes_gr");
+                eyeGrpTrs = this.transform.Find(FaceBlender.skullBase + "/eyes_gr");
             }
 
             this.eyeGrpTransform = eyeGrpTrs;
@@ -396,11 +396,11 @@ public class EyesController : MonoBehaviour
 
         if (this.leftEyeTransform == null)
         {
-            this.leftEyeTransform = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase/l_eye_01");
+            this.leftEyeTransform = this.transform.Find(FaceBlender.skullBase + "/l_eye_01");
 
             if (this.leftEyeTransform == null)
             {
-                this.leftEyeTransform = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase/l_eyeball_joint");
+                this.leftEyeTransform = this.transform.Find(FaceBlender.skullBase + "/l_eyeball_joint");
             }
 
             if (this.leftEyeTransform != null)
@@ -411,11 +411,11 @@ public class EyesController : MonoBehaviour
                 this.leftEyeStartRotationAngles.x += eyeVerticalOffsetAngle;
             }
 
-            this.rightEyeTransform = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase/r_eye_01");
+            this.rightEyeTransform = this.transform.Find(FaceBlender.skullBase + "/r_eye_01");
 
             if (this.rightEyeTransform == null)
             {
-                this.rightEyeTransform = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase/r_eyeball_joint");
+                this.rightEyeTransform = this.transform.Find(FaceBlender.skullBase + "/r_eyeball_joint");
             }
 
             if (this.rightEyeTransform != null)
@@ -425,7 +425,7 @@ public class EyesController : MonoBehaviour
             }
 
             // skullbase
-            this.skullBaseTransform = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase");
+            this.skullBaseTransform = this.transform.Find(FaceBlender.skullBase);
 
             bodyTrs = FindInBranch("vl5", this.transform);
             // bodyDud is parented to the character root and headDud to the skull base with zero
@@ -887,7 +887,7 @@ public class EyesController : MonoBehaviour
             {
                 if (backboneHorizontalRotation != 0.0f)
                 {
-                    Transform L5 = this.transform.Find("master/reference/body_locator/sacroiliac/vl5");
+                    Transform L5 = this.transform.Find(FaceBlender.bodyBase);
                     L5.RotateAround(L5.position, this.transform.up, backboneHorizontalRotation);
                 }
 
