@@ -677,26 +677,26 @@ public class CharacterCustomizer : MonoBehaviour
 	private bool ActivatePartOption(string part, string optionName, string textureName, bool activateHotSpot)
 	{
 		Transform ccRoot = GetCustomizationRootTransform();
-		GameObject partTransform = ccRoot.gameObject.FindImmediateChildWithName(part);
-		if (partTransform == null)
+		GameObject partObject = ccRoot.gameObject.FindImmediateChildWithName(part);
+		if (partObject == null)
 			return false;
-		GameObject option = partTransform.FindImmediateChildWithName(optionName);
+		GameObject option = partObject.FindImmediateChildWithName(optionName);
 		if (option == null)
 		{
-			UnloadPartContents(partTransform);
-			option = LoadPartContents(partTransform, optionName);
+			UnloadPartContents(partObject);
+			option = LoadPartContents(partObject, optionName);
 		}
 		if (option != null)
 		{
-			partTransform.SetActive(true);
-			SetParentActiveRecursively(partTransform, true);
-			CharacterPartCustomizer[] customizers = partTransform.GetComponentsInChildren<CharacterPartCustomizer>();
+			partObject.SetActive(true);
+			SetParentActiveRecursively(partObject, true);
+			CharacterPartCustomizer[] customizers = partObject.GetComponentsInChildren<CharacterPartCustomizer>();
 			foreach (CharacterPartCustomizer c in customizers)
 			{
 				c.SelectClothTextureByName(textureName);
 				c.SelectSkinTexture(selectedSkinIndex);
 			}
-			GameObject hot = FindHotSpot(partTransform);
+			GameObject hot = FindHotSpot(partObject);
 			if (hot != null)
 			{
 				hot.SetActive(activateHotSpot);
@@ -779,11 +779,11 @@ public class CharacterCustomizer : MonoBehaviour
 			root.transform.localScale = new Vector3(1, 1, 1);
 		}
 
-		string partName = customizationPrefabPath+(selectedPart.name) + "/" + optionName;
+		string prefabPath = customizationPrefabPath+(selectedPart.name) + "/" + optionName;
 		// Resources.Load takes a path relative to a Resources folder, so that prefix is removed
 		// from the configured path.
-		partName = partName.Replace("Assets/Resources/", string.Empty);
-		GameObject go = Resources.Load(partName) as GameObject;
+		prefabPath = prefabPath.Replace("Assets/Resources/", string.Empty);
+		GameObject go = Resources.Load(prefabPath) as GameObject;
 		if(go == null) 
 		{
 			if (root != null)
@@ -803,7 +803,7 @@ public class CharacterCustomizer : MonoBehaviour
 				CustomizationPartContents contents = selectedPart.GetComponent<CustomizationPartContents>();
 				if (contents != null)
 				{
-					Debug.LogWarning("CharacterCustomizer: unable to load prefab at path: "+partName+" will try to load default");
+					Debug.LogWarning("CharacterCustomizer: unable to load prefab at path: "+prefabPath+" will try to load default");
 					if (contents.optionsList.Count > 0)
 					{
 						// A name containing "01_option" is first retried with that text changed to
@@ -817,7 +817,7 @@ public class CharacterCustomizer : MonoBehaviour
 					}
 				}
 			}
-			Debug.LogWarning("CharacterCustomizer: unable to load prefab at path: "+partName+" default loading failed.");
+			Debug.LogWarning("CharacterCustomizer: unable to load prefab at path: "+prefabPath+" default loading failed.");
 			return null;
 		}
 		lastPrefabWasNull = false;
@@ -907,12 +907,12 @@ public class CharacterCustomizer : MonoBehaviour
 	public bool IsEntitlementApplied(CharacterPartEntitlement entitlement)
 	{
 		Transform ccRoot = GetCustomizationRootTransform();
-		GameObject partTransform = ccRoot.gameObject.FindImmediateChildWithName(entitlement.Bodypart);
-		GameObject option = partTransform.FindImmediateChildWithName(entitlement.Option);
+		GameObject partObject = ccRoot.gameObject.FindImmediateChildWithName(entitlement.Bodypart);
+		GameObject option = partObject.FindImmediateChildWithName(entitlement.Option);
 		if(option == null)
 			return false;
 		
-		CharacterPartCustomizer[] customizers = partTransform.GetComponentsInChildren<CharacterPartCustomizer>();
+		CharacterPartCustomizer[] customizers = partObject.GetComponentsInChildren<CharacterPartCustomizer>();
 
 		// Only the first part customizer's colour is compared; a part with no part customizer
 		// throws here.
