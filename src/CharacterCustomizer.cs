@@ -50,7 +50,7 @@ public class CharacterCustomizer : MonoBehaviour
 	{
 		GameObject root = GetRootPart(part);
 		if (root != null)
-			return root.gameObject.name;
+			return root.name;
 		return string.Empty;
 	}
 
@@ -197,7 +197,7 @@ public class CharacterCustomizer : MonoBehaviour
 			if (!hotSpot.activeSelf)
 			{
 				hotSpot.SetActive(true);
-				return rootPart.gameObject.name;
+				return rootPart.name;
 			}
 			else
 				hotSpot.SetActive(false);
@@ -216,7 +216,7 @@ public class CharacterCustomizer : MonoBehaviour
 				{
 					p.SelectClothTexture(selected + 1);
 				}
-				return rootPart.gameObject.name;
+				return rootPart.name;
 			}
 			else
 			{
