@@ -87,7 +87,7 @@ public class CharacterPartCustomizer : MonoBehaviour
                 // Each channel is an integer from 0 to 255 scaled to 0..1, e.g. "255,128,0"
                 // becomes (1, 0.502, 0). Non-numeric channels throw; entries without exactly three
                 // parts are skipped.
-                parsedColors.Add(new Color(((float)int.Parse(rgb[0])) / 255.0f, ((float)int.Parse(rgb[1])) / 255.0f, ((float)int.Parse(rgb[2])) / 255.0f));
+                parsedColors.Add(new Color(int.Parse(rgb[0]) / 255.0f, int.Parse(rgb[1]) / 255.0f, int.Parse(rgb[2]) / 255.0f));
             }
         }
         return parsedColors;
