@@ -67,7 +67,7 @@ public class MoodScreen : GiraffeMainAppScreen
     private void ExpressionButtonClicked()
     {
         // The clicked button's name is the expression id, for example "joy" or "neutral".
-        string expressionName = (string)UWidget.sender().name;
+        string expressionName = UWidget.sender().name;
         mAppState.SelectExpression(expressionName);
         ToggleButton(expressionName);
     }
