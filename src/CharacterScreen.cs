@@ -280,10 +280,10 @@ public class CharacterScreen : GiraffeMainAppScreen
 	void OnGenderClicked()
 	{
 		// New voice selection part
-		int si = (GetStage().GetActiveCharacterIndex()+1)%(mAppState.GetAvailableCharacterCount()) ; 
+		int nextIndex = (GetStage().GetActiveCharacterIndex()+1)%(mAppState.GetAvailableCharacterCount()) ; 
 	
 		// Select Voice according to Gender
-		if(voiceSelector.GetSelectedVoice().Female() && si==1)
+		if(voiceSelector.GetSelectedVoice().Female() && nextIndex==1)
 		{
 			// The voice is switched before the character changes, and only when the current
 			// voice's gender differs from the gender of the target slot.
@@ -291,7 +291,7 @@ public class CharacterScreen : GiraffeMainAppScreen
 			VoiceSelector.Voice vs = voiceSelector.GetSelectedVoice();
 			UnityGate.DebugLog("AutoSelected Voice:"+vs.name);
 		}
-		else if(voiceSelector.GetSelectedVoice().Male() && si==0)
+		else if(voiceSelector.GetSelectedVoice().Male() && nextIndex==0)
 		{
 			voiceSelector.SelectFirstGenderVoice(VoiceSelector.Voice.Gender.Female) ;
 			VoiceSelector.Voice vs = voiceSelector.GetSelectedVoice();
@@ -299,7 +299,7 @@ public class CharacterScreen : GiraffeMainAppScreen
 		}
 		
 		// Apply Gender
-		GetStage().SetActiveCharacterIndex(si, null, null) ;
+		GetStage().SetActiveCharacterIndex(nextIndex, null, null) ;
 		
 		// Entitlements are keyed by source model name, so they must be rebuilt after the active
 		// character changes, before any part panel uses them.
@@ -566,7 +566,7 @@ public class CharacterScreen : GiraffeMainAppScreen
 	
 	void PlayCustomizationAnimation(string partName)
 	{
-		CharacterAnimationController cc = CharacterAnimationController.Get(GetStage().GetActiveCharacter());
+		CharacterAnimationController animationController = CharacterAnimationController.Get(GetStage().GetActiveCharacter());
 		
 		// Animation tags use "bottom" and "top", while body part names use "pants" and "shirt".
 		if(partName == "pants")
@@ -580,11 +580,11 @@ public class CharacterScreen : GiraffeMainAppScreen
 		List<string> tags = new List<string>();
 		tags.Add("customize");
 		tags.Add(partName);
-		List<string> foundAnims = cc.GetAnimationsWithTags(tags);
+		List<string> foundAnims = animationController.GetAnimationsWithTags(tags);
 		if(foundAnims.Count > 0)
 		{
-			cc.PlayAnimation(foundAnims[0]);
-			float duration = cc.GetAnimationLength(foundAnims[0]);
+			animationController.PlayAnimation(foundAnims[0]);
+			float duration = animationController.GetAnimationLength(foundAnims[0]);
 			// Eye look-at is turned off for as long as the customize animation runs, so the gaze
 			// does not fight the animation.
 			if(duration > 0)
