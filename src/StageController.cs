@@ -221,9 +221,9 @@ public class StageController
 						mActiveCharacter = SwitchCharacters (mActiveCharacter, mAppState.availableCharactersNames [characterIndex], customization, tv);
 				} else {
 						if (customization != null) {
-								CharacterCustomizer activeCharacter = CharacterCustomizer.Get (mActiveCharacter);
-								if (activeCharacter != null) {
-										activeCharacter.SetCustomization (customization);
+								CharacterCustomizer activeCustomizer = CharacterCustomizer.Get (mActiveCharacter);
+								if (activeCustomizer != null) {
+										activeCustomizer.SetCustomization (customization);
 								}
 						}
 	
