@@ -19,7 +19,7 @@ public class CharacterSelectionController : FingerEventsController {
         RaycastHit hitInfo;
         // Only layer 8 is hit here, within 100 units; a miss falls through to clearing the
         // selection.
-        if (Physics.Raycast(ray, out hitInfo, 100, 1 << 8)) {
+        if (Physics.Raycast(ray, out hitInfo, 100, LayersConstants.CHARACTER_LAYER_MASK)) {
             GameObject hitGo = hitInfo.collider.gameObject;
             // The collider may sit on a child mesh, so walk up to the nearest ancestor that has an
             // Animation component and treat that as the character.
@@ -45,7 +45,7 @@ public class CharacterSelectionController : FingerEventsController {
         RaycastHit hitInfo;
         // Layers 8 and 20 are excluded so the ray lands on the ground behind the character instead
         // of on the character itself.
-        if (Physics.Raycast(ray, out hitInfo, 100, ~(1 << 8 | 1 << 20))) {
+        if (Physics.Raycast(ray, out hitInfo, 100, ~(LayersConstants.CHARACTER_LAYER_MASK | LayersConstants.CUSTOMIZATION_GROUP_LAYER_MASK))) {
             GameObject go =GetSelectedOrActiveCharacter();
             go.transform.position = ray.origin + ray.direction * hitInfo.distance;
         }
