@@ -384,11 +384,11 @@ public class EyesController : MonoBehaviour
         {
             // Bone paths are fixed to this rig's hierarchy; for each bone a second naming is tried
             // when the first is missing.
-            Transform eyeGrpTrs = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase/eyes_grpJnt");
+            Transform eyeGrpTrs = this.transform.Find(FaceBlender.skullBase + "/eyes_grpJnt");
 
             if (eyeGrpTrs == null)
             {
-                eyeGrpTrs = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase/eyes_gr");
+                eyeGrpTrs = this.transform.Find(FaceBlender.skullBase + "/eyes_gr");
             }
 
             this.eyeGrpTransform = eyeGrpTrs;
@@ -396,11 +396,11 @@ public class EyesController : MonoBehaviour
 
         if (this.leftEyeTransform == null)
         {
-            this.leftEyeTransform = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase/l_eye_01");
+            this.leftEyeTransform = this.transform.Find(FaceBlender.skullBase + "/l_eye_01");
 
             if (this.leftEyeTransform == null)
             {
-                this.leftEyeTransform = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase/l_eyeball_joint");
+                this.leftEyeTransform = this.transform.Find(FaceBlender.skullBase + "/l_eyeball_joint");
             }
 
             if (this.leftEyeTransform != null)
@@ -411,11 +411,11 @@ public class EyesController : MonoBehaviour
                 this.leftEyeStartRotationAngles.x += eyeVerticalOffsetAngle;
             }
 
-            this.rightEyeTransform = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase/r_eye_01");
+            this.rightEyeTransform = this.transform.Find(FaceBlender.skullBase + "/r_eye_01");
 
             if (this.rightEyeTransform == null)
             {
-                this.rightEyeTransform = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase/r_eyeball_joint");
+                this.rightEyeTransform = this.transform.Find(FaceBlender.skullBase + "/r_eyeball_joint");
             }
 
             if (this.rightEyeTransform != null)
@@ -425,7 +425,7 @@ public class EyesController : MonoBehaviour
             }
 
             // skullbase
-            this.skullBaseTransform = this.transform.Find("master/reference/body_locator/sacroiliac/vl5/vl1/vt12/vc7/skullbase");
+            this.skullBaseTransform = this.transform.Find(FaceBlender.skullBase);
 
             bodyTrs = FindInBranch("vl5", this.transform);
             // bodyDud is parented to the character root and headDud to the skull base with zero
@@ -736,7 +736,7 @@ public class EyesController : MonoBehaviour
         return false;
     }
 
-    void ApplyEyeLookAt(Transform eyeTrs, Vector3 startLocaLEuleurAngles, Vector3 offsettedPos, Vector3 targetPos)
+    void ApplyEyeLookAt(Transform eyeTrs, Vector3 startLocalEulerAngles, Vector3 offsettedPos, Vector3 targetPos)
     {
         // The eye is moved to the midpoint only to compute LookAt, and its position is put back
         // right afterwards.
@@ -749,21 +749,21 @@ public class EyesController : MonoBehaviour
         // Euler angles above 180 are shifted into the negative range before clamping, so the clamp
         // works on -180..180 around the rest angle, which is shifted the same way. For example 350
         // becomes -10 for the clamp and is then restored.
-        startLocaLEuleurAngles = new Vector3(Mathf.DeltaAngle(0, startLocaLEuleurAngles.x), Mathf.DeltaAngle(0, startLocaLEuleurAngles.y), Mathf.DeltaAngle(0, startLocaLEuleurAngles.z));
-        float crel = (angles.x > 180) ? 360 : 0;
-        angles.x -= crel;
-        angles.x = Mathf.Clamp(angles.x, startLocaLEuleurAngles.x - EyesVerticalRange, startLocaLEuleurAngles.x + EyesVerticalRange);
-        angles.x += crel;
+        startLocalEulerAngles = new Vector3(Mathf.DeltaAngle(0, startLocalEulerAngles.x), Mathf.DeltaAngle(0, startLocalEulerAngles.y), Mathf.DeltaAngle(0, startLocalEulerAngles.z));
+        float wrapOffset = (angles.x > 180) ? 360 : 0;
+        angles.x -= wrapOffset;
+        angles.x = Mathf.Clamp(angles.x, startLocalEulerAngles.x - EyesVerticalRange, startLocalEulerAngles.x + EyesVerticalRange);
+        angles.x += wrapOffset;
 
-        crel = (angles.y > 180) ? 360 : 0;
-        angles.y -= crel;
-        angles.y = Mathf.Clamp(angles.y, startLocaLEuleurAngles.y - EyesHorizontalRange, startLocaLEuleurAngles.y + EyesHorizontalRange);
-        angles.y += crel;
+        wrapOffset = (angles.y > 180) ? 360 : 0;
+        angles.y -= wrapOffset;
+        angles.y = Mathf.Clamp(angles.y, startLocalEulerAngles.y - EyesHorizontalRange, startLocalEulerAngles.y + EyesHorizontalRange);
+        angles.y += wrapOffset;
 
-        crel = (angles.z > 180) ? 360 : 0;
-        angles.z -= crel;
-        angles.z = Mathf.Clamp(angles.z, startLocaLEuleurAngles.z - EyesHorizontalRange, startLocaLEuleurAngles.z + EyesHorizontalRange);
-        angles.z += crel;
+        wrapOffset = (angles.z > 180) ? 360 : 0;
+        angles.z -= wrapOffset;
+        angles.z = Mathf.Clamp(angles.z, startLocalEulerAngles.z - EyesHorizontalRange, startLocalEulerAngles.z + EyesHorizontalRange);
+        angles.z += wrapOffset;
 
         // The saccade offset is added after clamping, so a flick can take the eye slightly past
         // the range limits.
@@ -887,7 +887,7 @@ public class EyesController : MonoBehaviour
             {
                 if (backboneHorizontalRotation != 0.0f)
                 {
-                    Transform L5 = this.transform.Find("master/reference/body_locator/sacroiliac/vl5");
+                    Transform L5 = this.transform.Find(FaceBlender.bodyBase);
                     L5.RotateAround(L5.position, this.transform.up, backboneHorizontalRotation);
                 }
 
