@@ -217,7 +217,7 @@ public class GiraffeStoryController
 			mMoodControl.CancelQueuedActions ();
 			// Mood change: queued mood actions are cancelled first, then the face expression and
 			// the idles are updated over 0.5 s.
-			FaceBlender fb = FaceBlender.Get (mMoodControl.Actor) as FaceBlender;
+			FaceBlender fb = FaceBlender.Get (mMoodControl.Actor);
 			if (fb != null) {
 				fb.SelectExpression(this.mMoodControl.Mood);
 			}

@@ -35,7 +35,7 @@ public class VoiceSelectionUIController {
     public Rect AddVoicesButtons(UScrollArea parent, Rect ButtonRect, VoiceSelector.Voice.Gender g, UWidget.Orientation ori) {
         foreach (VoiceSelector.Voice voice in Voices) {
             if (voice.gender == g) {
-                UButton   button1 = new UButton(parent.Viewport(), (Texture)null, voice.name.ToUpper());
+                UButton   button1 = new UButton(parent.Viewport(), null, voice.name.ToUpper());
                 button1.rect = ButtonRect;
                 AddVoiceButton(button1, voice);
 

@@ -199,7 +199,7 @@ public abstract class StoryEvent : MonoBehaviour, FSM
     {
         if (mOwner == null)
         {
-            mOwner = (StoryBlock)this.gameObject.GetComponent<StoryBlock>();
+            mOwner = this.gameObject.GetComponent<StoryBlock>();
         }
 
         int index = mOwner.Events.IndexOf(this);
@@ -213,7 +213,7 @@ public abstract class StoryEvent : MonoBehaviour, FSM
     protected virtual void OnEnable()
     {
         mState = States.Unactivated;
-        mOwner = (StoryBlock)this.gameObject.GetComponent<StoryBlock>();
+        mOwner = this.gameObject.GetComponent<StoryBlock>();
         
         if (mOwner == null)
         {

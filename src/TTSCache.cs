@@ -341,7 +341,7 @@ public class TTSCache : MonoBehaviour {
         /// </summary>
         public float GetTimeLength()
         {
-            return (float)TgaTag.GetTimeLengthMS(visemes) / 1000f;
+            return TgaTag.GetTimeLengthMS(visemes) / 1000f;
         }
     }
     
