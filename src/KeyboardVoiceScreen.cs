@@ -128,8 +128,7 @@ public class KeyboardVoiceScreen : GiraffeMainAppScreen
     }
 
     bool UsesSmallLayout() {
-        bool smallLayout = false;
-        return smallLayout;
+        return false;
     }
 
     void OnKeyboardScreenActivation() {

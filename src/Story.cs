@@ -116,7 +116,7 @@ public class Story : MonoBehaviour
         if (mCurrent != null) mCurrent.StopFSM();
         UnityGate.DebugLog("Story was stopped.");
         mCurrent = null;
-        CurrentState = State.Stopped;;
+        CurrentState = State.Stopped;
         if (OnStoryStopped != null) OnStoryStopped();
     }
 

@@ -102,7 +102,7 @@ public class StoryHelper
 			blockObject.transform.parent = storyObject.transform;
 			foreach (StoryBlockItem sbi in direction)
 			{
-				StoryEvent se = sbi.AttachToBlock(blockObject);
+				sbi.AttachToBlock(blockObject);
 			}
 			// Called after all items are attached so the block sees every new event.
 			storyBlock.RefreshEventList();

@@ -173,8 +173,7 @@ public class TTSCache : MonoBehaviour {
             // Audio already present means the entry is added directly; the staged-save path below
             // is skipped.
             if (tts.Audio != null) { // this runs iff there was a cache miss for phone, but hit for remote server
-                TgaTag[] t = tts.Visemes;;
-                r.visemes = t;
+                r.visemes = tts.Visemes;
                 r.speechClip = tts.Audio;
                 AddRequest(key, r);
             } else { // This was a remote TTS fetch, there were no errors, and we don't have audio data, so fetch it from phone
