@@ -16,7 +16,7 @@ public class MessageScreen : GiraffeMainAppScreen
 
 	// One recording at a maximum lasts for MaxRecordTime seconds
 	// This value can be extended by the user if he owns the "Extended Gami Pack".
-	private float MaxRecordTime = 30;
+	private float MaxRecordTime = DEFAULT_RECORD_TIME;
 	/// <summary>
 	/// Recording length without the Extended Gami Pack. MaxRecordTime starts at this value.
 	/// </summary>
