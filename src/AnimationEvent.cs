@@ -14,9 +14,9 @@ public class AnimationEvent : StoryEvent {
     }
 
     public override StoryBlockItem GetInternalBlockItem() {
-        AnimationBlockItem vbi = new AnimationBlockItem();
-        vbi.ClipName = ClipName;
-        return vbi;
+        AnimationBlockItem abi = new AnimationBlockItem();
+        abi.ClipName = ClipName;
+        return abi;
     }
 
     public override void Init() {
