@@ -137,9 +137,9 @@ public class TTSCache : MonoBehaviour {
     /// This only asks the native side to check its disk cache; the key is looked up again
     /// afterwards, so it becomes true here only if that native call fills mCache before returning.
     /// </summary>
-    public bool ContainsRequest (string voiceID, string Text)
+    public bool ContainsRequest (string voiceID, string text)
     {
-        string key = TTSRequest.ComputeHashCode(voiceID, Text);
+        string key = TTSRequest.ComputeHashCode(voiceID, text);
         
         if (mCache.ContainsKey(key)) {
             return true;
@@ -152,10 +152,10 @@ public class TTSCache : MonoBehaviour {
     }
     
     //Return the TTS object for this id/text, of null
-    public TTSRequest GetRequest(string voiceID, string Text)
+    public TTSRequest GetRequest(string voiceID, string text)
     {
         TTSRequest r = null;
-        if (mCache.TryGetValue(TTSRequest.ComputeHashCode(voiceID, Text), out r)) {
+        if (mCache.TryGetValue(TTSRequest.ComputeHashCode(voiceID, text), out r)) {
             return r;
         }
         return null;
@@ -229,12 +229,12 @@ public class TTSCache : MonoBehaviour {
     }
     
     // Called when the native side has finished a request; hands the visemes JSON and audio file path to the cache.
-    private static void FetchRequestCompleted (string hashCode, string json, string mAudioFile)
+    private static void FetchRequestCompleted (string hashCode, string json, string audioFile)
     {
         // Relies on instance having been set by Start or OnEnable before the native side calls
         // back.
         TTSCache c = GetInstance();
-        c.AddCompletedRequest(hashCode, json, mAudioFile);
+        c.AddCompletedRequest(hashCode, json, audioFile);
     }
     
     // same as the above fetchrequestcompleted, except for errors.
@@ -245,7 +245,7 @@ public class TTSCache : MonoBehaviour {
 
     //	 This function adds the request to the cache so you don't have to download it every time, and if there were any listeners subscribed to the RequestComplete event, these will be
     //	 triggered and passed the TTSRequest that will contain the TTS object that was downloaded from the server.
-    private void AddCompletedRequest (string hashCode, string json, string mAudioFile)
+    private void AddCompletedRequest (string hashCode, string json, string audioFile)
     {
         TTSRequest answer = null;
         // Without a staged entry the result still gets cached, under a request whose voice and
@@ -256,7 +256,7 @@ public class TTSCache : MonoBehaviour {
             mCurrentlySavingCache.Remove(hashCode);
         }
         answer.visemes = TgaTag.ParseFromJSON(json);
-        answer.cachedAudioPath = mAudioFile;
+        answer.cachedAudioPath = audioFile;
         AddRequest(hashCode, answer);
     }
 
@@ -378,9 +378,9 @@ public class TTSCache : MonoBehaviour {
     /// Public instance entry points are what the native side can target by name; they forward to
     /// the static handlers.
     /// </summary>
-    public void FetchCompleted(string hashCode, string json, string mAudioFile)
+    public void FetchCompleted(string hashCode, string json, string audioFile)
     {
-        FetchRequestCompleted(hashCode, json, mAudioFile);
+        FetchRequestCompleted(hashCode, json, audioFile);
     }
     
     public void FetchError(string error)
