@@ -7,10 +7,10 @@ public class VoiceSelector {
 		public enum Gender {Male, Female};
 		public Gender gender;
 		
-		public Voice(string n, string guid, Gender m) {
-			name = n;
-			id = guid;
-			gender = m;
+		public Voice(string voiceName, string voiceId, Gender voiceGender) {
+			name = voiceName;
+			id = voiceId;
+			gender = voiceGender;
 		}
 		
 		public bool Male() {
