@@ -32,28 +32,28 @@ public class VoiceSelectionUIController {
     /// Lays out one button per voice of gender g, advancing the rect each time. It returns the rect
     /// of the last button placed so the caller can continue after it.
     /// </summary>
-    public Rect AddVoicesButtons(UScrollArea parent, Rect ButtonRect, VoiceSelector.Voice.Gender g, UWidget.Orientation ori) {
+    public Rect AddVoicesButtons(UScrollArea parent, Rect buttonRect, VoiceSelector.Voice.Gender g, UWidget.Orientation ori) {
         foreach (VoiceSelector.Voice voice in Voices) {
             if (voice.gender == g) {
-                UButton   button1 = new UButton(parent.Viewport(), null, voice.name.ToUpper());
-                button1.rect = ButtonRect;
-                AddVoiceButton(button1, voice);
+                UButton   button = new UButton(parent.Viewport(), null, voice.name.ToUpper());
+                button.rect = buttonRect;
+                AddVoiceButton(button, voice);
 
                 if(ori == UWidget.Orientation.Horizontal) {
-                    ButtonRect = parent.Layout.NextHorizontal(ButtonRect);
+                    buttonRect = parent.Layout.NextHorizontal(buttonRect);
                 } else {
-                    ButtonRect = parent.Layout.NextVertical(ButtonRect);
+                    buttonRect = parent.Layout.NextVertical(buttonRect);
                 }
             }
         }
         // The loop always advances one step past the last button, so this steps back once. If no
         // voice matched, the result is one step before the starting rect.
         if(ori == UWidget.Orientation.Horizontal) { 
-            ButtonRect = parent.Layout.PreviousHorizontal(ButtonRect);
+            buttonRect = parent.Layout.PreviousHorizontal(buttonRect);
         } else {
-            ButtonRect = parent.Layout.PreviousVertical(ButtonRect);
+            buttonRect = parent.Layout.PreviousVertical(buttonRect);
         }
-        return ButtonRect;
+        return buttonRect;
     }
 
     private void VoiceButtonClicked() {
